@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Xml.Serialization;
 
 namespace Printer
@@ -12,11 +14,123 @@ namespace Printer
         public int PollIntervalMs = 2000;
         public bool ResumeCountDefault = false;
         public int RecentOrderKeep = 500;
-        public PrinterMap Printers = new PrinterMap();
+        public List<PrinterConfig> Printers = new List<PrinterConfig>();
         public OfflineSettings Offline = new OfflineSettings();
         public MonitorSettings Monitor = new MonitorSettings();
         public AutoPrintSettings AutoPrint = new AutoPrintSettings();
         public ReportSettings Report = new ReportSettings();
+        public string ListeningFolder;                 // 监听目录（订单文件夹所在）
+        public bool FolderGroupedBySize;               // true：监听目录\尺寸\订单；false：监听目录\尺寸=订单
+        public string ArchiveFolder;                   // 留空 = 监听目录\Archive
+        public string OriginalBackupFolder;            // 留空 = 监听目录\_原图备份
+        public string HistoryFolder;                   // 留空 = PrintHistoryStore.DefaultFolder
+        public int HistoryKeepDays = 730;
+        public int SplitterDistance;
+        public bool PrinterGridLayout;
+        public bool HidePhotoOverlay;
+        public bool PrintOrderLabel = true;            // 每个订单先打印一张分拣标签
+        public bool LabelRequired;                     // 标签打不出来时订单不打照片
+        public string LabelPrinterName = "";
+        public int LabelWidthMm = 60;
+        public int LabelHeightMm = 40;
+        public MarginSettings Margins = new MarginSettings();
+        public AlertSettings Alerts = new AlertSettings();
+        public AccountInfo Account;
+        public string ApiBaseUrl = "http://127.0.0.1:8790";
+        public string ApiKey = "";
+
+        static string ConfigPath { get { return Path.Combine(PrintHistoryStore.DefaultFolder, "config.xml"); } }
+
+        /// <summary>读取 config.xml；文件不存在或读不出来时返回默认配置。</summary>
+        public static AppConfig Load()
+        {
+            try
+            {
+                using (var fs = File.OpenRead(ConfigPath))
+                    return (AppConfig)new XmlSerializer(typeof(AppConfig)).Deserialize(fs) ?? new AppConfig();
+            }
+            catch { return new AppConfig(); }
+        }
+
+        /// <summary>写入 config.xml（先写临时文件再替换）；失败只记日志，不抛出。</summary>
+        public static void Save(AppConfig cfg)
+        {
+            if (cfg == null) return;
+            try
+            {
+                Directory.CreateDirectory(PrintHistoryStore.DefaultFolder);
+                string tmp = ConfigPath + ".tmp";
+                using (var fs = File.Create(tmp))
+                    new XmlSerializer(typeof(AppConfig)).Serialize(fs, cfg);
+                if (File.Exists(ConfigPath)) File.Delete(ConfigPath);
+                File.Move(tmp, ConfigPath);
+            }
+            catch (Exception ex) { PrintEngine.LogLine("配置保存失败：" + ex.Message); }
+        }
+
+        /// <summary>目录文本规范化：空白返回 null，去掉首尾空白和多余的结尾分隔符；不会改成绝对路径。</summary>
+        public static string NormalizeRoot(string path)
+        {
+            if (string.IsNullOrWhiteSpace(path)) return null;
+            string p = path.Trim();
+            string t = p.TrimEnd('\\', '/');
+            if (t.Length == 0 || t.EndsWith(":")) return p;   // 根目录（/、D:\）保持原样
+            return t;
+        }
+
+        public string ResolveArchiveRoot() { return ResolveUnderListening(ArchiveFolder, "Archive"); }
+
+        public string ResolveOriginalBackupRoot() { return ResolveUnderListening(OriginalBackupFolder, "_原图备份"); }
+
+        string ResolveUnderListening(string set, string sub)
+        {
+            string p = NormalizeRoot(set);
+            if (p != null) return p;
+            string root = NormalizeRoot(ListeningFolder);
+            return root == null ? null : Path.Combine(root, sub);
+        }
+    }
+
+    public class PrinterConfig
+    {
+        public string Name = "";
+        public string Alias = "";
+        public string SupportedSize = "";
+        public bool Enabled = true;
+    }
+
+    public class MarginSettings
+    {
+        public double LeftMm = 3;
+        public double TopMm = 3;
+        public double RightMm = 3;
+        public double BottomMm = 3;
+        public double GapMm = 3;
+
+        public MarginSettings Clone() { return (MarginSettings)MemberwiseClone(); }
+
+        public override string ToString()
+        {
+            return "左" + LeftMm + " 上" + TopMm + " 右" + RightMm + " 下" + BottomMm + " 间距" + GapMm + "mm";
+        }
+    }
+
+    public class AlertSettings
+    {
+        public bool VoiceEnabled = true;
+        public bool PopupEnabled = true;
+    }
+
+    public class AccountInfo
+    {
+        public string Phone;
+        public string NickName;
+        public bool IsFree;
+        public bool IsEnabled;
+        public bool LoggedIn;
+        public bool Remember;
+        public DateTime? RegisterTime;
+        public DateTime LoginTime;
     }
 
     public class PrinterMap
@@ -86,5 +200,7 @@ namespace Printer
         public string HostUrl = "";             // 主机地址，如 http://192.168.1.50:8080
         public int Port = 8080;                 // 主机看板端口
         public string MachineName = Environment.MachineName; // 本机在报告里显示的名字
+        public int RetainDays = 90;             // 记录保留天数
+        public string Folder;                   // 记录目录；留空 = 默认位置
     }
 }

@@ -266,7 +266,7 @@ namespace Printer
             var r = _cfg.Report;
             // A non-empty return value is a failure message. Startup only logs it and carries on
             // with the remaining setup.
-            var fatal = ReportStore.Configure(r?.Folder, recordAll: false);    // 启动时不弹提示，只记日志
+            var fatal = ReportStore.Configure(r?.Folder, overwrite: false);    // 启动时不弹提示，只记日志
             if (!string.IsNullOrEmpty(fatal)) PrintEngine.LogLine("后台看板：" + fatal);
             // A blank or whitespace machine name falls back to the Windows machine name. A filled
             // one is trimmed.
@@ -298,7 +298,7 @@ namespace Printer
             // A missing `Report` section is created and attached to `_cfg`, so every read below,
             // and later saves, see a non-null object.
             var r = _cfg.Report ?? (_cfg.Report = new ReportSettings());
-            var fatal = ReportStore.Configure(r.Folder, recordAll: true);
+            var fatal = ReportStore.Configure(r.Folder, overwrite: true);
             if (!string.IsNullOrEmpty(fatal))
             {
                 PrintEngine.LogLine("后台看板：" + fatal);
@@ -733,7 +733,7 @@ namespace Printer
             // `_manualDialogOpen` is true only while the dialog is shown. The finally block clears
             // it even if the dialog throws, and it reposts the manual queue, which may have been
             // waiting on this dialog.
-            try { _manualDialogOpen = true; target = ShowManualConfirm(o, printer, forceAll: false, title: "照片打印确认"); }
+            try { _manualDialogOpen = true; target = ShowManualConfirm(o, printer, resume: false, title: "照片打印确认"); }
             finally { _manualDialogOpen = false; if (_manualRunning) PostOnUi(ProcessManualQueue); }   // 手动打印可能一直在等这个确认框关闭
             if (target == null) return;              // 用户在确认框里点了取消：什么都不动
 
@@ -749,7 +749,7 @@ namespace Printer
             }
 
             // 没有其它打印在跑：直接打印整单，不跳过任何一张
-            PrintOrder(o, skipUnchanged: false, forced: target);
+            PrintOrder(o, showDialog: false, assigned: target);
         }
 
         /// <summary>点「还原订单」：把订单里的照片全部恢复成「就绪」，让之后的打印从第 1 张重新开始；同时清除保存的打印进度记录。
@@ -845,7 +845,7 @@ namespace Printer
             // selected.
             if (object.ReferenceEquals(_selected, o))
             {
-                SelectOrder(o, fromUser: false);           // 刷新详情
+                SelectOrder(o, forceRebuild: false);       // 刷新详情
                 UpdatePhotoCards();                        // 刷新右侧照片区
             }
             ApplyStatusFilter();                            // 按当前筛选刷新订单列表

@@ -78,11 +78,6 @@ namespace Printer
             public string Verb;
         }
 
-        /// <summary>
-        /// Holds a status, printed and failed counts and a timestamp as one record.
-        /// </summary>
-        private class ReportSnap { public string Status; public int Printed; public int Failed; public DateTime At; }
-
         private class OverlayPictureBox : PictureBox
         {
             public string OverlayText = "";

@@ -170,6 +170,73 @@ namespace Printer
             }
         }
 
+        // 插队选机列表里的机器名：有别名报别名，和故障提醒同一个叫法
+        private string MachineLabel(PrinterConfig pc)
+        {
+            return PrinterAlertName(pc.Name, pc);
+        }
+
+        // 这台机器此刻能否直接接这批照片：与派单同一判定
+        private bool MachineIdleForReprint(PrinterConfig pc, OrderInfo o)
+        {
+            return pc != null && pc.Enabled && PrinterFree(pc.Name, o);
+        }
+
+        // 选机对话框里这台机器当前的状态
+        private string JumpPrinterStateText(PrinterConfig pc, OrderInfo o)
+        {
+            if (MachineIdleForReprint(pc, o))
+            {
+                return "空闲";
+            }
+
+            // 正在打的就是本订单（插到自己前面）
+            if (IsBusy(pc.Name) && ReferenceEquals(PrinterOwner(pc.Name, null), o))
+            {
+                return "正在打印本订单";
+            }
+
+            return BoundBusyReason(pc, o);
+        }
+
+        // 可插队的机器：已启用且相纸尺寸与订单一致（同「手动打印确认」的筛选）
+        private bool JumpMachineUsable(PrinterConfig pc, string sizeKey)
+        {
+            return pc != null && pc.Enabled && string.Equals(pc.SupportedSize, sizeKey, StringComparison.Ordinal);
+        }
+
+        /// <summary>
+        /// 有空闲机器能直接出片时返回 false，由调用方自己打。否则弹插队选机：选中的机器记一笔插队任务
+        /// （占住它的门闸，当前这张相纸出完就先出这批），返回 true；取消或没有可插队的机器也返回 true，调用方不再打印。
+        /// </summary>
+        private bool TryEnqueueJump(OrderInfo o, List<PhotoPage> batch, bool failedMode, bool multiSelect, string verb)
+        {
+            if (o == null || batch == null || batch.Count == 0 || PickPrinter(o) != null)
+            {
+                return false;
+            }
+
+            PrinterConfig pc = ShowJumpPrinterPicker(o, verb, batch.Count);
+            if (pc == null)
+            {
+                return true; // 取消，或没有可插队的机器（原因已提示）
+            }
+
+            _jumpQueue.Add(new JumpJob { Order = o, Batch = batch, FailedMode = failedMode, MultiSelect = multiSelect, PrinterName = pc.Name, Verb = verb });
+            _jumpBusy.Add(pc.Name);
+            lock (_jumpGateLock)
+            {
+                _jumpGate.Add(pc.Name);
+            }
+
+            PrintEngine.LogLine("插队打印：订单 [" + o.Id + "] 的" + verb + "（" + batch.Count + " 张）排到 [" + pc.Name + "]，当前这张相纸出完后先出这批。");
+            lblStatus.Text = "订单 [" + o.Id + "] 的" + verb + "（" + batch.Count + " 张）已插队到 [" + MachineLabel(pc) + "]：当前这张相纸出完就先出这批。";
+            RefreshPrinterCards();
+            // 机器空闲时立即开打；正忙时等它的打印线程停到门闸前
+            ProcessJumpQueue();
+            return true;
+        }
+
         private void ProcessJumpQueue()
         {
             // _jumpProcessing blocks re-entry while the loop below is running, and nothing is done
@@ -359,6 +426,155 @@ namespace Printer
         }
 
         /// <summary>
+        /// 在 UI 线程把这批照片立刻打到 pc 上（补打失败 / 重打 / 打印选中，插队也走这里）：只打这批，
+        /// 不打分拣标签；打完记重打记录，再像 PrintOrderCore 打完一单那样收尾订单、刷新卡片。
+        /// 原订单正在打印时（selfJump 或在别的机器上打），订单状态与那台机器的忙碌标记仍归它的打印线程。
+        /// </summary>
+        private void ExecuteReprint(OrderInfo o, List<PhotoPage> batch, PrinterConfig pc, bool failedMode, bool multiSelect, bool selfJump)
+        {
+            if (o == null || pc == null || batch == null || batch.Count == 0)
+            {
+                return;
+            }
+
+            string verb = failedMode ? "补打失败" : multiSelect ? "打印选中" : "重打";
+            string label = MachineLabel(pc);
+            string before = selfJump || o.Status == "打印中" ? null : o.Status;
+            bool markBusy = !IsBusy(pc.Name); // 插队时机器还忙着原订单，不动它的标记
+            Dictionary<PhotoPage, string> was = batch.Distinct().ToDictionary(p => p, p => p.Status);
+            bool wasReprinting = _reprinting;
+            _reprinting = true;
+            RefreshMultiBar();
+            try
+            {
+                if (markBusy)
+                {
+                    SetBusy(pc.Name, true);
+                    SetPrinterProgress(pc.Name, 0, batch.Count);
+                }
+
+                if (before != null)
+                {
+                    o.Status = "打印中";
+                }
+
+                UpdateOrderCard(o);
+                RefreshPrinterCards();
+                lblStatus.Text = "[" + label + "] 正在" + verb + "：订单 [" + o.Id + "] " + batch.Count + " 张照片…";
+                PrintEngine.LogLine("订单 [" + o.Id + "] " + verb + " " + batch.Count + " 张 -> [" + pc.Name + "]：" + string.Join("、", batch.Select(p => "第 " + p.Index + " 页").ToArray()));
+                bool ok = PrintEngine.PrintOrder(o, pc.Name, false,
+                    (done, total) =>
+                    {
+                        UpdateOrderCard(o);
+                        UpdateOrderProgress(o);
+                        if (markBusy) SetPrinterProgress(pc.Name, done, total);
+                        if (_selected == o) UpdatePhotoCards();
+                        Application.DoEvents();
+                    },
+                    _cfg.Margins,
+                    st => lblStatus.Text = st,
+                    () =>
+                    {
+                        if (_selected == o)
+                        {
+                            UpdatePhotoCards();
+                            Application.DoEvents();
+                        }
+                    },
+                    batch,
+                    printerAlias: label,
+                    autoMode: false);
+
+                // 没出完的照片回到补打前的状态
+                foreach (PhotoPage p in batch)
+                {
+                    if (p.Status == "正在打印") p.Status = was[p];
+                }
+
+                ReprintLogStore.Add(o, batch, label, _cfg.ListeningFolder);
+                int failed = batch.Count(p => p.Status == "打印失败");
+                string result = PrintEngine.NothingSent
+                    ? "订单 [" + o.Id + "] 未发送：" + (string.IsNullOrWhiteSpace(PrintEngine.LastError) ? "打印机当前不可用" : PrintEngine.LastError)
+                    : "[" + label + "] 订单 [" + o.Id + "] " + verb + " " + batch.Count + " 张" + (failed > 0 ? "，仍有 " + failed + " 张失败。" : "已出片。");
+                PrintEngine.LogLine(result);
+                if (before != null) PrintHistoryStore.AbortIfOpen(o.FolderPath, "打印异常中断");
+
+                SettleAfterReprint(o, before, ok ? null : PrintEngine.LastError);
+                lblStatus.Text = result;
+            }
+            finally
+            {
+                if (markBusy)
+                {
+                    SetBusy(pc.Name, false);
+                    RefreshPrinterCards();
+                }
+
+                _reprinting = wasReprinting;
+                RefreshMultiBar();
+                if (!_dispatching && _jumpQueue.Count > 0) PostOnUi(ProcessJumpQueue);
+            }
+        }
+
+        /// <summary>
+        /// 补打 / 跳过之后收尾，同 PrintOrderCore 打完一单：全部打完或跳过 → 已完成并归档；暂停的仍暂停；
+        /// 还有失败页 → 异常处理；异常单已没有失败页 → 回到等待，剩下没打的照片照常排队。
+        /// before 为 null = 订单正由打印线程在打，状态归它管，只刷新界面。
+        /// </summary>
+        private void SettleAfterReprint(OrderInfo o, string before, string problem)
+        {
+            if (before != null)
+            {
+                bool cancelled = PrintEngine.IsOrderCancelled(o);
+                if (AllPagesDone(o))
+                {
+                    o.Status = "已完成";
+                    o.Problem = null;
+                }
+                else if (before == "已暂停" || cancelled)
+                {
+                    o.Status = "已暂停";
+                }
+                else if (o.Pages.Any(p => p.Status == "打印失败"))
+                {
+                    o.Status = "失败";
+                    if (!string.IsNullOrWhiteSpace(problem)) o.Problem = problem;
+                    else if (string.IsNullOrEmpty(o.Problem)) o.Problem = "打印失败（部分照片未成功出片）";
+                }
+                else if (before == "失败")
+                {
+                    o.Status = "就绪";
+                    o.Problem = null;
+                    o.LastChangedAt = DateTime.Now.AddSeconds(-31); // 立刻就能被派出去
+                }
+                else
+                {
+                    o.Status = before;
+                }
+
+                if (cancelled) PrintEngine.ClearCancelOrder(o);
+                if (_orders.Contains(o))
+                {
+                    PrintRecordStore.RecordPages(o, _cfg.ListeningFolder);
+                    if (o.Status == "已完成" && before != "已完成") ArchiveOrder(o);
+                }
+
+                if (o.Status != "已暂停") ClearPrinterReservation(o);
+            }
+
+            UpdateOrderCard(o);
+            RefreshPrinterCards();
+            if (_selected == o)
+            {
+                SelectOrder(o, false);
+                UpdatePhotoCards();
+            }
+
+            RefreshReprintLogs();
+            if (!_paused && !_stoppedAll) WakeWorkers();
+        }
+
+        /// <summary>
         /// 打印机工作线程每打一张前调用：这台机器的门闸被插队任务占着时返回 true，工作线程原地等待。
         /// </summary>
         private bool JumpGateHolds(string printer)
@@ -525,6 +741,107 @@ namespace Printer
             int count = _selected == null ? 0 : _selected.Pages.Count(p => p.Status == "打印失败");
             btnReprintFailed.Enabled = count > 0;
             btnReprintFailed.Text = count > 0 ? "补打失败 " + count : "补打失败";
+        }
+
+        /// <summary>
+        /// 补打失败：这单全部「打印失败」的照片按页序两两配对补打，已打印的不重打；
+        /// 单张卡片上对已打印的那张点「重打」时，连同它一起重打。
+        /// </summary>
+        private void ReprintFailed(OrderInfo o, PhotoPage start)
+        {
+            if (o == null)
+            {
+                return;
+            }
+
+            List<PhotoPage> batch = o.Pages
+                .Where(p => p.Status == "打印失败" || (ReferenceEquals(p, start) && p.Status == "打印完成"))
+                .OrderBy(p => p.Index)
+                .ToList();
+            if (batch.Count == 0)
+            {
+                UiMsg.Show("该订单没有打印失败的照片。", "补打失败", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                return;
+            }
+
+            ReprintBatch(o, batch, true, "补打失败");
+        }
+
+        // 重打这张相纸：相纸上的照片整张重新出片
+        private void ReprintSheet(OrderInfo o, List<PhotoPage> photos)
+        {
+            if (o == null || photos == null || photos.Count == 0)
+            {
+                return;
+            }
+
+            ReprintBatch(o, photos.ToList(), false, "重打");
+        }
+
+        // 补打 / 重打的共同流程（同「打印选中」）：账号检查 → 插队或直接找机器 → ExecuteReprint
+        private void ReprintBatch(OrderInfo o, List<PhotoPage> batch, bool failedMode, string verb)
+        {
+            if (!EnsureUnlocked())
+            {
+                return;
+            }
+
+            if (_reprinting)
+            {
+                UiMsg.Show("上一笔补打还在出片，请等它打完后再点「" + verb + "」。", verb, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                return;
+            }
+
+            int printed = batch.Count(p => p.Status == "打印完成");
+            if (printed > 0 && UiMsg.Show("订单 [" + o.Id + "] 将" + verb + " " + batch.Count + " 张照片，其中 " + printed + " 张已打印过，本次会重新出片。",
+                    verb, MessageBoxButtons.OKCancel, MessageBoxIcon.Question) != DialogResult.OK)
+            {
+                return;
+            }
+
+            if (TryEnqueueJump(o, batch, failedMode, false, verb))
+            {
+                return; // 已记入插队
+            }
+
+            PrinterConfig printer = PickPrinter(o);
+            if (printer == null)
+            {
+                UiMsg.Show(NoPrinterReason(o), "无法打印", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
+
+            ExecuteReprint(o, batch, printer, failedMode, false, false);
+        }
+
+        /// <summary>
+        /// 跳过：这张（这张相纸上）没打成的照片标成「已跳过」，之后派单、补打失败都不再打它们；
+        /// 订单没有失败页了就能收尾。点「还原订单」可撤销。
+        /// </summary>
+        private void SkipPhotos(OrderInfo o, SheetUnit unit)
+        {
+            if (o == null || unit == null)
+            {
+                return;
+            }
+
+            List<PhotoPage> skip = unit.Photos.Where(p => p.Status != "打印完成" && p.Status != "正在打印" && p.Status != StatusSkipped).ToList();
+            if (skip.Count == 0)
+            {
+                return;
+            }
+
+            foreach (PhotoPage p in skip)
+            {
+                p.Status = StatusSkipped;
+            }
+
+            PrintEngine.LogLine("订单 [" + o.Id + "] 跳过 " + skip.Count + " 张照片：" + string.Join("、", skip.Select(p => "第 " + p.Index + " 页").ToArray()));
+            // 正在打印的订单状态归打印线程，只记下页面状态
+            string before = o.Status == "打印中" ? null : o.Status;
+            if (before == null && _orders.Contains(o)) PrintRecordStore.RecordPages(o, _cfg.ListeningFolder);
+            SettleAfterReprint(o, before, null);
+            lblStatus.Text = "订单 [" + o.Id + "] 已跳过 " + skip.Count + " 张照片（" + DisplayStatus(o) + "）；点「还原订单」可恢复。";
         }
 
         /// <summary>

@@ -310,6 +310,25 @@ namespace Printer
             });
         }
 
+        /// <summary>下载新版本安装文件，下载完启动它，然后直接关闭程序（不再弹退出确认），由安装文件完成升级并重启。</summary>
+        private void DoUpdate(string fileName, string downloadUrl)
+        {
+            lblStatus.Text = "正在下载新版本 " + fileName + " …";
+            Task.Run(() =>
+            {
+                string path = null, err = null;
+                try { path = UpdateManager.Download(fileName, downloadUrl); System.Diagnostics.Process.Start(path); }
+                catch (Exception ex) { err = ex.Message; }
+                BeginInvoke(new System.Action(() =>
+                {
+                    if (err != null) { ShowAlert("升级失败：" + err, "检查更新", MessageBoxIcon.Warning); return; }
+                    PrintEngine.LogLine("已下载并启动新版本：" + path);
+                    _exitConfirmed = true;
+                    Close();
+                }));
+            });
+        }
+
         /// <summary>
         /// Shows "current → latest" in blue only for an Ok result that has an update and a
         /// non-empty latest version. Every other case, including a null result, resets the label to

@@ -761,7 +761,7 @@ namespace Printer
         /// </summary>
         static readonly string[] ImageExts = new[]
         {
-            ".jpg", ".jpeg", ".png", ".bmp", ".gif", ".tif", ".tiff"
+            ".jpg", ".jpeg", ".png", ".bmp", ".gif", ".tif", ".tiff", ".webp"
         };
 
         /// <summary>

@@ -937,4 +937,32 @@ namespace Printer
             };
         }
     }
+    /// <summary>程序入口：读配置，首次运行走设置向导，然后打开主窗口。</summary>
+    public static class Program
+    {
+        /// <summary>程序所在目录（末尾不带分隔符）。</summary>
+        public static string get_path()
+        {
+            return Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location).TrimEnd('\\', '/');
+        }
+
+        [STAThread]
+        static void Main()
+        {
+            System.Windows.Forms.Application.EnableVisualStyles();
+            System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
+            AppConfig cfg = AppConfig.Load();
+            if (AppConfig.NormalizeRoot(cfg.ListeningFolder) == null)
+            {
+                using (var dlg = new SetupForm())
+                {
+                    dlg.SeedExisting(cfg);
+                    if (dlg.ShowDialog() != System.Windows.Forms.DialogResult.OK) return;
+                    cfg = dlg.Config;
+                    AppConfig.Save(cfg);
+                }
+            }
+            System.Windows.Forms.Application.Run(new MainForm(cfg));
+        }
+    }
 }

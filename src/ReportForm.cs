@@ -15,7 +15,6 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
-using Printer.Jobs;
 
 namespace Printer
 {

@@ -1,0 +1,197 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Xunit;
+
+namespace Printer.Tests
+{
+    /// <summary>PrintEngine against the CUPS queues Photo-A / Photo-B / Label (cups-pdf, PDFs in ~/PDF).</summary>
+    public class PrintEngineTests : IDisposable
+    {
+        static readonly string PdfDir = Path.Combine(Environment.GetEnvironmentVariable("HOME") ?? "/root", "PDF");
+
+        public PrintEngineTests()
+        {
+            TestEnv.Root.ToString();
+            PrintEngine.TestMode = false;
+            PrintEngine.ResetCancel();
+        }
+
+        public void Dispose()
+        {
+            PrintEngine.TestMode = false;
+            PrintEngine.ResetCancel();
+        }
+
+        static OrderInfo Order(string size, int photos)
+        {
+            string dir = TestEnv.NewDir(size + "=E" + photos);
+            var o = new OrderInfo { Id = "E" + Guid.NewGuid().ToString("N").Substring(0, 6), Size = size, FolderPath = dir, Remark = "加急" };
+            for (int i = 1; i <= photos; i++)
+            {
+                string f = Path.Combine(dir, i + ".jpg");
+                using (var bmp = new Bitmap(300, 200))
+                {
+                    using (var g = Graphics.FromImage(bmp)) g.Clear(Color.FromArgb(40 * i % 255, 120, 200));
+                    bmp.Save(f, ImageFormat.Jpeg);
+                }
+                o.Pages.Add(new PhotoPage { FilePath = f, Index = i });
+            }
+            return o;
+        }
+
+        static bool Print(OrderInfo o, string printer, Action<int, int> progress = null)
+        {
+            return PrintEngine.PrintOrder(o, printer, false, progress ?? ((d, t) => { }), new MarginSettings(), s => { }, () => { }, null, printer, true);
+        }
+
+        static int Pdfs() { return Directory.Exists(PdfDir) ? Directory.GetFiles(PdfDir, "*.pdf").Length : 0; }
+
+        static bool WaitFor(Func<bool> cond, int seconds = 60)
+        {
+            for (var sw = Stopwatch.StartNew(); sw.Elapsed.TotalSeconds < seconds; Thread.Sleep(250)) if (cond()) return true;
+            return cond();
+        }
+
+        static string Sh(string cmd)
+        {
+            var p = Process.Start(new ProcessStartInfo("/bin/sh", "-c \"" + cmd + "\"") { RedirectStandardOutput = true, UseShellExecute = false });
+            string o = p.StandardOutput.ReadToEnd();
+            p.WaitForExit();
+            return o;
+        }
+
+        [Fact]
+        public void PrintsOrderToCupsOneJobPerSheetWithHistoryAndLog()
+        {
+            OrderInfo o = Order("3寸", 3);             // 两张拼一张 5寸 → 2 张相纸
+            o.Pages[0].Status = "打印完成";              // 已打的不再打
+            int before = Pdfs();
+
+            Assert.True(Print(o, "Photo-A"));
+
+            Assert.True(o.Pages.All(p => p.Status == "打印完成"));
+            Assert.False(PrintEngine.WasAborted || PrintEngine.NothingSent);
+            Assert.True(WaitFor(() => Pdfs() >= before + 1));
+            PrintHistoryRecord rec = PrintHistoryStore.Recent(50).First(r => r.OrderId == o.Id);
+            Assert.Equal("打印结束", rec.Status);
+            Assert.Equal(2, rec.PrintedPages);
+            Assert.Equal("Photo-A", rec.PrinterName);
+            Assert.Contains("订单 [" + o.Id + "] 打印完成", File.ReadAllText(PrintEngine.CurrentLogPath));
+        }
+
+        [Fact]
+        public void TestModeSendsNothingAndFailsEveryTenthSheetAndDriverErrorsTheFifteenth()
+        {
+            PrintEngine.TestMode = true;
+            PrintEngine.ResetTestCounters();
+            OrderInfo o = Order("6寸", 12);
+            int before = Pdfs();
+
+            Assert.False(Print(o, "Photo-B"));
+            Assert.Contains("模拟出片失败", PrintEngine.LastError);
+            Assert.Equal("打印失败", o.Pages[9].Status);
+            Assert.True(o.Pages.Take(9).All(p => p.Status == "打印完成"));
+            Assert.True(o.Pages.Skip(10).All(p => p.Status == "就绪"));   // 失败即停，后面的没发
+            Assert.Equal(10, PrintEngine.TestPrintCount("Photo-B"));
+
+            // 续打：失败页和剩下的重新打（第 11–13 张）
+            Assert.True(Print(o, "Photo-B"));
+            Assert.True(o.Pages.All(p => p.Status == "打印完成"));
+
+            OrderInfo o2 = Order("6寸", 3);
+            Assert.False(Print(o2, "Photo-B"));                          // 第 15 张：已出片，但订单进异常
+            Assert.Contains("模拟驱动异常", PrintEngine.LastError);
+            Assert.Equal(new[] { "打印完成", "打印完成", "就绪" }, o2.Pages.Select(p => p.Status));
+            Assert.Equal(15, PrintEngine.TestPrintCount("Photo-B"));
+            Thread.Sleep(3000);
+            Assert.Equal(before, Pdfs());
+        }
+
+        [Fact]
+        public void PauseStopsAfterTheCurrentSheetAndCanBeWithdrawn()
+        {
+            PrintEngine.TestMode = true;
+            OrderInfo o = Order("6寸", 4);
+            Assert.False(Print(o, "Photo-A", (d, t) => { if (d == 1) PrintEngine.RequestCancelOrder(o); }));
+            Assert.True(PrintEngine.WasAborted);
+            Assert.Equal(new[] { "打印完成", "就绪", "就绪", "就绪" }, o.Pages.Select(p => p.Status));
+            Assert.Equal("已暂停", PrintHistoryStore.Recent(50).First(r => r.OrderId == o.Id).Status);
+
+            // 暂停在当前相纸出完前又撤回：照常打完
+            PrintEngine.ClearCancelOrder(o);
+            Assert.True(Print(o, "Photo-A", (d, t) => { PrintEngine.RequestCancelOrder(o); PrintEngine.ClearCancelOrder(o); }));
+            Assert.False(PrintEngine.WasAborted);
+
+            // 全局暂停：一张都不发
+            OrderInfo o2 = Order("6寸", 1);
+            PrintEngine.RequestCancel();
+            Assert.False(Print(o2, "Photo-A"));
+            Assert.True(PrintEngine.WasAborted);
+            Assert.Equal("就绪", o2.Pages[0].Status);
+        }
+
+        [Fact]
+        public void WebpNamedJpgIsRefusedWithoutSending()
+        {
+            OrderInfo o = Order("6寸", 2);
+            File.WriteAllBytes(o.Pages[0].FilePath, new byte[] { (byte)'R', (byte)'I', (byte)'F', (byte)'F', 30, 0, 0, 0, (byte)'W', (byte)'E', (byte)'B', (byte)'P', (byte)'V', (byte)'P', (byte)'8', (byte)' ' });
+
+            Assert.False(Print(o, "Photo-A"));
+
+            Assert.Contains("实际是 WebP", PrintEngine.LastError);
+            Assert.False(PrintEngine.NothingSent || PrintEngine.WasAborted);
+            Assert.Equal(new[] { "打印失败", "就绪" }, o.Pages.Select(p => p.Status));
+            Assert.Equal("失败", PrintHistoryStore.Recent(50).First(r => r.OrderId == o.Id).Status);
+        }
+
+        [Fact]
+        public void LabelOutcomes()
+        {
+            OrderInfo o = Order("6寸", 1);
+            int before = Pdfs();
+            Assert.Equal(PrintEngine.LabelOutcome.Printed, PrintEngine.PrintLabelAuto(o, "Photo-A", "一号机", "Label", 60, 40, 90000, 15000));
+            Assert.True(WaitFor(() => Pdfs() > before));
+            Assert.Equal(PrintEngine.LabelOutcome.Skipped, PrintEngine.PrintLabelAuto(o, "Photo-A", "一号机", "", 60, 40, 90000, 15000));
+            Assert.Equal(PrintEngine.LabelOutcome.Failed, PrintEngine.PrintLabelAuto(o, "Photo-A", "一号机", "No-Such-Label", 60, 40, 90000, 15000));
+            PrintEngine.RequestCancelOrder(o);
+            Assert.Equal(PrintEngine.LabelOutcome.Aborted, PrintEngine.PrintLabelAuto(o, "Photo-A", "一号机", "Label", 60, 40, 90000, 15000));
+            PrintEngine.ClearCancelOrder(o);
+        }
+
+        [Fact]
+        public void SpoolerCancelsTouchOnlyThisProgramsJobs()
+        {
+            string file = Order("6寸", 1).Pages[0].FilePath;
+            var ids = new List<string>();
+            Func<string, string> hold = t =>
+            {
+                ids.Add(Sh("lp -d Photo-A -H hold -t " + t + " " + file).Split(' ').First(w => w.StartsWith("Photo-A-")));
+                return ids.Last();
+            };
+            hold("PhotoPrinter#OLD1");
+            string foreign = hold("other-program");
+            Thread.Sleep(1100);
+            PrintEngine.CaptureUiThread();                                // 「这次启动」从现在算
+            hold("PhotoPrinter#NEW1");
+            try
+            {
+                string detail;
+                Assert.Equal(1, PrintEngine.CountOrphanJobs(out detail));
+                Assert.Contains("OLD1", detail);
+                Assert.Equal(1, PrintEngine.CancelOrphanJobs());
+                Assert.Equal(0, PrintEngine.CancelOrderJobs(new[] { "OLD1", "OTHER" }));
+                Assert.Equal(1, PrintEngine.CancelOrderJobs("NEW1"));
+                hold("PhotoPrinter#NEW2");
+                Assert.Equal(1, PrintEngine.CancelPrinterResidualJobs("Photo-A"));
+                Assert.Contains(foreign + " ", Sh("lpstat -o Photo-A"));
+            }
+            finally { Sh("cancel " + string.Join(" ", ids) + " 2>/dev/null"); }
+        }
+    }
+}
