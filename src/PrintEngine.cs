@@ -450,7 +450,7 @@ namespace Printer
             }
             else
             {
-                summary = "订单 [" + o.Id + "] 打印完成：共 " + printed + " 张照片（" + sheets.Count + unit + "）。";
+                summary = "订单 [" + o.Id + "] 打印完成：共 " + printed + " 张照片" + (perSheet > 1 ? "（" + sheets.Count + unit + "）" : "") + "。";
                 PrintHistoryStore.End(histId, "打印结束", printed, failed, null);
             }
             LogLine(summary.Replace("\r\n", " "));
@@ -702,25 +702,46 @@ namespace Printer
         {
             try { g.TranslateTransform(-ps.HardMarginX, -ps.HardMarginY); } catch { }
             float w = paper.Width, h = paper.Height, pad = Math.Min(w, h) * 0.06f;
-            var area = new RectangleF(pad, pad, w - 2 * pad, h - 2 * pad);
-            float unit = area.Height / 7f;     // 行高单位（1/100 英寸）；字号按 pt = 1/100 英寸 × 0.72
-            using (var big = new Font("Microsoft YaHei", unit * 1.8f * 0.72f, FontStyle.Bold))
-            using (var mid = new Font("Microsoft YaHei", unit * 0.9f * 0.72f, FontStyle.Bold))
-            using (var small = new Font("Microsoft YaHei", unit * 0.7f * 0.72f))
-            using (var fmt = new StringFormat { Trimming = StringTrimming.EllipsisCharacter })
+            float x = pad, aw = w - 2 * pad, unit = (h - 2 * pad) / 8f;
+            DrawFit(g, o.Id ?? "", FontStyle.Bold, new RectangleF(x, pad, aw, unit * 3), 1);
+            DrawFit(g, "→ " + alias + "   " + o.Size + (o.Laminate ? " 塑封" : "") + " × " + (o.Pages == null ? 0 : o.Pages.Count),
+                FontStyle.Bold, new RectangleF(x, pad + unit * 3.2f, aw, unit * 1.4f), 1);
+            if (!string.IsNullOrWhiteSpace(o.Remark))
+                DrawFit(g, "备注：" + o.Remark.Trim(), FontStyle.Regular, new RectangleF(x, pad + unit * 4.8f, aw, unit * 2.2f), 2);
+            DrawFit(g, DateTime.Now.ToString("yyyy-MM-dd HH:mm"), FontStyle.Regular, new RectangleF(x, pad + unit * 7.1f, aw, unit * 0.9f), 1);
+        }
+
+        /// <summary>
+        /// 把文字放进 r：字形转成路径按纸面坐标缩放（不依赖驱动的字号换算），最多折成 maxLines 行，
+        /// 行高取 r 的 1/maxLines，太长再整体缩小。
+        /// </summary>
+        static void DrawFit(Graphics g, string text, FontStyle style, RectangleF r, int maxLines)
+        {
+            if (string.IsNullOrEmpty(text) || r.Width <= 0 || r.Height <= 0) return;
+            const float Em = 100f, Line = Em * 1.25f;
+            using (var family = new FontFamily("Microsoft YaHei"))
+            using (var fmt = new StringFormat(StringFormat.GenericTypographic))
             {
-                float y = area.Top;
-                g.DrawString(o.Id ?? "", big, Brushes.Black, new RectangleF(area.Left, y, area.Width, unit * 2.4f), fmt);
-                y += unit * 2.4f;
-                g.DrawString("→ " + alias + "    " + o.Size + (o.Laminate ? " 塑封" : "") + " × " + (o.Pages == null ? 0 : o.Pages.Count),
-                    mid, Brushes.Black, new RectangleF(area.Left, y, area.Width, unit * 1.3f), fmt);
-                y += unit * 1.3f;
-                if (!string.IsNullOrWhiteSpace(o.Remark))
+                for (int lines = 1; ; lines++)
                 {
-                    g.DrawString("备注：" + o.Remark.Trim(), small, Brushes.Black, new RectangleF(area.Left, y, area.Width, unit * 2.2f), fmt);
+                    float k = r.Height / (Line * lines);
+                    using (var path = new GraphicsPath())
+                    {
+                        if (maxLines <= 1) path.AddString(text, family, (int)style, Em, PointF.Empty, fmt);
+                        else path.AddString(text, family, (int)style, Em, new RectangleF(0, 0, r.Width / k, 10000f), fmt);
+                        RectangleF b = path.GetBounds();
+                        if (b.Bottom > Line * lines && lines < maxLines) continue;
+                        k *= Math.Min(1f, Math.Min(r.Width / k / Math.Max(1f, b.Right), Line * lines / Math.Max(1f, b.Bottom)));
+                        using (var m = new Matrix())
+                        {
+                            m.Translate(r.X, r.Y);
+                            m.Scale(k, k);
+                            path.Transform(m);
+                        }
+                        g.FillPath(Brushes.Black, path);
+                        return;
+                    }
                 }
-                g.DrawString(DateTime.Now.ToString("MM-dd HH:mm"), small, Brushes.Black,
-                    new RectangleF(area.Left, area.Bottom - unit, area.Width, unit), new StringFormat { Alignment = StringAlignment.Far });
             }
         }
     }

@@ -5,6 +5,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
@@ -50,7 +51,7 @@ namespace Printer.Tests
             return PrintEngine.PrintOrder(o, printer, false, progress ?? ((d, t) => { }), new MarginSettings(), s => { }, () => { }, null, printer, true);
         }
 
-        static int Pdfs() { return Directory.Exists(PdfDir) ? Directory.GetFiles(PdfDir, "*.pdf").Length : 0; }
+        static string[] Pdfs() { return Directory.Exists(PdfDir) ? Directory.GetFiles(PdfDir, "*.pdf") : new string[0]; }
 
         static bool WaitFor(Func<bool> cond, int seconds = 60)
         {
@@ -67,22 +68,28 @@ namespace Printer.Tests
         }
 
         [Fact]
-        public void PrintsOrderToCupsOneJobPerSheetWithHistoryAndLog()
+        public void PhotoPrintSendsTheLabelFirstThenOneCupsJobPerSheetWithHistoryAndLog()
         {
-            OrderInfo o = Order("3寸", 3);             // 两张拼一张 5寸 → 2 张相纸
-            o.Pages[0].Status = "打印完成";              // 已打的不再打
-            int before = Pdfs();
+            using (var st = new Station(c => c.LabelPrinterName = "Label", "3寸=PE1:3"))   // 两张 3寸 拼一张 5寸 → 2 张相纸
+            {
+                PrintEngine.TestMode = false;
+                OrderInfo o = st.Order("PE1");
+                st.Select(o);
+                Station.Pump(() => st.Get<Dictionary<string, PrinterLiveState>>("_live").ContainsKey("Photo-A"));
+                string[] before = Pdfs();
 
-            Assert.True(Print(o, "Photo-A"));
+                st.Click("btnPhotoPrint");                               // 确认框按默认「确认」
 
-            Assert.True(o.Pages.All(p => p.Status == "打印完成"));
-            Assert.False(PrintEngine.WasAborted || PrintEngine.NothingSent);
-            Assert.True(WaitFor(() => Pdfs() >= before + 1));
-            PrintHistoryRecord rec = PrintHistoryStore.Recent(50).First(r => r.OrderId == o.Id);
-            Assert.Equal("打印结束", rec.Status);
-            Assert.Equal(2, rec.PrintedPages);
-            Assert.Equal("Photo-A", rec.PrinterName);
-            Assert.Contains("订单 [" + o.Id + "] 打印完成", File.ReadAllText(PrintEngine.CurrentLogPath));
+                Station.Pump(() => o.Status == "已完成", 60000);
+                Assert.True(o.Pages.All(p => p.Status == "打印完成") && o.LabelPrinted);
+                Assert.True(WaitFor(() => Pdfs().Except(before).Count() >= 3));
+                string[] boxes = Pdfs().Except(before).OrderBy(f => int.Parse(Regex.Match(f, @"job_(\d+)").Groups[1].Value))
+                    .Select(f => Regex.Match(File.ReadAllText(f), @"MediaBox \[0 0 (\d+ \d+)\]").Groups[1].Value).ToArray();
+                Assert.Equal(new[] { "169 113", "252 360", "252 360" }, boxes.Take(3));   // 60×40 标签，再两张 5寸
+                PrintHistoryRecord rec = PrintHistoryStore.Recent(50).First(r => r.OrderId == "PE1");
+                Assert.Equal(new object[] { "打印结束", 3, "一号机" }, new object[] { rec.Status, rec.PrintedPages, rec.MachineName });
+                Assert.Contains("订单 [PE1] 打印完成", File.ReadAllText(PrintEngine.CurrentLogPath));
+            }
         }
 
         [Fact]
@@ -91,7 +98,7 @@ namespace Printer.Tests
             PrintEngine.TestMode = true;
             PrintEngine.ResetTestCounters();
             OrderInfo o = Order("6寸", 12);
-            int before = Pdfs();
+            string[] before = Pdfs();
 
             Assert.False(Print(o, "Photo-B"));
             Assert.Contains("模拟出片失败", PrintEngine.LastError);
@@ -110,7 +117,7 @@ namespace Printer.Tests
             Assert.Equal(new[] { "打印完成", "打印完成", "就绪" }, o2.Pages.Select(p => p.Status));
             Assert.Equal(15, PrintEngine.TestPrintCount("Photo-B"));
             Thread.Sleep(3000);
-            Assert.Equal(before, Pdfs());
+            Assert.Empty(Pdfs().Except(before));
         }
 
         [Fact]
@@ -154,9 +161,9 @@ namespace Printer.Tests
         public void LabelOutcomes()
         {
             OrderInfo o = Order("6寸", 1);
-            int before = Pdfs();
+            string[] before = Pdfs();
             Assert.Equal(PrintEngine.LabelOutcome.Printed, PrintEngine.PrintLabelAuto(o, "Photo-A", "一号机", "Label", 60, 40, 90000, 15000));
-            Assert.True(WaitFor(() => Pdfs() > before));
+            Assert.True(WaitFor(() => Pdfs().Except(before).Any()));
             Assert.Equal(PrintEngine.LabelOutcome.Skipped, PrintEngine.PrintLabelAuto(o, "Photo-A", "一号机", "", 60, 40, 90000, 15000));
             Assert.Equal(PrintEngine.LabelOutcome.Failed, PrintEngine.PrintLabelAuto(o, "Photo-A", "一号机", "No-Such-Label", 60, 40, 90000, 15000));
             PrintEngine.RequestCancelOrder(o);
@@ -191,7 +198,7 @@ namespace Printer.Tests
                 Assert.Equal(1, PrintEngine.CancelPrinterResidualJobs("Photo-A"));
                 Assert.Contains(foreign + " ", Sh("lpstat -o Photo-A"));
             }
-            finally { Sh("cancel " + string.Join(" ", ids) + " 2>/dev/null"); }
+            finally { foreach (string id in ids) Sh("cancel " + id + " 2>/dev/null"); }
         }
     }
 }
