@@ -3,7 +3,7 @@
 # Idempotent; run as root with no standard input.
 set -e
 export DEBIAN_FRONTEND=noninteractive
-PKGS="mono-devel xvfb xauth libgdiplus fonts-wqy-microhei cups cups-pdf cups-client cups-bsd libcups2-dev gcc"
+PKGS="mono-devel xvfb xauth libgdiplus fonts-wqy-microhei cups cups-pdf cups-client cups-bsd libcups2-dev gcc xdotool"
 if ! dpkg -s $PKGS >/dev/null 2>&1; then
   apt-get update -q
   apt-get install -y -q --no-install-recommends $PKGS

@@ -221,6 +221,11 @@ namespace Printer
             return list;
         }
 
+        static bool PrinterExists(string printer)
+        {
+            return InstalledPrinters().Contains(printer, StringComparer.OrdinalIgnoreCase);
+        }
+
         static List<SpoolJobInfo> OurJobs(string printer)
         {
             var jobs = new List<SpoolJobInfo>();
@@ -364,7 +369,7 @@ namespace Printer
             }
             if (!test)
             {
-                if (!new PrinterSettings { PrinterName = printer }.IsValid)
+                if (!PrinterExists(printer))
                 {
                     _lastError = "找不到打印机 [" + printer + "]（可能已被删除、改名或驱动异常）";
                     LogLine("订单 [" + o.Id + "] " + _lastError);
@@ -635,7 +640,7 @@ namespace Printer
                     LogLine("分拣标签（测试·虚拟）：订单 [" + o.Id + "] → [" + alias + "]");
                     return LabelOutcome.Printed;
                 }
-                if (!new PrinterSettings { PrinterName = labelPrinter }.IsValid)
+                if (!PrinterExists(labelPrinter))
                 {
                     _lastError = "找不到标签打印机 [" + labelPrinter + "]";
                     return LabelOutcome.Failed;

@@ -673,8 +673,8 @@ namespace Printer
                 return;
             }
 
-            // 只有「已添加」的才写进配置
-            Config.Printers.Clear();
+            // 只有「已添加」的才写进配置（确认后才写回 Config.Printers）
+            List<PrinterConfig> joined = new List<PrinterConfig>();
             foreach (DataGridViewRow row in dgvPrinters.Rows)
             {
                 if (row.IsNewRow || !IsJoined(row))
@@ -689,7 +689,7 @@ namespace Printer
                 string alias = (row.Cells[colAlias.Index].Value ?? "").ToString().Trim();
                 string size = NormalizeSize((row.Cells[colSize.Index].Value ?? "").ToString());
                 string status = (row.Cells[colStatus.Index].Value ?? "正常").ToString();
-                Config.Printers.Add(new PrinterConfig
+                joined.Add(new PrinterConfig
                 {
                     Name = name,
                     Alias = alias,
@@ -700,7 +700,7 @@ namespace Printer
 
             // Saving with no printers needs an explicit Yes. Any other answer returns and keeps
             // the dialog open.
-            if (Config.Printers.Count == 0)
+            if (joined.Count == 0)
             {
                 if (UiMsg.Show(_printerOnly ? "尚未添加任何打印机，仍要保存设置吗？" : "尚未添加任何打印机，仍要完成初始化吗？", "提示",
                               MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
@@ -708,6 +708,8 @@ namespace Printer
                     return;
                 }
             }
+            Config.Printers.Clear();
+            Config.Printers.AddRange(joined);
 
             // Setting DialogResult before Close is what tells the caller to read Config.
             // Cancelling goes through the form's CancelButton, which leaves Config.Printers as it

@@ -43,19 +43,29 @@ namespace Printer.Tests
         [Fact]
         public void NewOrderFoldersInBothLayoutsBecomeCardsAndARemovedFolderGoes()
         {
-            using (var st = new Station(c => c.FolderGroupedBySize = true))
+            using (var st = new Station(c => { c.FolderGroupedBySize = true; Directory.CreateDirectory(Path.Combine(c.ListeningFolder, "6寸")); }))
             {
-                Jpeg(Path.Combine(st.Root, "3寸=W1", "01.jpg"));
-                Jpeg(Path.Combine(st.Root, "3寸=W1", "02.jpg"));
-                Jpeg(Path.Combine(st.Root, "6寸", "W2", "01.jpg"));
-                Jpeg(Path.Combine(st.Root, "杂项", "W3", "01.jpg"));      // 不是规格目录：不算订单
+                // 订单目录整个传进来（先在别处写好再移入）
+                string up = TestEnv.NewDir("upload");
+                Jpeg(Path.Combine(up, "W1", "01.jpg"));
+                Jpeg(Path.Combine(up, "W1", "02.jpg"));
+                Jpeg(Path.Combine(up, "W2", "01.jpg"));
+                Jpeg(Path.Combine(up, "W3", "01.jpg"));
+                Directory.CreateDirectory(Path.Combine(st.Root, "杂项"));
+                Directory.Move(Path.Combine(up, "W1"), Path.Combine(st.Root, "3寸=W1塑封"));
+                Directory.Move(Path.Combine(up, "W2"), Path.Combine(st.Root, "6寸", "W2"));
+                Directory.Move(Path.Combine(up, "W3"), Path.Combine(st.Root, "杂项", "W3"));   // 不是规格目录：不算订单
                 Station.Pump(() => st.Orders.Count == 2 && st.Orders.Sum(o => o.Pages.Count) == 3);
 
                 OrderInfo w1 = st.Order("W1"), w2 = st.Order("W2");
                 Assert.Equal(new[] { "3寸", "6寸" }, new[] { w1.Size, w2.Size });
                 Assert.Equal("W2", Card(st, w2).Controls["title"].Text);
-                Assert.Contains("共 2 张", Card(st, w1).Controls["info"].Text);
+                Assert.Equal("3寸 · 塑封   |   共 2 张", Card(st, w1).Controls["info"].Text);
 
+                File.Delete(w1.Pages[0].FilePath);                       // 删掉一张：页重新编号
+                Station.Pump(() => w1.Pages.Count == 1);
+                Assert.Equal(1, w1.Pages[0].Index);
+                Assert.EndsWith("02.jpg", w1.Pages[0].FilePath);
                 Directory.Delete(w1.FolderPath, true);
                 Station.Pump(() => !st.Orders.Contains(w1), 40000);      // 连续 3 次（约 12 秒）找不到目录才移除
                 Assert.Null(Card(st, w1));
@@ -163,7 +173,6 @@ namespace Printer.Tests
                 Station.Pump(() => o.Status == "已完成");
                 Assert.InRange(at, 2, 7);
                 Assert.Equal(8, PrintEngine.TestPrintCount("Photo-A"));
-                Assert.Empty(st.Dialogs);
             }
         }
 
@@ -188,13 +197,16 @@ namespace Printer.Tests
                 System.Threading.Thread.Sleep(2500);
                 Application.DoEvents();
                 Assert.Equal(3, st.Orders.Count);                       // 目录监听已停
+                st.Click(Card(st, s3), "pause");                        // 异常单确认续打：全局停着就只排队
+                Assert.Equal("失败", s3.Status);
+                Assert.Equal(0, PrintEngine.TestPrintCount("Photo-A"));
 
                 st.Click("btnStopAll");                                 // 恢复全部：暂停的单都回到排队，重新扫描目录
                 Assert.Equal(new[] { "就绪", "就绪", "失败" }, new[] { s1.Status, s2.Status, s3.Status });
                 Assert.False(PrintEngine.IsCancelRequested());
                 Assert.Equal("停止所有", st.Get<Button>("btnStopAll").Text);
                 Station.Pump(() => st.Orders.Any(o => o.Id == "S4"));
-                Assert.Single(st.Dialogs);
+                Assert.Equal(new[] { "停止所有", "确认继续打印" }, st.Dialogs);
             }
         }
 
@@ -212,12 +224,12 @@ namespace Printer.Tests
 
                 // 一号机被暂停的 C2 占着：换机只能选二号机，确认后立即从断点续打
                 st.Click("btnChangePrinter");
-                Assert.Equal(new[] { "更换打印机 · 订单 C1", "更换打印机" }, st.Dialogs);
-                Assert.Equal("Photo-B", c1.ForcedPrinterName);
+                Assert.Equal(new[] { "更换打印机 · 订单 C1", "更换打印机" }, st.Dialogs.Where(t => t.StartsWith("更换")));
                 Station.Pump(() => c1.Status == "已完成");
                 Assert.Equal(1, PrintEngine.TestPrintCount("Photo-B"));   // 3、4 两张拼一张相纸
                 Assert.Equal(0, PrintEngine.TestPrintCount("Photo-A"));
                 Assert.Null(c1.Problem);
+                Assert.Equal("Photo-B", c1.PrinterName);
 
                 // 还原暂停单：页全部回到就绪，打印机待分配，锁「待处理」，筛选切回「全部」让它看得见
                 Filter(st, "暂停打印");

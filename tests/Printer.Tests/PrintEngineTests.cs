@@ -82,7 +82,7 @@ namespace Printer.Tests
 
                 Station.Pump(() => o.Status == "已完成", 60000);
                 Assert.True(o.Pages.All(p => p.Status == "打印完成") && o.LabelPrinted);
-                Assert.True(WaitFor(() => Pdfs().Except(before).Count() >= 3));
+                Assert.True(WaitFor(() => Pdfs().Except(before).Count(f => File.ReadAllText(f).Contains("%%EOF")) >= 3));
                 string[] boxes = Pdfs().Except(before).OrderBy(f => int.Parse(Regex.Match(f, @"job_(\d+)").Groups[1].Value))
                     .Select(f => Regex.Match(File.ReadAllText(f), @"MediaBox \[0 0 (\d+ \d+)\]").Groups[1].Value).ToArray();
                 Assert.Equal(new[] { "169 113", "252 360", "252 360" }, boxes.Take(3));   // 60×40 标签，再两张 5寸

@@ -1,11 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing;
-using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -79,6 +75,10 @@ namespace Printer.Tests
             using (var st = new Station("5寸=R4A:8", "5寸=R4B:1"))
             {
                 OrderInfo a = st.Order("R4A"), b = st.Order("R4B");
+                st.Select(b);                                            // 先在 B 上勾好照片
+                st.Click("btnMultiSelect");
+                Control bar = st.Get<Control>("_multiBar");
+                st.Click(bar, "selAll");
                 a.LastChangedAt = DateTime.Now.AddSeconds(-31);          // A 已过 30 秒静默期；B 仍「待处理」，自动打印不接它
                 st.Click("btnPrintAll");
                 Station.Pump(() => a.Pages.Any(p => p.Status == "打印完成"));
@@ -89,10 +89,6 @@ namespace Printer.Tests
                 {
                     probe.Tick += (s, e) => { if (b.Pages[0].Status == "正在打印") aDoneWhileB.Add(a.Pages.Count(p => p.Status == "打印完成")); };
                     probe.Start();
-                    st.Select(b);
-                    st.Click("btnMultiSelect");
-                    Control bar = st.Get<Control>("_multiBar");
-                    st.Click(bar, "selAll");
                     st.Click(bar, "selPrint");
                     Assert.Equal(new[] { "打印选中照片", "打印选中：选择插队打印机" }, st.Dialogs);
                     Station.Pump(() => b.Status == "已完成");
