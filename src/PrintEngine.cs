@@ -95,7 +95,7 @@ namespace Printer
         static DateTime _sessionStart = DateTime.Now;
         static volatile bool _suppressJumpGate;
 
-        /// <summary>记下 UI 线程（主窗口构造时调用）：UI 线程上等待时照常处理消息。</summary>
+        /// <summary>记下 UI 线程和这次启动的时刻（主窗口构造时调用）：UI 线程上等待时照常处理消息；早于此刻的本软件作业算上次遗留。</summary>
         public static void CaptureUiThread()
         {
             _uiThreadId = Thread.CurrentThread.ManagedThreadId;
@@ -307,6 +307,9 @@ namespace Printer
 
         static void Safe(Action a) { if (a != null) try { a(); } catch (Exception ex) { LogLine("界面回调异常：" + ex.Message); } }
 
+        /// <summary>一次 PrintOrder 的结果；打印中（界面回调里）可能嵌套打印插队任务，所以最后才写回本线程的 LastError 等。</summary>
+        sealed class Outcome { public string Error, HistoryId; public bool Aborted, NothingSent; }
+
         /// <summary>
         /// 打印一个订单：onlyPages 为 null 时打还没打完的照片，否则只打这些照片。
         /// 一张相纸一个作业，失败重试 3 次仍失败则整单停下；暂停 / 取消在两张相纸之间生效。
@@ -316,29 +319,30 @@ namespace Printer
             MarginSettings margins, Action<string> status, Action pagesChanged, IList<PhotoPage> onlyPages = null,
             string printerAlias = null, bool autoMode = false)
         {
-            _lastError = null;
-            _wasAborted = false;
-            _nothingSent = false;
-            string histId = null;
+            var r = new Outcome();
+            bool ok = false;
             try
             {
-                return PrintOrderCore(o, printerName, showDialog, progress, margins ?? new MarginSettings(), status, pagesChanged,
-                    onlyPages, string.IsNullOrWhiteSpace(printerAlias) ? printerName : printerAlias, autoMode, ref histId);
+                ok = PrintOrderCore(o, printerName, showDialog, progress, margins ?? new MarginSettings(), status, pagesChanged,
+                    onlyPages, string.IsNullOrWhiteSpace(printerAlias) ? printerName : printerAlias, autoMode, r);
             }
             catch (Exception ex)
             {
-                _lastError = "打印异常：" + ex.Message;
-                LogLine("订单 [" + (o == null ? "?" : o.Id) + "] " + _lastError);
-                try { PrintHistoryStore.End(histId, "失败", 0, 0, _lastError); } catch { }
-                return false;
+                r.Error = "打印异常：" + ex.Message;
+                LogLine("订单 [" + (o == null ? "?" : o.Id) + "] " + r.Error);
+                try { PrintHistoryStore.End(r.HistoryId, "失败", 0, 0, r.Error); } catch { }
             }
             finally { ClearPhase(printerName); }
+            _lastError = r.Error;
+            _wasAborted = r.Aborted;
+            _nothingSent = r.NothingSent;
+            return ok;
         }
 
         static bool PrintOrderCore(OrderInfo o, string printer, bool showDialog, Action<int, int> progress, MarginSettings m,
-            Action<string> status, Action pagesChanged, IList<PhotoPage> onlyPages, string alias, bool autoMode, ref string histId)
+            Action<string> status, Action pagesChanged, IList<PhotoPage> onlyPages, string alias, bool autoMode, Outcome r)
         {
-            if (o == null || o.Pages == null || string.IsNullOrEmpty(printer)) { _lastError = "订单或打印机为空"; return false; }
+            if (o == null || o.Pages == null || string.IsNullOrEmpty(printer)) { r.Error = "订单或打印机为空"; return false; }
             List<PhotoPage> pages = (onlyPages ?? o.Pages.Where(p => p != null && p.Status != "打印完成" && p.Status != StSkipped).ToList())
                 .Where(p => p != null).ToList();
             if (pages.Count == 0) { Safe(() => status("订单 [" + o.Id + "] 没有需要打印的照片。")); return true; }
@@ -346,12 +350,12 @@ namespace Printer
             int perSheet = Math.Max(1, SizeProfiles.GetPhotosPerSheet(o.Size));
             string paperKey = SizeProfiles.GetPaperKey(o.Size);
             PaperSize paper = SizeProfiles.GetPaperSize(paperKey);
-            if (paper == null) { _lastError = "订单规格「" + o.Size + "」没有对应的相纸尺寸，无法排版"; return false; }
+            if (paper == null) { r.Error = "订单规格「" + o.Size + "」没有对应的相纸尺寸，无法排版"; return false; }
             var sheets = new List<List<PhotoPage>>();
             for (int i = 0; i < pages.Count; i += perSheet) sheets.Add(pages.Skip(i).Take(perSheet).ToList());
             bool test = TestMode;
 
-            if (Cancelled(o)) { _wasAborted = true; return false; }
+            if (Cancelled(o)) { r.Aborted = true; return false; }
             if (showDialog && !test && OnUiThread)
             {
                 using (var dlg = new PrintDialog { UseEXDialog = true })
@@ -359,8 +363,8 @@ namespace Printer
                     dlg.PrinterSettings.PrinterName = printer;
                     if (dlg.ShowDialog() != DialogResult.OK)
                     {
-                        _nothingSent = true;
-                        _lastError = "已在打印对话框中取消";
+                        r.NothingSent = true;
+                        r.Error = "已在打印对话框中取消";
                         Safe(() => status("订单 [" + o.Id + "] 已取消打印。"));
                         return false;
                     }
@@ -371,8 +375,8 @@ namespace Printer
             {
                 if (!PrinterExists(printer))
                 {
-                    _lastError = "找不到打印机 [" + printer + "]（可能已被删除、改名或驱动异常）";
-                    LogLine("订单 [" + o.Id + "] " + _lastError);
+                    r.Error = "找不到打印机 [" + printer + "]（可能已被删除、改名或驱动异常）";
+                    LogLine("订单 [" + o.Id + "] " + r.Error);
                     return false;
                 }
                 // 开印前等队列清空：别人的作业还没出完就插进去会混单。
@@ -381,12 +385,12 @@ namespace Printer
                 while ((queued = QueueJobCount(printer, false)) > 0)
                 {
                     SetPhase(printer, "等待打印队列清空", true);
-                    if (Cancelled(o)) { _wasAborted = true; return false; }
+                    if (Cancelled(o)) { r.Aborted = true; return false; }
                     if (DateTime.Now > until)
                     {
-                        _nothingSent = true;
-                        _lastError = "打印机 [" + alias + "] 队列里一直有 " + queued + " 个作业没出完，本单一张都没有发送";
-                        LogLine("订单 [" + o.Id + "] " + _lastError);
+                        r.NothingSent = true;
+                        r.Error = "打印机 [" + alias + "] 队列里一直有 " + queued + " 个作业没出完，本单一张都没有发送";
+                        LogLine("订单 [" + o.Id + "] " + r.Error);
                         return false;
                     }
                     Nap(1000);
@@ -397,7 +401,7 @@ namespace Printer
             int printed = 0, failed = 0, sheetNo = 0;
             bool aborted = false;
             string unit = perSheet > 1 ? " 张相纸" : " 张";
-            histId = PrintHistoryStore.Begin(o, printer, alias, pages.Count);
+            string histId = r.HistoryId = PrintHistoryStore.Begin(o, printer, alias, pages.Count);
             LogLine((autoMode ? "自动" : "手动") + "打印：订单 [" + o.Id + "] → [" + alias + "]" + (test ? "（测试模式·虚拟出片）" : "")
                 + "，" + o.Size + " → " + paperKey + " 相纸，" + pages.Count + " 张照片 / " + sheets.Count + unit
                 + (perSheet > 1 ? "，留白 " + m : "") + (onlyPages != null ? "（指定照片）" : ""));
@@ -435,7 +439,7 @@ namespace Printer
                 Safe(() => progress(done, total));
                 if (err != null)
                 {
-                    _lastError = err;
+                    r.Error = err;
                     LogLine("订单 [" + o.Id + "] 第 " + n + unit + "失败，整单停止：" + err);
                     break;
                 }
@@ -444,14 +448,14 @@ namespace Printer
             string summary;
             if (aborted)
             {
-                _wasAborted = true;
+                r.Aborted = true;
                 summary = "订单 [" + o.Id + "] 已暂停：本次打印 " + printed + " 张，其余照片未发送。";
                 PrintHistoryStore.End(histId, "已暂停", printed, failed, "打印中暂停");
             }
-            else if (_lastError != null)
+            else if (r.Error != null)
             {
-                summary = "订单 [" + o.Id + "] 打印结束：成功 " + printed + " 张，失败 " + failed + " 张。\r\n" + _lastError;
-                PrintHistoryStore.End(histId, "失败", printed, failed, _lastError);
+                summary = "订单 [" + o.Id + "] 打印结束：成功 " + printed + " 张，失败 " + failed + " 张。\r\n" + r.Error;
+                PrintHistoryStore.End(histId, "失败", printed, failed, r.Error);
             }
             else
             {
@@ -460,7 +464,7 @@ namespace Printer
             }
             LogLine(summary.Replace("\r\n", " "));
             Safe(() => status(summary));
-            return !aborted && _lastError == null;
+            return !aborted && r.Error == null;
         }
 
         /// <summary>测试模式的一张相纸：照常读图（WebP / 坏图照样失败），不提交作业，按计数模拟失败。</summary>
@@ -615,19 +619,20 @@ namespace Printer
             object gate;
             lock (_labelLocks)
                 if (!_labelLocks.TryGetValue(labelPrinter, out gate)) _labelLocks[labelPrinter] = gate = new object();
-            bool held = false;
+            bool held = false, aborted = false;
+            string err = null;
             try
             {
                 // 几台照片打印机共用一台标签机：一次只打一张，别人占着或队列不空就等。
                 DateTime until = DateTime.Now.AddMilliseconds(waitMs);
                 while (true)
                 {
-                    if (Cancelled(o)) { _wasAborted = true; return LabelOutcome.Aborted; }
+                    if (Cancelled(o)) { aborted = true; return LabelOutcome.Aborted; }
                     if (!held) held = Monitor.TryEnter(gate, 200);
                     if (held && (TestMode || QueueJobCount(labelPrinter, true) <= 0)) break;
                     if (DateTime.Now > until)
                     {
-                        _lastError = "标签机 [" + labelPrinter + "] 一直忙（等了 " + waitMs / 1000 + " 秒）";
+                        err = "标签机 [" + labelPrinter + "] 一直忙（等了 " + waitMs / 1000 + " 秒）";
                         return LabelOutcome.Skipped;
                     }
                     SetPhase(printerName, "等待标签机", true);
@@ -642,7 +647,7 @@ namespace Printer
                 }
                 if (!PrinterExists(labelPrinter))
                 {
-                    _lastError = "找不到标签打印机 [" + labelPrinter + "]";
+                    err = "找不到标签打印机 [" + labelPrinter + "]";
                     return LabelOutcome.Failed;
                 }
                 var paper = new PaperSize("Label", (int)Math.Round(Mm(wMm)), (int)Math.Round(Mm(hMm)));
@@ -666,12 +671,12 @@ namespace Printer
                     }
                     catch (Exception ex)
                     {
-                        _lastError = "标签机 [" + labelPrinter + "] 发送失败：" + ex.Message;
+                        err = "标签机 [" + labelPrinter + "] 发送失败：" + ex.Message;
                         LogLine("订单 [" + o.Id + "] 分拣标签第 " + attempt + " 次发送失败：" + ex.Message);
                     }
                     if (attempt >= MaxAttempts) return LabelOutcome.Failed;
                     Nap(2000);
-                    if (Cancelled(o)) { _wasAborted = true; return LabelOutcome.Aborted; }
+                    if (Cancelled(o)) { aborted = true; return LabelOutcome.Aborted; }
                 }
                 // 等标签出纸，保证它排在这单照片前面。
                 DateTime outUntil = DateTime.Now.AddMilliseconds(outMs);
@@ -680,25 +685,28 @@ namespace Printer
                 {
                     if (DateTime.Now > outUntil)
                     {
-                        _lastError = "标签机 [" + labelPrinter + "] " + outMs / 1000 + " 秒内没有出标签（队列里还有 " + left + " 个作业）";
-                        LogLine("订单 [" + o.Id + "] " + _lastError);
+                        err = "标签机 [" + labelPrinter + "] " + outMs / 1000 + " 秒内没有出标签（队列里还有 " + left + " 个作业）";
+                        LogLine("订单 [" + o.Id + "] " + err);
                         return LabelOutcome.Failed;
                     }
                     Nap(500);
                 }
-                _lastError = null;
+                err = null;
                 LogLine("分拣标签：订单 [" + o.Id + "] → 标签机 [" + labelPrinter + "]，照片打印机 [" + alias + "]");
                 return LabelOutcome.Printed;
             }
             catch (Exception ex)
             {
-                _lastError = "分拣标签打印异常：" + ex.Message;
-                LogLine("订单 [" + o.Id + "] " + _lastError);
+                err = "分拣标签打印异常：" + ex.Message;
+                LogLine("订单 [" + o.Id + "] " + err);
                 return LabelOutcome.Failed;
             }
             finally
             {
                 if (held) Monitor.Exit(gate);
+                ClearPhase(printerName);
+                _lastError = err;              // 等待时（界面线程）可能嵌套打印别的，结果最后才写回
+                _wasAborted = aborted;
             }
         }
 

@@ -11,10 +11,10 @@ using Xunit;
 
 namespace Printer.Tests
 {
-    /// <summary>PrintEngine against the CUPS queues Photo-A / Photo-B / Label (cups-pdf, PDFs in ~/PDF).</summary>
+    /// <summary>打印引擎：走 CUPS 队列 Photo-A / Label（cups-pdf 把每个作业存成 ~/PDF 下一个 PDF）、测试模式、暂停、WebP、分拣标签、spooler 作业。</summary>
     public class PrintEngineTests : IDisposable
     {
-        static readonly string PdfDir = Path.Combine(Environment.GetEnvironmentVariable("HOME") ?? "/root", "PDF");
+        static readonly string PdfDir = Path.Combine(Sh("eval echo ~$(id -un)").Trim(), "PDF");   // 账号的家目录，不看 $HOME
 
         public PrintEngineTests()
         {
@@ -75,7 +75,8 @@ namespace Printer.Tests
                 PrintEngine.TestMode = false;
                 OrderInfo o = st.Order("PE1");
                 st.Select(o);
-                Station.Pump(() => st.Get<Dictionary<string, PrinterLiveState>>("_live").ContainsKey("Photo-A"));
+                PrinterLiveState live;
+                Station.Pump(() => st.Get<Dictionary<string, PrinterLiveState>>("_live").TryGetValue("Photo-A", out live) && live.JobCount == 0);
                 string[] before = Pdfs();
 
                 st.Click("btnPhotoPrint");                               // 确认框按默认「确认」
@@ -93,31 +94,28 @@ namespace Printer.Tests
         }
 
         [Fact]
-        public void TestModeSendsNothingAndFailsEveryTenthSheetAndDriverErrorsTheFifteenth()
+        public void TestModePrintsVirtuallyAndFailsEveryTenthSheetAndDriverErrorsTheFifteenth()
         {
             PrintEngine.TestMode = true;
             PrintEngine.ResetTestCounters();
             OrderInfo o = Order("6寸", 12);
-            string[] before = Pdfs();
 
-            Assert.False(Print(o, "Photo-B"));
+            Assert.False(Print(o, "Virtual-1"));                           // 没有这台打印机：真发作业就会报「找不到打印机」
             Assert.Contains("模拟出片失败", PrintEngine.LastError);
             Assert.Equal("打印失败", o.Pages[9].Status);
             Assert.True(o.Pages.Take(9).All(p => p.Status == "打印完成"));
             Assert.True(o.Pages.Skip(10).All(p => p.Status == "就绪"));   // 失败即停，后面的没发
-            Assert.Equal(10, PrintEngine.TestPrintCount("Photo-B"));
+            Assert.Equal(10, PrintEngine.TestPrintCount("Virtual-1"));
 
             // 续打：失败页和剩下的重新打（第 11–13 张）
-            Assert.True(Print(o, "Photo-B"));
+            Assert.True(Print(o, "Virtual-1"));
             Assert.True(o.Pages.All(p => p.Status == "打印完成"));
 
             OrderInfo o2 = Order("6寸", 3);
-            Assert.False(Print(o2, "Photo-B"));                          // 第 15 张：已出片，但订单进异常
+            Assert.False(Print(o2, "Virtual-1"));                          // 第 15 张：已出片，但订单进异常
             Assert.Contains("模拟驱动异常", PrintEngine.LastError);
             Assert.Equal(new[] { "打印完成", "打印完成", "就绪" }, o2.Pages.Select(p => p.Status));
-            Assert.Equal(15, PrintEngine.TestPrintCount("Photo-B"));
-            Thread.Sleep(3000);
-            Assert.Empty(Pdfs().Except(before));
+            Assert.Equal(15, PrintEngine.TestPrintCount("Virtual-1"));
         }
 
         [Fact]
