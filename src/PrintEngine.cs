@@ -508,6 +508,23 @@ namespace Printer
 
         static void DisposeAll(List<Image> imgs) { if (imgs != null) foreach (Image i in imgs) try { i.Dispose(); } catch { } }
 
+        /// <summary>一页一个作业，静默发出（无边距、纵向），文档名带本程序标记与订单号。</summary>
+        static void PrintJob(string printer, OrderInfo o, PaperSize paper, Action<object, PrintPageEventArgs> draw)
+        {
+            using (var doc = new PrintDocument())
+            {
+                doc.PrinterSettings.PrinterName = printer;
+                doc.DocumentName = JobMarker + o.Id;
+                doc.PrintController = new StandardPrintController();
+                doc.OriginAtMargins = false;
+                doc.DefaultPageSettings.PaperSize = paper;
+                doc.DefaultPageSettings.Landscape = false;
+                doc.DefaultPageSettings.Margins = new Margins(0, 0, 0, 0);
+                doc.PrintPage += (s, e) => { draw(s, e); e.HasMorePages = false; };
+                doc.Print();
+            }
+        }
+
         /// <summary>发一张相纸：一个 PrintDocument 作业，静默发出，失败重试；成功返回 null。</summary>
         static string SendSheet(OrderInfo o, string printer, PaperSize paper, List<PhotoPage> sheet, int perSheet, MarginSettings m, ref bool aborted)
         {
@@ -520,22 +537,7 @@ namespace Printer
                 {
                     try
                     {
-                        using (var doc = new PrintDocument())
-                        {
-                            doc.PrinterSettings.PrinterName = printer;
-                            doc.DocumentName = JobMarker + o.Id;
-                            doc.PrintController = new StandardPrintController();
-                            doc.OriginAtMargins = false;
-                            doc.DefaultPageSettings.PaperSize = paper;
-                            doc.DefaultPageSettings.Landscape = false;
-                            doc.DefaultPageSettings.Margins = new Margins(0, 0, 0, 0);
-                            doc.PrintPage += (s, e) =>
-                            {
-                                DrawSheet(e.Graphics, e.PageSettings, paper, imgs, perSheet, m);
-                                e.HasMorePages = false;
-                            };
-                            doc.Print();
-                        }
+                        PrintJob(printer, o, paper, (s, e) => DrawSheet(e.Graphics, e.PageSettings, paper, imgs, perSheet, m));
                         InvalidateQueueCache(printer);
                         return null;
                     }
@@ -655,18 +657,7 @@ namespace Printer
                 {
                     try
                     {
-                        using (var doc = new PrintDocument())
-                        {
-                            doc.PrinterSettings.PrinterName = labelPrinter;
-                            doc.DocumentName = JobMarker + o.Id;
-                            doc.PrintController = new StandardPrintController();
-                            doc.OriginAtMargins = false;
-                            doc.DefaultPageSettings.PaperSize = paper;
-                            doc.DefaultPageSettings.Landscape = false;
-                            doc.DefaultPageSettings.Margins = new Margins(0, 0, 0, 0);
-                            doc.PrintPage += (s, e) => { DrawLabel(e.Graphics, e.PageSettings, paper, o, alias); e.HasMorePages = false; };
-                            doc.Print();
-                        }
+                        PrintJob(labelPrinter, o, paper, (s, e) => DrawLabel(e.Graphics, e.PageSettings, paper, o, alias));
                         break;
                     }
                     catch (Exception ex)
