@@ -303,9 +303,10 @@ namespace Printer.Tests
         }
 
         [Fact]
-        public void PhotosSortByTheirFileNameAlone()
+        public void PhotosSortByTheirFileNameAloneWithNumbersByValue()
         {
-            Assert.Equal(new[] { "b/1.jpg", "a/2.jpg" }, NaturalNameComparer.SortFiles(new[] { "a/2.jpg", "b/1.jpg" }));
+            Assert.Equal(new[] { "b/1.jpg", "a/2.jpg", "c/10.JPG", "d/IMG2a.jpg", "e/img10.jpg" },
+                NaturalNameComparer.SortFiles(new[] { "e/img10.jpg", "c/10.JPG", "a/2.jpg", "d/IMG2a.jpg", "b/1.jpg" }));
             Assert.Empty(NaturalNameComparer.SortFiles(null));
         }
     }
