@@ -937,6 +937,7 @@ namespace Printer
             };
         }
     }
+
     /// <summary>程序入口：读配置，首次运行走设置向导，然后打开主窗口。</summary>
     public static class Program
     {

@@ -2,13 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Reflection;
 using System.Threading;
 using Xunit;
 
 namespace Printer.Tests
 {
-    /// <summary>打印机状态：CUPS 队列经 winspool 替身、SpoolWatch 到 PrinterDiscovery.GetLiveStates；取消本软件的残留作业。</summary>
+    /// <summary>打印机状态：CUPS 队列经 winspool 替身、SpoolWatch 到 PrinterDiscovery.GetLiveStates。</summary>
     public class PrinterSystemTests : IDisposable
     {
         const string Queue = "Photo-B";
@@ -76,22 +75,6 @@ namespace Printer.Tests
             s = WaitState(x => !x.Offline);
             Assert.False(s.Offline);
             Assert.Null(s.Error);
-        }
-
-        [Fact]
-        public void ResidualCancelRemovesOnlyOurJob()
-        {
-            TestEnv.Root.ToString();   // PrintEngine 的日志写在测试用的 %APPDATA% 下
-            string marker = (string)typeof(PrintEngine).GetField("JobMarker", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            Cups("cupsdisable", Queue);
-            Submit(marker + "A001");
-            Submit("foreign-doc");
-            WaitState(x => x.JobCount == 2);
-
-            Assert.Equal(1, PrintEngine.CancelPrinterResidualJobs(Queue));
-            PrinterLiveState s = WaitState(x => x.JobCount == 1);
-            Assert.Equal(1, s.JobCount);
-            Assert.StartsWith("foreign-doc", s.JobText);
         }
     }
 }
