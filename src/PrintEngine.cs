@@ -65,12 +65,23 @@ namespace Printer
         public static void ResetCancel() { _cancelAll = false; }
         public static bool IsCancelRequested() { return _cancelAll; }
 
+        // 每个订单开过几趟 PrintOrder、最近一次暂停时开到第几趟：暂停时已在打的那一趟，之后即使标记被清掉、
+        // 又为续打开了新的一趟，也要停下；只撤回暂停而没有开新的一趟时照常打完。
+        static readonly ConcurrentDictionary<OrderInfo, int> _runCounts = new ConcurrentDictionary<OrderInfo, int>();
+        static readonly ConcurrentDictionary<OrderInfo, int> _pausedRuns = new ConcurrentDictionary<OrderInfo, int>();
+
         /// <summary>暂停一个订单：打完当前这张相纸后停下。</summary>
-        public static void RequestCancelOrder(OrderInfo o) { if (o != null) _cancelledOrders[o] = 0; }
+        public static void RequestCancelOrder(OrderInfo o) { if (o != null) { _pausedRuns[o] = CountOf(_runCounts, o); _cancelledOrders[o] = 0; } }
         public static void ClearCancelOrder(OrderInfo o) { byte b; if (o != null) _cancelledOrders.TryRemove(o, out b); }
         public static bool IsOrderCancelled(OrderInfo o) { return o != null && _cancelledOrders.ContainsKey(o); }
 
-        static bool Cancelled(OrderInfo o) { return _cancelAll || IsOrderCancelled(o); }
+        static int CountOf(ConcurrentDictionary<OrderInfo, int> counts, OrderInfo o) { int n; return o != null && counts.TryGetValue(o, out n) ? n : 0; }
+
+        /// <summary>run：PrintOrder 的第几趟（0 = 不是 PrintOrder）。</summary>
+        static bool Cancelled(OrderInfo o, int run = 0)
+        {
+            return _cancelAll || IsOrderCancelled(o) || (run > 0 && CountOf(_pausedRuns, o) >= run && CountOf(_runCounts, o) > run);
+        }
 
         // ==================== 测试模式（虚拟出片） ====================
         // 与 MainForm 的提示一致：每 10 张相纸模拟 1 次出片失败，每 15 张模拟 1 次驱动异常。
@@ -207,16 +218,23 @@ namespace Printer
         }
 
         // ==================== 本软件提交的 spooler 作业 ====================
-        // 每个作业的文档名 = 标记 + 订单号，只认这种作业，别的软件 / 别的电脑派的不动。
+        // 每个作业的文档名 = 标记 + 订单号，只认这台电脑派的这种作业，别的软件 / 别的电脑派的不动。
         const string JobMarker = "PhotoPrinter#";
 
-        static bool IsOurJob(SpoolJobInfo j) { return j != null && j.Document != null && j.Document.StartsWith(JobMarker, StringComparison.Ordinal); }
+        static bool IsOurJob(SpoolJobInfo j)
+        {
+            return j != null && j.Document != null && j.Document.StartsWith(JobMarker, StringComparison.Ordinal)
+                && (string.IsNullOrEmpty(j.Machine) || string.Equals(j.Machine.TrimStart('\\'), Environment.MachineName, StringComparison.OrdinalIgnoreCase));
+        }
         static string OrderIdOf(SpoolJobInfo j) { return j.Document.Substring(JobMarker.Length); }
+
+        // System.Drawing.Printing 在 Mono 下整个进程共用一份状态，不能几个线程同时进：读打印机列表、提交作业一次只让一个线程。
+        internal static readonly object PrintingLock = new object();
 
         static List<string> InstalledPrinters()
         {
             var list = new List<string>();
-            try { foreach (string p in PrinterSettings.InstalledPrinters) list.Add(p); }
+            try { lock (PrintingLock) foreach (string p in PrinterSettings.InstalledPrinters) list.Add(p); }
             catch (Exception ex) { LogLine("读取打印机列表失败：" + ex.Message); }
             return list;
         }
@@ -343,6 +361,7 @@ namespace Printer
             Action<string> status, Action pagesChanged, IList<PhotoPage> onlyPages, string alias, bool autoMode, Outcome r)
         {
             if (o == null || o.Pages == null || string.IsNullOrEmpty(printer)) { r.Error = "订单或打印机为空"; return false; }
+            int run = _runCounts.AddOrUpdate(o, 1, (k, n) => n + 1);
             List<PhotoPage> pages = (onlyPages ?? o.Pages.Where(p => p != null && p.Status != "打印完成" && p.Status != StSkipped).ToList())
                 .Where(p => p != null).ToList();
             if (pages.Count == 0) { Safe(() => status("订单 [" + o.Id + "] 没有需要打印的照片。")); return true; }
@@ -355,7 +374,7 @@ namespace Printer
             for (int i = 0; i < pages.Count; i += perSheet) sheets.Add(pages.Skip(i).Take(perSheet).ToList());
             bool test = TestMode;
 
-            if (Cancelled(o)) { r.Aborted = true; return false; }
+            if (Cancelled(o, run)) { r.Aborted = true; return false; }
             if (showDialog && !test && OnUiThread)
             {
                 using (var dlg = new PrintDialog { UseEXDialog = true })
@@ -385,7 +404,7 @@ namespace Printer
                 while ((queued = QueueJobCount(printer, false)) > 0)
                 {
                     SetPhase(printer, "等待打印队列清空", true);
-                    if (Cancelled(o)) { r.Aborted = true; return false; }
+                    if (Cancelled(o, run)) { r.Aborted = true; return false; }
                     if (DateTime.Now > until)
                     {
                         r.NothingSent = true;
@@ -413,10 +432,10 @@ namespace Printer
                 while (GateHolds(printer))
                 {
                     SetPhase(printer, "等待插队任务", true);
-                    if (Cancelled(o)) break;
+                    if (Cancelled(o, run)) break;
                     Nap(300);
                 }
-                if (Cancelled(o)) { aborted = true; break; }
+                if (Cancelled(o, run)) { aborted = true; break; }
 
                 foreach (PhotoPage p in sheet) p.Status = "正在打印";
                 Safe(pagesChanged);
@@ -425,7 +444,7 @@ namespace Printer
                 SetPhase(printer, "第 " + n + unit + "发送中", true);
 
                 bool driverError = false;
-                string err = test ? TestSheet(o, printer, sheet, out driverError) : SendSheet(o, printer, paper, sheet, perSheet, m, ref aborted);
+                string err = test ? TestSheet(o, printer, sheet, out driverError) : SendSheet(o, printer, paper, sheet, perSheet, m, run, ref aborted);
                 if (aborted)
                 {
                     foreach (PhotoPage p in sheet) p.Status = "就绪";
@@ -511,6 +530,7 @@ namespace Printer
         /// <summary>一页一个作业，静默发出（无边距、纵向），文档名带本程序标记与订单号。</summary>
         static void PrintJob(string printer, OrderInfo o, PaperSize paper, Action<object, PrintPageEventArgs> draw)
         {
+            lock (PrintingLock)
             using (var doc = new PrintDocument())
             {
                 doc.PrinterSettings.PrinterName = printer;
@@ -526,7 +546,7 @@ namespace Printer
         }
 
         /// <summary>发一张相纸：一个 PrintDocument 作业，静默发出，失败重试；成功返回 null。</summary>
-        static string SendSheet(OrderInfo o, string printer, PaperSize paper, List<PhotoPage> sheet, int perSheet, MarginSettings m, ref bool aborted)
+        static string SendSheet(OrderInfo o, string printer, PaperSize paper, List<PhotoPage> sheet, int perSheet, MarginSettings m, int run, ref bool aborted)
         {
             List<Image> imgs;
             string err = LoadImages(sheet, out imgs);
@@ -549,7 +569,7 @@ namespace Printer
                     if (attempt >= MaxAttempts) return "发送到打印机 [" + printer + "] 失败（已重试 " + MaxAttempts + " 次）：" + err;
                     SetPhase(printer, "发送失败，等待重试（第 " + (attempt + 1) + " 次）");
                     Nap(2000);
-                    if (Cancelled(o)) { aborted = true; return null; }
+                    if (Cancelled(o, run)) { aborted = true; return null; }
                 }
             }
             finally { DisposeAll(imgs); }

@@ -72,8 +72,9 @@ namespace Printer
         public static List<string> GetPrinters()
         {
             var list = new List<string>();
-            foreach (string name in PrinterSettings.InstalledPrinters)
-                if (!string.IsNullOrEmpty(name) && !list.Contains(name)) list.Add(name);
+            lock (PrintEngine.PrintingLock)
+                foreach (string name in PrinterSettings.InstalledPrinters)
+                    if (!string.IsNullOrEmpty(name) && !list.Contains(name)) list.Add(name);
             return list;
         }
 

@@ -71,6 +71,7 @@ namespace Printer
                 Exception err = null;
                 try
                 {
+                    lock (PrintEngine.PrintingLock)
                     using (var doc = new PrintDocument())
                     {
                         doc.PrinterSettings.PrinterName = printerName;

@@ -142,6 +142,34 @@ namespace Printer.Tests
         }
 
         [Fact]
+        public void APauseStopsTheRunUnderWayEvenWhenClearedForANewRun()
+        {
+            PrintEngine.TestMode = true;
+            PrintEngine.ResetTestCounters();
+            OrderInfo o = Order("6寸", 3);
+            var held = new ManualResetEventSlim();
+            var release = new ManualResetEventSlim();
+            bool firstOk = true, firstAborted = false;
+            var first = new Thread(() =>
+            {
+                firstOk = Print(o, "Virtual-2", (d, t) => { if (d == 1) { held.Set(); release.Wait(); } });
+                firstAborted = PrintEngine.WasAborted;
+            });
+            first.Start();
+            Assert.True(held.Wait(30000));                                // 第一趟停在第 1、2 张相纸之间（驱动卡住）
+
+            PrintEngine.RequestCancelOrder(o);                            // 强制复位暂停本单
+            PrintEngine.ClearCancelOrder(o);                              // ▶：清掉标记，开新的一趟续打
+            Assert.True(Print(o, "Virtual-2"));
+            release.Set();
+            first.Join();
+
+            Assert.False(firstOk);
+            Assert.True(firstAborted);
+            Assert.Equal(3, PrintEngine.TestPrintCount("Virtual-2"));     // 每张相纸只发一次
+        }
+
+        [Fact]
         public void WebpNamedJpgIsRefusedWithoutSending()
         {
             OrderInfo o = Order("6寸", 2);
