@@ -398,9 +398,9 @@ namespace Printer
 			ThreadPool.QueueUserWorkItem(delegate
 			{
 				AccountApi.Result r = AccountApi.SendCode(_cfg.ApiBaseUrl, _cfg.ApiKey, phone, scene, null);
-				// Work must move back to the UI thread before touching controls. IsDisposed skips
-				// the update when the form has already closed.
-				BeginInvoke(new Action(delegate
+				// Work must move back to the UI thread before touching controls. PostToUi and
+				// IsDisposed skip the update when the form has already closed.
+				PostToUi(new Action(delegate
 				{
 					if (!IsDisposed)
 					{
@@ -447,7 +447,7 @@ namespace Printer
 				ThreadPool.QueueUserWorkItem(delegate
 				{
 					AccountApi.Result r = AccountApi.Register(_cfg.ApiBaseUrl, _cfg.ApiKey, phone, code, pwd, txtRegNick.Text.Trim());
-					BeginInvoke(new Action(delegate
+					PostToUi(new Action(delegate
 					{
 						if (!IsDisposed)
 						{
@@ -490,7 +490,7 @@ namespace Printer
 				ThreadPool.QueueUserWorkItem(delegate
 				{
 					AccountApi.Result r = AccountApi.Login(_cfg.ApiBaseUrl, _cfg.ApiKey, phone, text);
-					BeginInvoke(new Action(delegate
+					PostToUi(new Action(delegate
 					{
 						if (!IsDisposed)
 						{
@@ -541,7 +541,7 @@ namespace Printer
 				ThreadPool.QueueUserWorkItem(delegate
 				{
 					AccountApi.Result r = AccountApi.ResetPassword(_cfg.ApiBaseUrl, _cfg.ApiKey, phone, code, pwd);
-					BeginInvoke(new Action(delegate
+					PostToUi(new Action(delegate
 					{
 						if (!IsDisposed)
 						{
@@ -567,6 +567,21 @@ namespace Printer
 						}
 					}));
 				});
+			}
+		}
+
+		/// <summary>
+		/// Posts the result of a request to the UI thread. A dialog that has already closed has no
+		/// window to post to, and the result is dropped.
+		/// </summary>
+		private void PostToUi(Action update)
+		{
+			try
+			{
+				BeginInvoke(update);
+			}
+			catch (InvalidOperationException)
+			{
 			}
 		}
 

@@ -56,6 +56,8 @@ namespace Printer
         public static void Save(AppConfig cfg)
         {
             if (cfg == null) return;
+            // 没勾「记住登录」的账号只留在内存里：存一份不带账号的浅拷贝。
+            if (cfg.Account != null && !cfg.Account.Remember) { cfg = (AppConfig)cfg.MemberwiseClone(); cfg.Account = null; }
             try
             {
                 Directory.CreateDirectory(PrintHistoryStore.DefaultFolder);

@@ -66,6 +66,66 @@ namespace Printer.Tests
         }
 
         [Fact]
+        public void ClosingTheFormWhileItsLoginRunsLeavesTheProgramRunning()
+        {
+            // 测试宿主吞掉线程池线程上的异常，程序不会：这一幕放在单独的 mono 进程里演
+            string dir = TestEnv.NewDir("late-login"), run = Path.Combine(dir, "Run.exe");
+            File.WriteAllText(run + ".cs", "static class Run { static void Main(string[] a) { System.Reflection.Assembly.LoadFrom(a[0]).GetType(a[1])"
+                + ".GetMethod(a[2], System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, null); } }");
+            Assert.Equal(0, Exit("mcs", "-out:" + run + " " + run + ".cs"));
+            Assert.Equal(0, Exit("mono", run + " " + typeof(AccountTests).Assembly.Location + " " + typeof(AccountTests).FullName + " " + nameof(CloseWhileLoginRuns)));
+        }
+
+        static void CloseWhileLoginRuns()
+        {
+            var late = new TcpListener(IPAddress.Loopback, 0);
+            late.Start();
+            var f = new AccountForm(new AppConfig { ApiBaseUrl = "http://127.0.0.1:" + ((IPEndPoint)late.LocalEndpoint).Port });
+            f.Show();
+            Set(f, "txtLoginPhone", Phone);
+            Set(f, "txtLoginPwd", "secret1");
+            typeof(AccountForm).GetMethod("OnLogin", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f, null);
+            TcpClient request = late.AcceptTcpClient();                   // 登录请求已发出，服务器还没回答
+            f.Close();
+            request.Close();                                              // 窗口关了以后才有结果
+            late.Stop();
+            for (var sw = Stopwatch.StartNew(); sw.ElapsedMilliseconds < 2000; Thread.Sleep(20)) Application.DoEvents();
+        }
+
+        static int Exit(string file, string args)
+        {
+            using (var p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false }))
+            {
+                p.WaitForExit();
+                return p.ExitCode;
+            }
+        }
+
+        [Fact]
+        public void ALoginWithoutRememberIsNotWrittenByALaterSaveButARememberedOneIs()
+        {
+            using (var s = StandIn.Start())
+            {
+                s.Register(Phone, "secret1");
+                foreach (bool remember in new[] { false, true })
+                {
+                    AppConfig cfg;
+                    using (var f = ShowForm(s, out cfg))
+                    {
+                        Get<CheckBox>(f, "chkRemember").Checked = remember;
+                        Set(f, "txtLoginPhone", Phone);
+                        Set(f, "txtLoginPwd", "secret1");
+                        Run(f, "OnLogin", "btnLogin");
+                    }
+                    cfg.PrinterGridLayout = true;                         // 别的设置改动也存 config.xml
+                    AppConfig.Save(cfg);
+                    Assert.True(cfg.Account.LoggedIn);
+                    Assert.Equal(remember, AppConfig.Load().Account != null);
+                }
+            }
+        }
+
+        [Fact]
         public void AnUnpaidLoginLocksPrintingInMainFormAndOnlyAPaidAccountPasses()
         {
             using (var s = StandIn.Start())
