@@ -705,8 +705,9 @@ namespace Printer
             btnDel.FlatStyle = FlatStyle.Flat; btnDel.ForeColor = Red; btnDel.Font = CardFont9;
             btnDel.FlatAppearance.BorderSize = 0;
             // The shared delete handler takes no order argument, so this card's order is placed in
-            // _selected before calling it.
-            btnDel.Click += (s, e) => { _selected = o; btnDel_Click(s, e); };
+            // _selected before calling it; when the order was not deleted, the earlier selection
+            // comes back.
+            btnDel.Click += (s, e) => { OrderInfo shown = _selected; _selected = o; btnDel_Click(s, e); if (_orders.Contains(o)) _selected = shown; };
 
             int pages = o.Pages.Count;
             Label info = new Label();

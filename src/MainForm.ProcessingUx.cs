@@ -776,6 +776,7 @@ namespace Printer
                 Status = "就绪", LastChangedAt = DateTime.Now
             };
             foreach (string file in files) o.Pages.Add(new PhotoPage { FilePath = file, Index = o.Pages.Count + 1, Status = "就绪" });
+            EnqueueOrientationWork(o.Pages, SizeProfiles.PhotoIsLandscape(o.Size));
             PrintRecordStore.Restore(o, _cfg.ListeningFolder);
             OrderStateStore.Apply(o, _cfg.ListeningFolder);
             // An order restored in the failed state closes any history entry still open for its

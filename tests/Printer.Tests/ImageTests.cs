@@ -22,7 +22,7 @@ namespace Printer.Tests
             return path;
         }
 
-        static Size SizeOf(string path)
+        internal static Size SizeOf(string path)
         {
             using (var img = Image.FromStream(new MemoryStream(File.ReadAllBytes(path)))) return img.Size;
         }

@@ -143,6 +143,25 @@ namespace Printer.Tests
         }
 
         [Fact]
+        public void CardDeleteAnsweredNoKeepsTheShownOrderForTheDetailPaneDelete()
+        {
+            using (var st = new Station("5寸=D1:1", "5寸=D2:1"))
+            {
+                OrderInfo d1 = st.Order("D1"), d2 = st.Order("D2");
+                st.Select(d1);
+                st.Fill = d => d.Text == "确认" ? (Button)d.CancelButton : null;   // 否
+                st.Click(Card(st, d2), "del");
+                st.Fill = null;
+                st.Click("btnDel");                                   // 详情里的「删除订单」，答 是
+
+                Assert.Equal(new[] { "确认", "确认" }, st.Dialogs);
+                Assert.Same(d2, st.Orders.Single());
+                Station.Pump(() => !Directory.Exists(d1.FolderPath));
+                Assert.True(Directory.Exists(d2.FolderPath));
+            }
+        }
+
+        [Fact]
         public void OrderPauseResumeAndGlobalPauseResumeLeaveNoSheetTwice()
         {
             using (var st = new Station("5寸=P1:8"))
@@ -266,6 +285,14 @@ namespace Printer.Tests
                 Station.Pump(() => o.Pages.Count == 4 && File.Exists(backup) && !File.Exists(o.FolderPath + "/04.jpg.orient.tmp"));
                 using (var img = Image.FromStream(new MemoryStream(File.ReadAllBytes(o.Pages[3].FilePath))))
                     Assert.True(img.Width > img.Height);
+
+                // 整个 5寸 订单目录带着两张横拍照片传进来：两张都转成竖向，原图都备份
+                string up = TestEnv.NewDir("upload");
+                foreach (string f in new[] { "01.jpg", "02.jpg" }) File.SetLastWriteTime(Jpeg(Path.Combine(up, "B1", f)), DateTime.Now.AddMinutes(-1));
+                Directory.Move(Path.Combine(up, "B1"), Path.Combine(st.Root, "5寸=B1"));
+                string[] backups = { Path.Combine(st.Root, "_原图备份", day, "5寸=B1", "01.jpg"), Path.Combine(st.Root, "_原图备份", day, "5寸=B1", "02.jpg") };
+                Station.Pump(() => st.Orders.Any(x => x.Id == "B1") && st.Order("B1").Pages.All(p => ImageTests.SizeOf(p.FilePath) == new Size(60, 90)));
+                Assert.True(backups.All(File.Exists));
 
                 st.Select(o);
                 st.Click("btnPhotoPrint");
