@@ -602,26 +602,9 @@ namespace Printer
 				LoggedIn = true,
 				Remember = chkRemember.Checked
 			};
-			if (chkRemember.Checked)
-			{
-				AppConfig.Save(_cfg);
-			}
-			else
-			{
-				// When "remember" is off, Account is set to null only while Save runs, so the
-				// saved config holds no account. The finally block puts the logged-in account back
-				// in memory even if Save throws, so the caller still sees it.
-				AccountInfo account = _cfg.Account;
-				try
-				{
-					_cfg.Account = null;
-					AppConfig.Save(_cfg);
-				}
-				finally
-				{
-					_cfg.Account = account;
-				}
-			}
+			// When "remember" is off, Save leaves the account out of config.xml and it stays in
+			// memory only.
+			AppConfig.Save(_cfg);
 			// DialogResult is set before Close so that the FormClosing handler keeps OK.
 			DialogResult = DialogResult.OK;
 			Close();
