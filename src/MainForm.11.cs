@@ -4,7 +4,8 @@
  * its printer busy. RunOrderOnWorker guards RunOrderOnWorkerCore, which prints the sorting label
  * and then the photos, and sends progress to the UI thread. That worker then queues
  * FinishAutoOrder on the UI thread, which sets the final status, records and archives the order,
- * reserves or frees the printer and updates the counters. These methods share _orders, the printer
+ * reserves or frees the printer and updates the counters; a run that a newer run of the same order
+ * has replaced (▶ after a forced reset) leaves all that to the newer run's wrap-up. These methods share _orders, the printer
  * busy flags and the run flags _autoRunning, _manualRunning, _paused and _stoppedAll.
  */
 using System;
@@ -136,7 +137,7 @@ namespace Printer
             var printer = pc.Name;
             // Messages show the alias when one is set; otherwise they show the printer name.
             var label = string.IsNullOrWhiteSpace(pc.Alias) ? printer : pc.Alias;
-            bool ok = false, aborted = false, nothingSent = false;
+            bool ok = false, aborted = false, nothingSent = false, replaced = false;
             string err = null;
 
             PostOnUi(() =>
@@ -200,6 +201,7 @@ namespace Printer
                     // starts on this thread.
                     aborted = PrintEngine.WasAborted; // 暂停：只停这单，其它订单/打印机照常
                     nothingSent = PrintEngine.NothingSent; // 队列忙，一张都没发 → 不是异常
+                    replaced = PrintEngine.WasReplaced;    // ▶ 已为这单开了新的一趟：状态、照片、忙碌与预留都归那一趟收尾
                     // A pause or an earlier label error is not overwritten by LastError, so a
                     // pause is never reported as a print failure.
                     if (!ok && !aborted && err == null) err = PrintEngine.LastError;
@@ -215,7 +217,8 @@ namespace Printer
 
             bool pausedOrder = PrintEngine.IsOrderCancelled(o); // 在清标记之前采样
             // 上面 PostOnUi 的若干刷新/落盘已入 UI 队列——这次收尾一定排在它们之后
-            RunOnUi(() => FinishAutoOrder(o, pc, ok, aborted, pausedOrder, err, nothingSent));
+            if (replaced) PrintEngine.LogLine("订单 [" + o.Id + "] 已由续打的一趟接手，本趟不收尾。");
+            else RunOnUi(() => FinishAutoOrder(o, pc, ok, aborted, pausedOrder, err, nothingSent));
             // 手动循环中：交给下一单；否则唤醒后台工人
             if (_manualRunning) OfferManualNext(pc, true);
             else WakeWorkers();

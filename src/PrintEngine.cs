@@ -47,6 +47,7 @@ namespace Printer
         [ThreadStatic] static string _lastError;
         [ThreadStatic] static bool _wasAborted;
         [ThreadStatic] static bool _nothingSent;
+        [ThreadStatic] static bool _wasReplaced;
 
         /// <summary>本线程上一次 PrintOrder / PrintLabelAuto 的出错说明（没出错为 null）。</summary>
         public static string LastError { get { return _lastError; } }
@@ -54,6 +55,8 @@ namespace Printer
         public static bool WasAborted { get { return _wasAborted; } }
         /// <summary>本线程上一次 PrintOrder 一张都没有发出去（打印机队列一直不空）。</summary>
         public static bool NothingSent { get { return _nothingSent; } }
+        /// <summary>本线程上一次 PrintOrder 结束时，同一订单已开了更新的一趟（如强制复位后 ▶ 续打）：订单由那一趟收尾。</summary>
+        public static bool WasReplaced { get { return _wasReplaced; } }
 
         // ==================== 取消标记 ====================
         static volatile bool _cancelAll;
@@ -326,7 +329,7 @@ namespace Printer
         static void Safe(Action a) { if (a != null) try { a(); } catch (Exception ex) { LogLine("界面回调异常：" + ex.Message); } }
 
         /// <summary>一次 PrintOrder 的结果；打印中（界面回调里）可能嵌套打印插队任务，所以最后才写回本线程的 LastError 等。</summary>
-        sealed class Outcome { public string Error, HistoryId; public bool Aborted, NothingSent; }
+        sealed class Outcome { public string Error, HistoryId; public bool Aborted, NothingSent; public int Run; }
 
         /// <summary>
         /// 打印一个订单：onlyPages 为 null 时打还没打完的照片，否则只打这些照片。
@@ -354,6 +357,7 @@ namespace Printer
             _lastError = r.Error;
             _wasAborted = r.Aborted;
             _nothingSent = r.NothingSent;
+            _wasReplaced = r.Run > 0 && CountOf(_runCounts, o) > r.Run;
             return ok;
         }
 
@@ -361,7 +365,7 @@ namespace Printer
             Action<string> status, Action pagesChanged, IList<PhotoPage> onlyPages, string alias, bool autoMode, Outcome r)
         {
             if (o == null || o.Pages == null || string.IsNullOrEmpty(printer)) { r.Error = "订单或打印机为空"; return false; }
-            int run = _runCounts.AddOrUpdate(o, 1, (k, n) => n + 1);
+            int run = r.Run = _runCounts.AddOrUpdate(o, 1, (k, n) => n + 1);
             List<PhotoPage> pages = (onlyPages ?? o.Pages.Where(p => p != null && p.Status != "打印完成" && p.Status != StSkipped).ToList())
                 .Where(p => p != null).ToList();
             if (pages.Count == 0) { Safe(() => status("订单 [" + o.Id + "] 没有需要打印的照片。")); return true; }
@@ -436,6 +440,8 @@ namespace Printer
                     Nap(300);
                 }
                 if (Cancelled(o, run)) { aborted = true; break; }
+                // 开印后才打完的照片（另一趟卡住的那张相纸后来出了片）不再发
+                if (onlyPages == null && sheet.RemoveAll(p => p.Status == "打印完成") > 0 && sheet.Count == 0) continue;
 
                 foreach (PhotoPage p in sheet) p.Status = "正在打印";
                 Safe(pagesChanged);

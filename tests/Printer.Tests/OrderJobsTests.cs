@@ -5,6 +5,7 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -192,6 +193,44 @@ namespace Printer.Tests
                 Station.Pump(() => o.Status == "已完成");
                 Assert.InRange(at, 2, 7);
                 Assert.Equal(8, PrintEngine.TestPrintCount("Photo-A"));
+            }
+        }
+
+        [Fact]
+        public void ForcedResetThenResumeWhileTheDriverCallHangsPrintsEachPhotoOnce()
+        {
+            using (var st = new Station("5寸=R8201:3"))
+            {
+                OrderInfo o = st.Order("R8201");
+                o.LastChangedAt = DateTime.Now.AddSeconds(-31);
+                object counts = typeof(PrintEngine).GetField("_testCounts", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+                var held = new ManualResetEventSlim();
+                var driver = new ManualResetEventSlim();
+                new Thread(() => { lock (counts) { held.Set(); driver.Wait(); } }).Start();   // 第一张相纸的驱动调用卡住
+                Assert.True(held.Wait(5000));
+                var resumed = new ManualResetEventSlim();
+                var atGate = new ManualResetEventSlim();
+                var go = new ManualResetEventSlim();
+                PrintEngine.JumpGate = p => { if (resumed.IsSet) { atGate.Set(); go.Wait(); } return false; };   // ▶ 之后各趟先停在相纸前
+                try
+                {
+                    st.Click("btnPrintAll");
+                    Station.Pump(() => o.Pages[0].Status == "正在打印");
+                    typeof(MainForm).GetMethod("ForceResetStalledPrinter", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(st.Form, new object[] { "Photo-A" });
+                    Assert.Equal("已暂停", o.Status);
+                    resumed.Set();
+                    st.Click(Card(st, o), "pause");                     // ▶：卡住的调用还没回来就续打
+                    Station.Pump(() => atGate.IsSet);
+                    driver.Set();                                       // 调用回来：第一张出了片
+                    Station.Pump(() => o.Pages[0].Status == "打印完成");
+                    go.Set();                                           // 第一趟停下，续打的一趟打剩下的
+                    Station.Pump(() => o.Status == "已完成" && !st.Get<Dictionary<string, bool>>("_busy")["Photo-A"]);
+                    DateTime settle = DateTime.Now.AddSeconds(1.5);
+                    Station.Pump(() => DateTime.Now > settle);
+                    Assert.Equal(3, PrintEngine.TestPrintCount("Photo-A"));
+                    Assert.Equal(new[] { "已暂停", "打印结束" }, PrintHistoryStore.Recent(50).Where(r => r.OrderId == o.Id).OrderBy(r => r.StartTime).Select(r => r.Status));
+                }
+                finally { driver.Set(); go.Set(); PrintEngine.JumpGate = null; }
             }
         }
 
