@@ -706,8 +706,13 @@ namespace Printer
             btnDel.FlatAppearance.BorderSize = 0;
             // The shared delete handler takes no order argument, so this card's order is placed in
             // _selected before calling it; when the order was not deleted, the earlier selection
-            // comes back.
-            btnDel.Click += (s, e) => { OrderInfo shown = _selected; _selected = o; btnDel_Click(s, e); if (_orders.Contains(o)) _selected = shown; };
+            // comes back, in the detail pane too (a refresh while the box was open may have drawn
+            // this card's order there).
+            btnDel.Click += (s, e) =>
+            {
+                OrderInfo shown = _selected; _selected = o; btnDel_Click(s, e);
+                if (_orders.Contains(o)) { if (shown != null) SelectOrder(shown, false); else ClearOrderDetail(); }
+            };
 
             int pages = o.Pages.Count;
             Label info = new Label();

@@ -150,9 +150,16 @@ namespace Printer.Tests
             {
                 OrderInfo d1 = st.Order("D1"), d2 = st.Order("D2");
                 st.Select(d1);
-                st.Fill = d => d.Text == "确认" ? (Button)d.CancelButton : null;   // 否
+                st.Fill = d =>
+                {
+                    if (d.Text != "确认") return null;
+                    d2.LastChangedAt = DateTime.Now.AddSeconds(-31);   // 框开着时 D2 转为「等待中」，状态刷新把它画进详情
+                    typeof(MainForm).GetMethod("RefreshDerivedStatuses", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(st.Form, null);
+                    return (Button)d.CancelButton;                      // 否
+                };
                 st.Click(Card(st, d2), "del");
                 st.Fill = null;
+                Assert.Equal("5寸=D1", st.Get<TextBox>("lblOrderId").Text);
                 st.Click("btnDel");                                   // 详情里的「删除订单」，答 是
 
                 Assert.Equal(new[] { "确认", "确认" }, st.Dialogs);
