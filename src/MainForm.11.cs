@@ -4,9 +4,10 @@
  * its printer busy. RunOrderOnWorker guards RunOrderOnWorkerCore, which prints the sorting label
  * and then the photos, and sends progress to the UI thread. That worker then queues
  * FinishAutoOrder on the UI thread, which sets the final status, records and archives the order,
- * reserves or frees the printer and updates the counters; a run that a newer run of the same order
- * has replaced (▶ after a forced reset) leaves all that to the newer run's wrap-up. These methods share _orders, the printer
+ * reserves or frees the printer and updates the counters. These methods share _orders, the printer
  * busy flags and the run flags _autoRunning, _manualRunning, _paused and _stoppedAll.
+ * A run that a newer run of the same order has replaced (▶ after a forced reset) queues no
+ * FinishAutoOrder: the wrap-up belongs to that newer run.
  */
 using System;
 using System.Drawing;
