@@ -444,9 +444,10 @@ namespace Printer
 			{
 				btnRegister.Enabled = false;
 				lblMsg.Text = "正在注册…";
+				string nick = txtRegNick.Text.Trim();
 				ThreadPool.QueueUserWorkItem(delegate
 				{
-					AccountApi.Result r = AccountApi.Register(_cfg.ApiBaseUrl, _cfg.ApiKey, phone, code, pwd, txtRegNick.Text.Trim());
+					AccountApi.Result r = AccountApi.Register(_cfg.ApiBaseUrl, _cfg.ApiKey, phone, code, pwd, nick);
 					PostToUi(new Action(delegate
 					{
 						if (!IsDisposed)
@@ -686,7 +687,7 @@ namespace Printer
 		}
 
 		/// <summary>
-		/// Adds 4 pixels to y so the label lines up with a text box placed 4 pixels higher. For
+		/// Callers pass a y 4 pixels below their text box, which lines the label up with it. For
 		/// example, a label at 16 sits beside a box at 12.
 		/// </summary>
 		private static Label AddLabel(Control parent, string text, int x, int y, Color color, Font font)
@@ -694,7 +695,7 @@ namespace Printer
 			Label label = new Label
 			{
 				Text = text,
-				Location = new Point(x, y + 4),
+				Location = new Point(x, y),
 				AutoSize = true,
 				ForeColor = color,
 				Font = font

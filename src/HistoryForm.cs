@@ -664,8 +664,8 @@ namespace Printer
             // no hits.
             if (kept == 0) sb.AppendLine(_logLines.Length == 0 ? "暂无打印日志。" : "该订单暂无相关日志。");
             _boxLog.Text = sb.ToString();
-            // Moving the caret to the end scrolls the box to the newest lines.
-            if (_boxLog.TextLength > 0) _boxLog.SelectionStart = _boxLog.TextLength;
+            // Moving the caret to the end and scrolling to it shows the newest lines.
+            if (_boxLog.TextLength > 0) { _boxLog.SelectionStart = _boxLog.TextLength; _boxLog.ScrollToCaret(); }
         }
 
         private void OpenLogFile()

@@ -859,9 +859,9 @@ namespace Printer
         {
             // A separator is appended to the root, so a sibling folder that merely starts with the
             // same text does not match. Example: root `D:\Arch` rejects `D:\Arch2\x.jpg`. Both
-            // separator styles are accepted.
+            // separator styles are accepted; a root that already ends in one (`D:\`) is trimmed first.
             if (string.IsNullOrEmpty(filePath)) return false;
-            string root = _cfg.ResolveArchiveRoot();
+            string root = _cfg.ResolveArchiveRoot()?.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
             return filePath.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
                 || filePath.StartsWith(root + Path.AltDirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
         }

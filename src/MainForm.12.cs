@@ -240,7 +240,7 @@ namespace Printer
                 using (SolidBrush dim = new SolidBrush(OverlayPrinting
                         ? Color.FromArgb(150, 24, 76, 168)
                         : (OverlaySkipped ? Color.FromArgb(140, 68, 74, 86)
-                        : (OverlayAbnormal ? Color.FromArgb(155, 150, 70, PhotoBatchSize) : (OverlayOk ? Color.FromArgb(115, 26, 58, 44) : Color.FromArgb(155, 118, 26, 26))))))
+                        : (OverlayAbnormal ? Color.FromArgb(155, 150, 70, 10) : (OverlayOk ? Color.FromArgb(115, 26, 58, 44) : Color.FromArgb(155, 118, 26, 26))))))
                     g.FillRectangle(dim, rc);
                 // The circle's diameter is capped at 34 px and at half the shorter side, and it is
                 // raised 9 px above centre to leave room for the text band below.

@@ -941,9 +941,9 @@ namespace Printer
         /// </summary>
         private void RenumberPriorities()
         {
-            // Afterwards _prioritySeq equals n, the number of starred orders.
+            // Afterwards _prioritySeq equals n, the number of starred orders; the highest keeps the top number.
             var pri = _orders.Where(x => x != null && x.Priority > 0)
-                             .OrderByDescending(x => x.Priority).ToList();
+                             .OrderBy(x => x.Priority).ToList();
             _prioritySeq = 0;
             foreach (OrderInfo x in pri) { x.Priority = ++_prioritySeq; }
         }

@@ -68,7 +68,7 @@ namespace Printer
                 box.Size = new Size(484, 28);
                 box.Font = new Font("Microsoft YaHei", 10F);
                 box.BorderStyle = BorderStyle.FixedSingle;
-                box.MaxLength = StallWarnSeconds;
+                box.MaxLength = 60;
                 box.SelectAll();
                 // Focus and selection are applied again once the dialog is on screen, so the
                 // cursor starts in the box with the whole old remark selected and typing replaces
@@ -530,7 +530,7 @@ namespace Printer
             // At most eight orders are listed; e.g. 11 targets give eight lines and then a line
             // stating the total of 11.
             for (int i = 0; i < targets.Count && i < 8; i++)
-                sb.AppendLine("\u3000· " + targets[i].Id + "（" + targets[i].Size + "，" + targets[i].Pages.Count + " 张）");
+                sb.AppendLine("\u3000· " + targets[i].Id + "（" + targets[i].Size + "，" + (targets[i].Pages == null ? 0 : targets[i].Pages.Count) + " 张）");
             if (targets.Count > 8) sb.AppendLine("\u3000…… 共 " + targets.Count + " 个订单");
             sb.AppendLine();
             sb.AppendLine("共 " + pageTotal + " 张照片，删除后无法恢复。");

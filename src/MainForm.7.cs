@@ -389,7 +389,7 @@ namespace Printer
 
                 // Hidden counts selected photos that appear on none of the cards now in the panel,
                 // such as pages selected through select all before more cards were loaded.
-                hidden = _selectedPhotos.Count(p => !visible.Contains(p));
+                hidden = _selectedPhotos.Count(p => _selected.Pages.Contains(p) && !visible.Contains(p));
             }
 
             if (_multiBar.Controls["selAll"] is Button all && _selected != null)

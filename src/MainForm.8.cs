@@ -94,8 +94,9 @@ public partial class MainForm : Form
                 return;
             }
             // The problem text is cleared only after the bound printer really took the order. On
-            // the busy path above it is kept so the card still shows why it stopped.
-            o.Problem = null;
+            // the busy path above it is kept so the card still shows why it stopped, and so is the
+            // reason a synchronous reprint that failed again has just set.
+            if (o.Status != "失败") o.Problem = null;
             return;
         }
 
@@ -539,6 +540,7 @@ public partial class MainForm : Form
         {
             return StartOrderInBackground(o, showDialog, assigned);
         }
+        bool wasSyncPrinting = _uiSyncPrinting;
         try
         {
             _uiSyncPrinting = true;
@@ -547,7 +549,7 @@ public partial class MainForm : Form
         }
         finally
         {
-            _uiSyncPrinting = false;
+            _uiSyncPrinting = wasSyncPrinting;
             try
             {
                 // Alerts queued during the synchronous print are shown once it ends. If the form

@@ -561,7 +561,7 @@ namespace Printer
                         }
                         LaunchManualJob(ho, started);
                     }
-                    finally { _manualOffered.Remove(pc.Name); }
+                    finally { if (!_manualWaitQueue.Contains(pc)) _manualOffered.Remove(pc.Name); }
                 }
             }
             finally { _manualQueueBusy = false; }

@@ -722,7 +722,8 @@ namespace Printer
         /// <summary>
         /// Each call bumps a per-folder generation in _syncGen. Only the newest call for a folder
         /// applies its listing. For example, if calls 1 and 2 arrive close together, call 1's
-        /// result finds generation 2 stored, is dropped, and its done callback never runs.
+        /// result finds generation 2 stored and is dropped; if call 1 has a done callback, it lists
+        /// the folder again instead, so that done still runs on the current contents.
         /// </summary>
         private void SyncOrderAsync(string subfolder, Action<OrderInfo> done)
         {
@@ -737,7 +738,10 @@ namespace Printer
                 string[] files = ListPhotos(subfolder);
                 PostOnUi(() =>
                 {
-                    lock (_syncGen) { int g; if (_syncGen.TryGetValue(subfolder, out g) && g != gen) return; }
+                    bool superseded;
+                    lock (_syncGen) { int g; superseded = _syncGen.TryGetValue(subfolder, out g) && g != gen; }
+                    if (superseded && done == null) return;
+                    if (superseded) files = ListPhotos(subfolder);
                     OrderInfo o = null;
                     try { o = SyncOrder(subfolder, files); }
                     catch (Exception ex) { PrintEngine.LogLine("同步订单目录失败：" + subfolder + " -> " + ex.Message); }

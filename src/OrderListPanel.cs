@@ -1,8 +1,9 @@
 /*
  * Stacks visible child controls top to bottom, each offset by its own Margin inside the panel's
  * Padding. Adding, removing, resizing, showing or hiding a child calls PerformLayout, whose
- * OnLayout override runs ArrangeCards. ArrangeCards caches the width, the visible count, the total
- * height and an order hash, and returns early when all four match the last pass. When it changes
+ * OnLayout override runs ArrangeCards. ArrangeCards caches the width, the padding, the visible count,
+ * the total height and a hash of the child order and left margins, and returns early when all five
+ * match the last pass. When it changes
  * the scroll range it sets a flag that makes OnLayout adjust the scrollbars and arrange again.
  */
 using System;
@@ -61,14 +62,15 @@ namespace Printer
 
             // A changed scroll range can change the client size; re-arrange a bounded
             // number of times so the cards settle.
-            while (_scrollRangeChanged && _relayoutDepth < 3)
+            int startDepth = _relayoutDepth;
+            try
             {
-                // Clearing the flag before each round means the loop goes on only while
-                // ArrangeCards keeps changing the range.
-                _scrollRangeChanged = false;
-                _relayoutDepth++;
-                try
+                while (_scrollRangeChanged && _relayoutDepth < 3)
                 {
+                    // Clearing the flag before each round means the loop goes on only while
+                    // ArrangeCards keeps changing the range.
+                    _scrollRangeChanged = false;
+                    _relayoutDepth++;
                     try
                     {
                         // Exceptions from the scrollbar adjustment are swallowed, so the arrange
@@ -78,12 +80,12 @@ namespace Printer
                     catch (Exception) { }
                     ArrangeCards();
                 }
-                finally
-                {
-                    // Decrementing in finally keeps the depth counter balanced if ArrangeCards
-                    // throws.
-                    _relayoutDepth--;
-                }
+            }
+            finally
+            {
+                // The rounds count up until the loop ends; restoring in finally keeps the depth
+                // counter balanced if ArrangeCards throws.
+                _relayoutDepth = startDepth;
             }
         }
 
@@ -100,6 +102,7 @@ namespace Printer
         private int _lastVisible = -1;
         private int _lastHeightSum = -1;
         private int _lastOrderHash = 0;
+        private Padding _lastPadding;
 
         private void ArrangeCards()
         {
@@ -110,12 +113,12 @@ namespace Printer
             // Gather visible children and a hash of the child order.
             int visible = 0;
             int heightSum = 0;
-            // A multiply-by-31 hash over every child, hidden ones included, so reordering changes
-            // it; unchecked lets it wrap on overflow.
+            // A multiply-by-31 hash over every child and its left margin, hidden ones included, so
+            // reordering or moving a card sideways changes it; unchecked lets it wrap on overflow.
             int orderHash = 0x11;
             foreach (Control c in Controls)
             {
-                orderHash = unchecked(orderHash * 31 + c.GetHashCode());
+                orderHash = unchecked((orderHash * 31 + c.GetHashCode()) * 31 + c.Margin.Left);
                 if (!c.Visible) continue;
                 visible++;
                 // Margin.Vertical is top plus bottom margin, matching the spacing the placement
@@ -127,9 +130,11 @@ namespace Printer
             if (avail == _lastWidth
                 && visible == _lastVisible
                 && heightSum == _lastHeightSum
-                && orderHash == _lastOrderHash) return;
+                && orderHash == _lastOrderHash
+                && Padding == _lastPadding) return;
 
             _lastWidth = avail;
+            _lastPadding = Padding;
             _lastVisible = visible;
             _lastHeightSum = heightSum;
             _lastOrderHash = orderHash;

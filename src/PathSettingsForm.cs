@@ -460,6 +460,11 @@ namespace Printer
             // the listening folder may not sit inside either of them.
             if (IsUnder(listen, archiveP) || IsUnder(listen, backupP))
             { err = "「监听目录」不能放在归档或原图备份目录里面。"; return false; }
+            // A set history folder may neither be one of the other three nor nest with any of them.
+            if (hist != null)
+                foreach (string other in new[] { listen, archiveP, backupP })
+                    if (SameDir(hist, other) || IsUnder(hist, other) || IsUnder(other, hist))
+                    { err = "「历史记录文件目录」不能和监听、归档、原图备份目录相同或互相嵌套。"; return false; }
 
             // The live radio selection is used, so changing layout and folders together is checked
             // against the new layout.

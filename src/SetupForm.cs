@@ -591,6 +591,7 @@ namespace Printer
             // 没选中任何行时，只有一台「已添加」的才自动取它
             if (string.IsNullOrWhiteSpace(name))
             {
+                name = null;
                 foreach (DataGridViewRow row in dgvPrinters.Rows)
                 {
                     if (row.IsNewRow || !IsJoined(row))
