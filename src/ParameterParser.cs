@@ -8,8 +8,8 @@ namespace Printer
         Dictionary<string, Action<string>> actions = new Dictionary<string, Action<string>>();
         public void Add(string command, Action<string> action)
         {
-            // Keys are stored lower-cased, but Run looks them up as given, so a switch only
-            // matches when typed in lower case.
+            // Keys are stored lower-cased, and Run looks them up lower-cased, so a switch matches
+            // in any case.
             actions.Add(command.ToLower(), action);
         }
         public void Run(string[] args)
@@ -17,11 +17,11 @@ namespace Printer
             int i = 0;
             foreach (var item in args)
             {
-                if (actions.ContainsKey(item))
+                if (actions.ContainsKey(item.ToLower()))
                 {
                     // The handler receives the next argument; a matching switch in last position
-                    // has none and indexing past the end throws.
-                    actions[item](args[i + 1]);
+                    // has none and receives null.
+                    actions[item.ToLower()](i + 1 < args.Length ? args[i + 1] : null);
                 }
                 i++;
             }

@@ -69,8 +69,10 @@ namespace Printer
         public Bitmap ByteArrayToImage(byte[] byteArrayIn)
         {
             using (var ms = new MemoryStream(byteArrayIn))
+            using (var image = new Bitmap(ms))
             {
-                return new Bitmap(ms);
+                // A copy, so the bitmap no longer needs the stream once it is closed.
+                return new Bitmap(image);
             }
         }
 
@@ -115,9 +117,9 @@ namespace Printer
 
                             g_m.FillRectangle(brush,new RectangleF(0,0, boundingBoxDimensions, heightBoundingBox));  // clear the image
 
-                            g_m.DrawImage(bitmap_, ((int)boundingBoxDimensions - new_width) / 2, ((int)heightBoundingBox - new_height) / 2,
-                                new_width, new_height);
+                            g_m.DrawImage(bitmap_, 0, 0, new_width, new_height);
                             g_m.Dispose();
+                            brush.Dispose();
 
 
                             // The scaled logo goes through a file before it is drawn. folder_path
@@ -149,22 +151,22 @@ namespace Printer
                     }
                     else
                     {
-                        // Any value other than "1" is treated as a purchase. The field is replaced
-                        // by the title text, so a later print of the same object takes the
-                        // purchase branch.
+                        // Any value other than "1" is treated as a purchase. The title text goes
+                        // to tr_title, so the field keeps its value for a later print.
+                        string tr_title;
                         if (json_b.tr_type == "1")
                         {
-                            json_b.tr_type = "فاتورة بيع";
+                            tr_title = "فاتورة بيع";
                         }
                         else
                         {
-                            json_b.tr_type = "فاتورة شراء";
+                            tr_title = "فاتورة شراء";
                         }
                       
                         // normal bill
                         y += DrawTextColumns(g, y,
 
-                                          new TextColumn(json_b.tr_type, relativeWidth: 1.0f, alignment: StringAlignment.Center, fnt_h)
+                                          new TextColumn(tr_title, relativeWidth: 1.0f, alignment: StringAlignment.Center, fnt_h)
                                           );
                        
                         // row space
@@ -295,11 +297,11 @@ namespace Printer
                 }
                
                 // The net row is shown when the total and amount strings differ, and it prints the
-                // total value.
+                // amount.
                 if (json_b.total.ToString() != json_b.amount.ToString())
                 {
                     y += DrawTextColumns(g, y,
-                        new TextColumn(json_b.total.ToString(), relativeWidth: 0.7f, alignment: StringAlignment.Far, fnt_s),
+                        new TextColumn(json_b.amount.ToString(), relativeWidth: 0.7f, alignment: StringAlignment.Far, fnt_s),
                         new TextColumn(" :الصافي ", relativeWidth: 0.3f, alignment: StringAlignment.Far, fnt_h));
                 }
               
@@ -341,9 +343,9 @@ namespace Printer
 
                     g_m.FillRectangle(brush, new RectangleF(0, 0, boundingBoxDimensions, heightBoundingBox));  // clear the image
 
-                    g_m.DrawImage(bitmap_, ((int)boundingBoxDimensions - new_width) / 2, ((int)heightBoundingBox - new_height) / 2,
-                        new_width, new_height);
+                    g_m.DrawImage(bitmap_, 0, 0, new_width, new_height);
                     g_m.Dispose();
+                    brush.Dispose();
 
 
                     bmp.Save(qr_path.Replace(".png","_.png"));
@@ -394,6 +396,9 @@ namespace Printer
             cell_w = ((cell_w) / 2.539993f) * 10;
             cell_h = ((cell_h) / 2.539993f) * 10;
             cell_padding = ((cell_padding) / 2.539993f) * 10;
+            // The page handler sets millimetres; the cells are placed in the printer's own unit,
+            // hundredths of an inch, like page_width.
+            g.PageUnit = GraphicsUnit.Display;
             float y = cell_padding;
             float x = cell_padding;
             if (!qr_path.Equals("0"))
@@ -413,28 +418,28 @@ namespace Printer
 
                 g_m.FillRectangle(brush, new RectangleF(0, 0, boundingBoxDimensionsw, heightBoundingBoxh));  // clear the image
 
-                g_m.DrawImage(bitmap_, ((int)boundingBoxDimensionsw - width) / 2, ((int)heightBoundingBoxh - height) / 2,
-                    width, height);
+                g_m.DrawImage(bitmap_, 0, 0, width, height);
                 g_m.Dispose();
+                brush.Dispose();
 
 
                 bmp.Save(qr_path.Replace(".png", "_.png"));
                 bmp.Dispose();
                 bitmap_.Dispose();
-                // cells_cnt sets how many copies are drawn.
+                // cells_cnt sets how many copies are drawn, each_row how many go in a row.
                 for (int i = 0; i < cells_cnt; i++) {
-                    y=DrawQR_code_(g, x, y, qr_path.Replace(".png", "_.png"));
-                    x = boundingBoxDimensionsw + cell_padding;
-                    if ((i >=  cells_cnt) && (i % cells_cnt == 0))
+                    DrawQR_code_(g, x, y, qr_path.Replace(".png", "_.png"));
+                    x += boundingBoxDimensionsw + cell_padding;
+                    if ((i + 1) % each_row == 0)
                     {
                         x = (cell_padding);
-                        y = y + cell_padding;
+                        y = y + heightBoundingBoxh + cell_padding;
                     }
                     // A cell that would start past page_width moves to the start of the next row.
                     if ( x> PrintBase.page_width)
                     {
                         x = (cell_padding);
-                       y = y + cell_padding;
+                       y = y + heightBoundingBoxh + cell_padding;
                     }
                 }
                 
