@@ -28,7 +28,7 @@ namespace Printer
             width = (float)pd.DefaultPageSettings.PrintableArea.Width * 2.539993f / 10;
             page_width = (int)pd.DefaultPageSettings.PrintableArea.Width;
            
-            // Print failures are only written to the console, so the caller never sees them.
+            // Print failures are written to the console and passed on to the caller.
             try
             {
                 pd.Print();
@@ -36,6 +36,11 @@ namespace Printer
             catch (Exception ex)
             {
                 Console.WriteLine(ex.Message);
+                throw;
+            }
+            finally
+            {
+                pd.Dispose();
             }
         }
         private void PrintPage(object sender, PrintPageEventArgs e)
@@ -59,13 +64,14 @@ namespace Printer
             foreach (TextColumn textColumn in textColumns)
             {
                 using (Font font = new Font(FontFamily.GenericSansSerif, textColumn.FontSize, FontStyle.Regular))
+                using (StringFormat format = new StringFormat { Alignment = textColumn.Alignment })
                 {
                     SizeF size= g.MeasureString(textColumn.Text, font, new SizeF(width * textColumn.RelativeWidth, 0));
                     if (fontHeight < size.Height) fontHeight = size.Height;
                     g.DrawString(textColumn.Text, 
                         font, Brushes.Black, 
                         new RectangleF(x, y, width * textColumn.RelativeWidth, size.Height), 
-                        new StringFormat { Alignment = textColumn.Alignment });
+                        format);
                     x += width * textColumn.RelativeWidth;
                 }
             }
@@ -98,8 +104,10 @@ namespace Printer
         /// </summary>
         protected float Draw_line(Graphics g, float y)
         {
-            Pen pen = new Pen(Color.Black, 0.25f);
-            g.DrawLine(pen, 0, y, width, y);
+            using (Pen pen = new Pen(Color.Black, 0.25f))
+            {
+                g.DrawLine(pen, 0, y, width, y);
+            }
             return y;
         }
     }

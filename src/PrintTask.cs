@@ -9,13 +9,15 @@ namespace Printer
         public PrintDocument PrintDoc { get; private set; }
 
         /// <summary>
-        /// The bitmap stays open for the document's lifetime because each page event draws from it.
+        /// The bitmap stays open for the document's lifetime because each page event draws from it;
+        /// Fire disposes the document, and with it the bitmap, once printed.
         /// </summary>
         public PrintTask(string imgPath, string printerName, Margins margins = null)
         {
             var image = new System.Drawing.Bitmap(imgPath);
 
             PrintDoc = new PrintDocument();
+            PrintDoc.Disposed += (sender, e) => image.Dispose();
             // Captured before the printer name is set, so this is the default printer's paper
             // size.
             var size = PrintDoc.DefaultPageSettings.PaperSize;
@@ -76,8 +78,8 @@ namespace Printer
         {
             PrintDoc.QueryPageSettings += (sender, e) =>
             {
-                // Forces a single copy for every page regardless of earlier settings.
-                PrintDoc.PrinterSettings.Copies = 1;
+                // Sets the copy count given to Fire for every page.
+                PrintDoc.PrinterSettings.Copies = (short)count;
             };
             int success = 0;
             PrintDoc.BeginPrint += (sender, e) =>
@@ -92,7 +94,14 @@ namespace Printer
                     onSuccessPrint?.Invoke(success);
                 }
             };
-            PrintDoc.Print();
+            try
+            {
+                PrintDoc.Print();
+            }
+            finally
+            {
+                PrintDoc.Dispose();
+            }
             return false;
         }
     }
