@@ -76,6 +76,12 @@ namespace Printer
             /// touched clean buckets first.
             /// </summary>
             public DateTime Touched = DateTime.Now;
+            /// <summary>
+            /// Set when the day file exists but could not be read; the bucket then holds only what
+            /// was added since, and RereadLocked merges the file in before the bucket is used again
+            /// or written.
+            /// </summary>
+            public bool Unread;
 
             public DayBucket()
             {
@@ -178,8 +184,11 @@ namespace Printer
             lock (_lock)
             {
                 // Effective folders are compared case-insensitively, as Windows paths; configuring
-                // the same folder again leaves the cache and debounce state untouched.
+                // the same folder again keeps the cache.
                 string oldDir = CurrentFolder;
+                // Changes held back by the debounce are written to the old folder first (also when it
+                // stays), so the copy below takes them along.
+                foreach (var b in _days.Values.Where(x => x.Dirty).ToList()) SaveDayLocked(b, true);
                 _folder = d;
                 string newDir = CurrentFolder;
                 if (!string.Equals(oldDir, newDir, StringComparison.OrdinalIgnoreCase))
@@ -325,13 +334,13 @@ namespace Printer
         }
 
         /// <summary>
-        /// 读某一天文件里的记录（即一个桶）。文件不存在返回空桶；
-        /// 文件损坏或读不到也返回空桶。
+        /// 读某一天文件里的记录（即一个桶）。文件不存在或损坏返回空桶；
+        /// 文件在但这会儿读不到（被锁、没权限）返回 null。
         /// </summary>
         static List<PrintHistoryRecord> LoadDayFileLocked(DateTime day)
         {
-            // A missing, unreadable or malformed file yields an empty list; every exception is
-            // swallowed.
+            // A missing or malformed file yields an empty list; a file that cannot be opened or read
+            // yields null, so it is not taken for an empty day.
             var list = new List<PrintHistoryRecord>();
             try
             {
@@ -346,6 +355,8 @@ namespace Printer
                     if (obj != null && obj.Records != null) list.AddRange(obj.Records.Where(r => r != null));
                 }
             }
+            catch (IOException) { return null; }
+            catch (UnauthorizedAccessException) { return null; }
             catch { }
             return list;
         }
@@ -364,15 +375,30 @@ namespace Printer
             if (_days.TryGetValue(day, out b))
             {
                 b.Touched = DateTime.Now;
+                if (b.Unread) RereadLocked(b);
                 return b;
             }
             if (!create) return null;
-            // A new bucket starts with whatever the day file holds; it is clean and touched now,
-            // so the trim below drops it last.
-            b = new DayBucket { Day = day, Records = LoadDayFileLocked(day), Touched = DateTime.Now };
+            // A new bucket starts with whatever the day file holds, or empty and marked Unread when
+            // the file cannot be read; it is clean and touched now, so the trim below drops it last.
+            var recs = LoadDayFileLocked(day);
+            b = new DayBucket { Day = day, Records = recs ?? new List<PrintHistoryRecord>(), Unread = recs == null, Touched = DateTime.Now };
             _days[day] = b;
             TrimCacheLocked();
             return b;
+        }
+
+        /// <summary>
+        /// 之前没读成文件的那一天再读一次：读到了就把文件里的记录并进来（同一 Id 以内存里的为准），
+        /// 还读不了就不动。
+        /// </summary>
+        static void RereadLocked(DayBucket b)
+        {
+            var disk = LoadDayFileLocked(b.Day);
+            if (disk == null) return;
+            b.Records = b.Records.Concat(disk.Where(r => !b.Records.Any(x => x != null && string.Equals(x.Id, r.Id, StringComparison.Ordinal))))
+                .OrderByDescending(r => r.StartTime).ToList();
+            b.Unread = false;
         }
 
         /// <summary>
@@ -406,6 +432,10 @@ namespace Printer
             // bucket still dirty. Its change is written by the next save of that bucket once 2 s
             // have passed, or by any forced save.
             if (!force && (DateTime.Now - _lastSave).TotalMilliseconds < SaveIntervalMs) return;
+            // A day whose file could not be read is merged with the file first; while the file still
+            // cannot be read it is left alone and the bucket stays dirty.
+            if (b.Unread) RereadLocked(b);
+            if (b.Unread) return;
             bool saved = false;
             try
             {
@@ -846,7 +876,8 @@ namespace Printer
         }
 
         /// <summary>
-        /// 按开始时间区间查记录（最新优先），orderKeyword 非空时再按订单号过滤（不区分大小写）。
+        /// 按时间区间查记录（最新优先）：开始不晚于 to，结束（没结束的看开始）不早于 from；
+        /// orderKeyword 非空时再按订单号过滤（不区分大小写）。
         /// 打印统计页「查明细」用这个 —— 只读覆盖区间的那几天日期文件，不全载内存。
         /// </summary>
         public static List<PrintHistoryRecord> QueryRange(DateTime from, DateTime to, string orderKeyword, int limit)
@@ -862,9 +893,9 @@ namespace Printer
                 EnsureFolderReadyLocked();
                 // 从 from 的前一天起读（可能跨午夜），避免漏掉记录。
                 DateTime lo = from.Date.AddDays(-1);
-                // Days after to's date are never read, and the day before from is read too. Inside
-                // the loop only the upper bound and the order keyword are checked, so records from
-                // these days that start before from are also returned.
+                // Days after to's date are never read, and the day before from is read too, so a
+                // record that started before from but ended inside the range is returned; one that
+                // ended (or, still open, started) before from is not.
                 var days = KnownDaysLocked().Where(d => d >= lo && d <= to.Date).ToList();
                 string kw = (orderKeyword ?? "").Trim();
                 var all = new List<PrintHistoryRecord>();
@@ -875,6 +906,7 @@ namespace Printer
                     {
                         if (r == null) continue;
                         if (r.StartTime > to) continue; // 这一天里排在区间之后的不要（桶内部是倒序的，但保险起见仍逐条判断）
+                        if ((r.EndTime > r.StartTime ? r.EndTime : r.StartTime) < from) continue; // 在 from 之前就结束了的不要
                         // Unlike Query, the keyword is matched against OrderId only.
                         if (kw.Length > 0 && !Hit(r.OrderId, kw)) continue;
                         all.Add(r);

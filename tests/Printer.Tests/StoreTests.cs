@@ -173,11 +173,15 @@ namespace Printer.Tests
         public void AHistoryRecordIsOnDiskFromItsStartAndItsEndIsFinal()
         {
             string dir = TestEnv.NewDir("hist");
+            WriteDay(dir, DateTime.Today, Rec("ST-EARLY", DateTime.Today));
             InHistory(dir, () =>
             {
                 var o = Order(dir, "5寸=ST11", "就绪", "就绪");
-                string id = PrintHistoryStore.Begin(o, "Photo-A", "", 2);
+                string id;
+                using (File.Open(PrintHistoryStore.PathFor(DateTime.Today), FileMode.Open, FileAccess.Read, FileShare.None))
+                    id = PrintHistoryStore.Begin(o, "Photo-A", "", 2);              // 当天的文件这会儿被锁着，读不了
                 string id2 = PrintHistoryStore.Begin(o, "Photo-B", "二号机", 1);    // 紧接着的一条也不等防抖
+                Assert.Contains(OnDisk(DateTime.Today), x => x.OrderId == "ST-EARLY");   // 没读到的早先记录没被盖掉
                 var r = OnDisk(DateTime.Today).Single(x => x.Id == id);            // 崩溃后 CloseAbandoned 才找得到
                 Assert.Equal(("打印中", "Photo-A", 2), (r.Status, r.MachineName, r.OrderTotalPages));
                 Assert.Equal("二号机", OnDisk(DateTime.Today).Single(x => x.Id == id2).MachineName);
@@ -261,6 +265,7 @@ namespace Printer.Tests
                 Assert.Equal(("已中断", y.AddMinutes(7), "程序异常退出，本次打印未正常收尾"), (r["ST-A1"].Status, r["ST-A1"].EndTime, r["ST-A1"].Problem));
                 Assert.Equal(("已中断", "卡纸"), (r["ST-A2"].Status, r["ST-A2"].Problem));
                 Assert.Equal("打印中", OnDisk(old).Single().Status);                  // 一周以前的不动
+                Assert.Equal(new[] { "ST-A1" }, PrintHistoryStore.QueryRange(y.AddMinutes(5), DateTime.Now, "ST-A", 0).Select(x => x.OrderId));   // 区间开始前就结束的不算
             });
         }
 
