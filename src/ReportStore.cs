@@ -4,8 +4,8 @@
  * for the same order into the existing record and moves it into today's file. Query scans the day
  * files in a range, filters them and keeps the newest row per order. QueryForWeb adds rows from
  * the local print history, and Facets builds the filter choices from them. Writes go only to the
- * cache and a dirty set, which an 800 ms timer saves to disk; Configure switches folders and drops
- * the cache.
+ * cache and a dirty set, which an 800 ms timer saves to disk; Configure saves that set, switches
+ * folders and drops the cache.
  */
 using System;
 using System.Collections.Generic;
@@ -34,6 +34,11 @@ namespace Printer
         /// Day keys whose cached file changed since its last save; FlushDirty drains it.
         /// </summary>
         private static readonly HashSet<string> _dirty = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>
+        /// Day keys whose file exists but could not be read; their cached file holds only what was
+        /// added since, so LoadLocked reads the file again and merges it before it is used or saved.
+        /// </summary>
+        private static readonly HashSet<string> _unread = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         /// <summary>
         /// Created on the first MarkDirty and then fires every 800 ms for the life of the process.
         /// </summary>
@@ -110,6 +115,9 @@ namespace Printer
             }
             lock (_lock)
             {
+                // Changes the timer has not saved yet are written to the old folder first, so the
+                // copy below takes them along.
+                FlushDirty();
                 string oldDir = RootDir;
                 _folder = normalized;
                 string newDir = RootDir;
@@ -124,6 +132,7 @@ namespace Printer
                 // serving days loaded from the old one.
                 _cache.Clear();
                 _dirty.Clear();
+                _unread.Clear();
                 _facetAt = DateTime.MinValue;
             }
             return warning;
@@ -363,6 +372,10 @@ namespace Printer
                     ReportStoreFile file;
                     // A key no longer cached, for example after Prune, is dropped without saving.
                     if (!_cache.TryGetValue(key, out file) || file == null) { _dirty.Remove(key); continue; }
+                    // A day whose file could not be read is read and merged first; while it still
+                    // cannot be read it stays dirty and its file is left alone.
+                    if (_unread.Contains(key)) file = LoadLocked(key);
+                    if (_unread.Contains(key)) continue;
                     try { SaveLocked(key, file); }
                     catch (Exception ex) { PrintEngine.LogLine("后台看板：写盘失败 " + key + " -> " + ex.Message); }
                     // The key is removed even after a failed save, so that day is written again
@@ -767,14 +780,15 @@ namespace Printer
         }
 
         /// <summary>
-        /// A missing or unreadable file gives an empty day that is cached like a loaded one, so it
-        /// is not read again until Configure clears the cache. A later save of that day writes only
-        /// what the cache holds.
+        /// A missing or malformed file gives an empty day that is cached like a loaded one, so it
+        /// is not read again until Configure clears the cache. A file that cannot be opened or read
+        /// gives an empty day marked in _unread, which is read again on the next call and then
+        /// merged with what was added since.
         /// </summary>
         private static ReportStoreFile LoadLocked(string key)
         {
             ReportStoreFile cached;
-            if (_cache.TryGetValue(key, out cached) && cached != null) return cached;
+            if (_cache.TryGetValue(key, out cached) && cached != null && !_unread.Contains(key)) return cached;
             var file = new ReportStoreFile();
             try
             {
@@ -792,10 +806,17 @@ namespace Printer
                         }
                     }
                 }
+                // 之前没读成：这期间加进来的记录（文件里还没有的）并到读到的后面
+                if (cached != null) file.Records.AddRange(cached.Records.Where(r => r != null && !file.Records.Any(x => x != null && string.Equals(x.Id, r.Id, StringComparison.Ordinal))));
+                _unread.Remove(key);
             }
             catch (Exception ex)
             {
                 PrintEngine.LogLine("后台看板：读取 " + key + ".xml 失败 -> " + ex.Message);
+                // A file that cannot be opened or read is tried again later; what was added meanwhile
+                // stays cached.
+                if (ex is IOException || ex is UnauthorizedAccessException) _unread.Add(key); else _unread.Remove(key);
+                if (cached != null) return cached;
             }
             _cache[key] = file;
             return file;

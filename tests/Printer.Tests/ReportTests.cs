@@ -1,4 +1,6 @@
 using System;
+using System.Globalization;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -49,6 +51,16 @@ namespace Printer.Tests
             Assert.Contains("\"status\":\"打印中\"", json);
             Assert.Contains("\"total\":2,\"printed\":1", json);
             Assert.StartsWith("{\"ok\":true,\"total\":0,", Get("/api/query?order=" + id + "&machine=C-3"));
+
+            // 刚收到、还没落盘就换了记录目录；新目录里当天的文件头一回读时正被锁着：哪条都不丢
+            ReportStore.Append(new ReportRecord { OrderId = id + "b" });
+            string moved = TestEnv.NewDir("report");
+            ReportStore.Configure(moved, false);
+            using (File.Open(Path.Combine(moved, DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + ".xml"), FileMode.Open, FileAccess.Read, FileShare.None))
+                ReportStore.Append(new ReportRecord { OrderId = id + "c" });
+            ReportStore.FlushNow();
+            json = Get("/api/query?order=" + id);
+            Assert.All(new[] { id, id + "b", id + "c" }, o2 => Assert.Contains("\"order\":\"" + o2 + "\"", json));
         }
 
         [Fact]
