@@ -46,7 +46,7 @@ namespace Printer
                 _running = true;
                 LastError = null;
                 _acceptThread = new Thread(AcceptLoop) { IsBackground = true, Name = "后台看板服务 " + port };
-                _acceptThread.Start();
+                _acceptThread.Start(_listener);
                 PrintEngine.LogLine("后台看板服务已启动：http://0.0.0.0:" + port + "/（本机访问 " + LocalUrl + "），数据目录 " + ReportStore.StoragePath);
                 return true;
             }
@@ -78,15 +78,17 @@ namespace Printer
             return "启动失败：" + ex.Message;
         }
 
-        static void AcceptLoop()
+        static void AcceptLoop(object state)
         {
-            while (_running)
+            // 每个线程只管启动它的那个监听；换端口重启后旧线程就退出
+            TcpListener listener = (TcpListener)state;
+            while (_running && _listener == listener)
             {
                 TcpClient client = null;
-                try { client = _listener.AcceptTcpClient(); }
+                try { client = listener.AcceptTcpClient(); }
                 catch
                 {
-                    if (!_running) break;
+                    if (!_running || _listener != listener) break;
                     Thread.Sleep(200);
                     continue;
                 }
