@@ -782,7 +782,9 @@ namespace Printer
         static string MakeRel(string full, string root)
         {
             if (string.IsNullOrEmpty(full)) return full;
-            if (!string.IsNullOrEmpty(root) && full.StartsWith(root, StringComparison.OrdinalIgnoreCase))
+            // Only a path inside root is made relative: "D:\in2\A1" is not under "D:\in".
+            if (!string.IsNullOrEmpty(root) && full.StartsWith(root, StringComparison.OrdinalIgnoreCase)
+                && (full.Length == root.Length || root.EndsWith("\\") || root.EndsWith("/") || full[root.Length] == '\\' || full[root.Length] == '/'))
                 return full.Substring(root.Length).TrimStart('\\', '/');
             return full;
         }
