@@ -64,6 +64,6 @@ namespace System.Speech.Synthesis
 
 namespace System.Speech.AudioFormat
 {
-    // MainForm.8.cs has `using System.Speech.AudioFormat;`, so the namespace must exist.
+    // MainForm.Dispatch.cs has `using System.Speech.AudioFormat;`, so the namespace must exist.
     public enum AudioChannel { Mono = 1, Stereo = 2 }
 }
