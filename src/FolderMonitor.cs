@@ -98,11 +98,11 @@ namespace Printer
         {
             try
             {
-                string sub = GetSizeSubfolder(path);
-                if (sub == null) return;
+                string folder = OrderFolderOf(path);
+                if (folder == null) return;
                 // One lock guards _activity, _dirty and _readyBacklog, because watcher callbacks
                 // and the timer run on different threads.
-                lock (_activity) { _activity[sub] = DateTime.Now; if (markDirty) _dirty.Add(sub); }
+                lock (_activity) { _activity[folder] = DateTime.Now; if (markDirty) _dirty.Add(folder); }
             }
             catch { }    // 漏掉的由 300 秒一次的兜底扫描补上
         }
@@ -120,7 +120,7 @@ namespace Printer
 
         /// <summary>path 的父目录是订单目录时返回父目录；否则 path 自己是订单目录时返回 path；
         /// 都不是返回 null。</summary>
-        string GetSizeSubfolder(string path)
+        string OrderFolderOf(string path)
         {
             if (string.IsNullOrEmpty(path)) return null;
             string parent = null;
