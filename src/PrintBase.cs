@@ -87,7 +87,7 @@ namespace Printer
         {
             Image image = Image.FromFile(bitmap_path);
             float image_height = image.Height;
-            g.DrawImage((Image)image, new Point((int)x, (int)y));
+            g.DrawImage(image, new Point((int)x, (int)y));
             image.Dispose();
             return image_height;
         }
@@ -95,7 +95,7 @@ namespace Printer
         {
             Image image = Image.FromFile(bitmap_path);
             float image_height = image.Height;
-            g.DrawImage((Image)image, new Point((int)x, (int)y));
+            g.DrawImage(image, new Point((int)x, (int)y));
             image.Dispose();
             return image_height;
         }

@@ -36,10 +36,8 @@ namespace Printer
                 // pixel-based extents used only for the fit ratios below.
                 float hmm = size.Width * 100 / image.HorizontalResolution;
                 float vmm = size.Height * 100 / image.VerticalResolution;
-                var p = hmm;
-                var width = p / e.PageBounds.Width;
-                p = vmm;
-                var height = p / e.PageBounds.Height;
+                var width = hmm / e.PageBounds.Width;
+                var height = vmm / e.PageBounds.Height;
 
 
                 // Shrink both sides by the larger ratio, keeping aspect, e.g. ratios 1.5 and 1.2

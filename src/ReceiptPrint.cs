@@ -57,7 +57,7 @@ namespace Printer
         private string get_line_char(string chr,Graphics g)
         {
             SizeF chr_size = g.MeasureString(chr, new Font(FontFamily.GenericSansSerif, fnt_s, FontStyle.Regular));
-            no_char = ((float)PrintBase.page_width) / chr_size.Width;
+            no_char = PrintBase.page_width / chr_size.Width;
             string ret_val = "";
             for (int i = 0; i< no_char/2; i++)
             {

@@ -14,7 +14,7 @@ namespace Printer
         public StringAlignment Alignment { get; set; }
         public float FontSize { get; set; }
         public TextColumn(string text, float relativeWidth = 1.0f, StringAlignment alignment = StringAlignment.Near
-            , float fontSize=(float)10)
+            , float fontSize=10)
         {
             // Every column built appends its text to error.txt, so each printed row writes to
             // disk.
