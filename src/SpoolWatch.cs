@@ -282,7 +282,7 @@ namespace Printer
             if (atTicks <= 0) return long.MaxValue;
             // There are 10,000 ticks per millisecond, so a gap of 25,000,000 ticks gives 2500 ms;
             // a negative gap after a clock change is clamped to 0.
-            long ms = (DateTime.UtcNow.Ticks - atTicks) / 10000;
+            long ms = (DateTime.UtcNow.Ticks - atTicks) / TimeSpan.TicksPerMillisecond;
             return ms < 0 ? 0 : ms;
         }
     }
