@@ -429,11 +429,11 @@ namespace Printer
             if (left < 0) left = 0;
             if (_pnlPhotoButtons.Left != left) _pnlPhotoButtons.Left = left;
             // 状态文字防长文本被右侧按钮栏挡住：按钮栏和状态文字处在同一高度时，
-            // 把状态文字的宽度收窄到按钮栏左边（留 PhotoBatchSize 余量），文字就会换行，不被按钮栏压住。
+            // 把状态文字的宽度收窄到按钮栏左边（留 10px 余量），文字就会换行，不被按钮栏压住。
             if (lblOrderStatus != null && _pnlPhotoButtons.Top < lblOrderStatus.Bottom)
             {
-                int allow = left - lblOrderStatus.Left - PhotoBatchSize;
-                if (allow < StallWarnSeconds) allow = StallWarnSeconds;
+                int allow = left - lblOrderStatus.Left - 10;
+                if (allow < 60) allow = 60;
                 if (lblOrderStatus.Width > allow) lblOrderStatus.Width = allow;
             }
         }
@@ -662,7 +662,7 @@ namespace Printer
                 if (unit.Multi) ReprintSheet(o, unit.Photos); else ReprintFailed(o, first);
             };
             // The skip button is shown only when the sheet has a failure.
-            var skipBtn = new Button { Name = "skip", Text = unit.Multi ? "跳过此纸" : "跳过", Location = new Point(66, 210 + thumbExtra + logExtra), Size = new Size(StallWarnSeconds, 24), BackColor = SkipColor, ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Font = CardFont8, Visible = anyFailed };
+            var skipBtn = new Button { Name = "skip", Text = unit.Multi ? "跳过此纸" : "跳过", Location = new Point(66, 210 + thumbExtra + logExtra), Size = new Size(60, 24), BackColor = SkipColor, ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Font = CardFont8, Visible = anyFailed };
             skipBtn.FlatAppearance.BorderSize = 0;
             skipBtn.Click += (s, e) => SkipPhotos(o, unit);
             if (_statusTip != null) _statusTip.SetToolTip(skipBtn, "这张照片不再打印：标记成「已跳过」，之后整单派单、补打失败都不会再打它，\r\n订单可以直接收尾（不会一直卡在「异常处理」）。\r\n点错了想恢复：点订单头的「还原订单」，整单回到可打印状态。");

@@ -711,7 +711,7 @@ namespace Printer
                     ForeColor = Gray,
                     BackColor = Color.Transparent,
                     Font = CardFont9,
-                    Margin = new Padding(2, PhotoBatchSize, 2, 2)
+                    Margin = new Padding(2, 10, 2, 2)
                 };
                 flpOrders.Controls.Add(_noResultLabel);
             }
