@@ -120,7 +120,6 @@ namespace Printer
                     status.ForeColor = StatusColor(text);
                 }
                 // 状态圆点颜色 + 暂停按钮可用性 + 蓝条颜色
-                Color amber = ColorTranslator.FromHtml("#f5a623");
                 // Every switch branch assigns all five values, which the compiler requires before
                 // they are read below.
                 Color dotColor, pauseColor, barColor;
@@ -132,25 +131,25 @@ namespace Printer
                         // A printing order with a pending cancel turns amber and gets a resume
                         // glyph, because its current sheet is still coming out before it stops.
                         bool cancel = PrintEngine.IsOrderCancelled(o);
-                        dotColor   = cancel ? amber : Blue;
-                        pauseColor = cancel ? amber : Blue;
-                        barColor   = cancel ? amber : Blue;
+                        dotColor   = cancel ? Orange : Blue;
+                        pauseColor = cancel ? Orange : Blue;
+                        barColor   = cancel ? Orange : Blue;
                         pauseText = cancel ? "▶" : "‖";
                         pauseEnabled = true;
                         break;
-                    case "已暂停": dotColor = pauseColor = barColor = amber; pauseText = "▶"; pauseEnabled = true; break;
+                    case "已暂停": dotColor = pauseColor = barColor = Orange; pauseText = "▶"; pauseEnabled = true; break;
                     case "已完成": dotColor = pauseColor = barColor = Green; pauseText = "✓"; pauseEnabled = false; break;
                     // A failed order keeps a red dot and bar, but its resume button is amber and
                     // stays enabled.
-                    case "失败":   dotColor = Red;   pauseColor = amber; barColor = Red;   pauseText = "▶"; pauseEnabled = true; break;
+                    case "失败":   dotColor = Red;   pauseColor = Orange; barColor = Red;   pauseText = "▶"; pauseEnabled = true; break;
                     default:
                         // Any other status is styled from the displayed status. "待处理" gives an
                         // amber dot and bar; anything else gives a blue dot on a track-coloured
                         // bar. The pause button is gray but still enabled.
                         bool waiting = DisplayStatus(o) == "待处理";
-                        dotColor   = waiting ? amber : Blue;
+                        dotColor   = waiting ? Orange : Blue;
                         pauseColor = Gray;
-                        barColor   = waiting ? amber : Track;
+                        barColor   = waiting ? Orange : Track;
                         pauseText = "‖"; pauseEnabled = true;
                         break;
                 }
@@ -165,7 +164,7 @@ namespace Printer
                 {
                     bool pr = o.Priority > 0;
                     prio.Text = pr ? "★" : "☆";
-                    prio.ForeColor = pr ? amber : Gray;
+                    prio.ForeColor = pr ? Orange : Gray;
                     if (_statusTip != null)
                         _statusTip.SetToolTip(prio, pr ? $"优先第 {PriorityRank(o)} 位（点一下取消优先）"
                             : "点一下设为优先：空闲打印机会先打它。后点的更优先（C > B > A）。");
@@ -179,7 +178,7 @@ namespace Printer
                     if (string.IsNullOrEmpty(o.PrinterName))
                     { printer.Text = "打印机：待分配"; printer.ForeColor = Gray; }
                     else if (o.Status == "打印中" && PrintEngine.IsOrderCancelled(o))
-                    { printer.Text = "● 暂停中：" + o.PrinterName + "（当前相纸出完即停）"; printer.ForeColor = amber; }
+                    { printer.Text = "● 暂停中：" + o.PrinterName + "（当前相纸出完即停）"; printer.ForeColor = Orange; }
                     else if (o.Status == "打印中")
                     { printer.Text = "● 正在打印：" + o.PrinterName; printer.ForeColor = Blue; }
                     else

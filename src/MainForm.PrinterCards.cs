@@ -88,7 +88,7 @@ namespace Printer
                 Point cur = Cursor.Position;
                 // Example: press at (100,200), cursor now at (103,202) gives 3+2=5, still a click;
                 // at (104,202) it gives 6 and the drag starts.
-                if (Math.Abs(cur.X - _dragDownScreen.X) + Math.Abs(cur.Y - _dragDownScreen.Y) < 6)
+                if (Math.Abs(cur.X - _dragDownScreen.X) + Math.Abs(cur.Y - _dragDownScreen.Y) < DragStartPx)
                     return;
                 _dragging = true;
                 _dragArmed = false;

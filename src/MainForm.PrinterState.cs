@@ -54,7 +54,7 @@ namespace Printer
                 // or have at least one known job.
                 tag.Text = _mopUp ? "打完本单" : "已停用";
                 tag.BackColor = _mopUp ? Color.FromArgb(255, 243, 224) : Color.FromArgb(240, 242, 246);
-                tag.ForeColor = _mopUp ? Color.FromArgb(245, 166, 35) : Gray;
+                tag.ForeColor = _mopUp ? Orange : Gray;
                 if (_statusTip != null)
                 {
                     // The "若干" text appears only when the printer is busy and the job count is
@@ -120,7 +120,7 @@ namespace Printer
                     // Uses the same orange as the mop-up and warning tags.
                     tag.Text = "暂停占用";
                     tag.BackColor = Color.FromArgb(255, 243, 224);
-                    tag.ForeColor = Color.FromArgb(245, 166, 35);
+                    tag.ForeColor = Orange;
                     if (_statusTip != null)
                     {
                         _statusTip.SetToolTip(tag, "有订单在这台机器上暂停，恢复前不分配其它订单。"
@@ -173,7 +173,7 @@ namespace Printer
                 // Appends the warning to "打印中" when busy, so the printer still reads as working.
                 tag.Text = _isBusyNow ? "打印中·" + _warn : _warn;
                 tag.BackColor = Color.FromArgb(255, 243, 224);
-                tag.ForeColor = Color.FromArgb(245, 166, 35);
+                tag.ForeColor = Orange;
                 if (_statusTip != null)
                 {
                     _statusTip.SetToolTip(tag, "打印机报「" + _warn + "」：照常继续出片，照片保持「打印中」，请及时更换耗材。"
@@ -206,7 +206,7 @@ namespace Printer
             {
                 tag.Text = "队列任务 " + queued;
                 tag.BackColor = Color.FromArgb(255, 243, 224);
-                tag.ForeColor = Color.FromArgb(245, 166, 35);
+                tag.ForeColor = Orange;
                 if (_statusTip != null)
                 {
                     _statusTip.SetToolTip(tag, "Windows 打印队列里有 " + queued + " 个作业"

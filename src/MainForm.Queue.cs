@@ -391,7 +391,7 @@ namespace Printer
             // while one changed 30 or more seconds ago is not. The change happens the next time
             // this is evaluated, with no event involved.
             return o != null && o.Status == "就绪" && !o.PendingLocked
-                && (DateTime.Now - o.LastChangedAt).TotalSeconds < 30;
+                && (DateTime.Now - o.LastChangedAt).TotalSeconds < PendingSeconds;
         }
 
         /// <summary>
@@ -428,7 +428,7 @@ namespace Printer
             // Otherwise the status bar explains why, and true tells the caller to skip the order.
             if (!IsRestoreLocked(o) && !IsPendingOrder(o)) { return false; }
             lblStatus.Text = "订单 [" + o.Id + "] 处于「待处理」，保护期内不参与派单；"
-                + "点详情区「照片打印」可立即打印，或等 " + 30 + " 秒后自动转入「等待中」。";
+                + "点详情区「照片打印」可立即打印，或等 " + PendingSeconds + " 秒后自动转入「等待中」。";
             return true;
         }
 
