@@ -33,33 +33,33 @@ namespace Printer
         {
             // The live state can be null when no snapshot exists for this printer; every use below
             // checks for null or relies on queued being positive.
-            PrinterLiveState _ls = LiveState(pc.Name);
+            PrinterLiveState live = LiveState(pc.Name);
             // 测试模式没有真实打印队列：作业数一律按 0 算，也不看机器报错。
             int queued = PrintEngine.TestMode
                 ? 0
-                : (_ls == null ? -1 : _ls.JobCount);
-            string liveError = (_ls == null || PrintEngine.TestMode) ? null : _ls.Error;
+                : (live == null ? -1 : live.JobCount);
+            string liveError = (live == null || PrintEngine.TestMode) ? null : live.Error;
             // 订单逻辑判定为「打印中」的机器也算忙，与调度侧同一套判定。
-            OrderInfo _owner = PrinterOwner(pc.Name);
+            OrderInfo owner = PrinterOwner(pc.Name);
             // Busy means either the worker flag in _busy or an owning order whose status is
             // printing, so a printer stays busy even before or after the flag is set.
-            bool _isBusyNow = IsBusy(pc.Name)
-                || (_owner != null && _owner.Status == "打印中");
+            bool busyNow = IsBusy(pc.Name)
+                || (owner != null && owner.Status == "打印中");
 
             if (!pc.Enabled)
             {
                 // 已停用但还在忙或队列里还有作业：显示「打完本单」。
-                bool _mopUp = _isBusyNow || queued > 0;
+                bool mopUp = busyNow || queued > 0;
                 // An unknown count (-1) alone does not count as mop-up; the printer must be busy
                 // or have at least one known job.
-                tag.Text = _mopUp ? "打完本单" : "已停用";
-                tag.BackColor = _mopUp ? Color.FromArgb(255, 243, 224) : Color.FromArgb(240, 242, 246);
-                tag.ForeColor = _mopUp ? Orange : Gray;
+                tag.Text = mopUp ? "打完本单" : "已停用";
+                tag.BackColor = mopUp ? Color.FromArgb(255, 243, 224) : Color.FromArgb(240, 242, 246);
+                tag.ForeColor = mopUp ? Orange : Gray;
                 if (_statusTip != null)
                 {
                     // The "若干" text appears only when the printer is busy and the job count is
                     // unknown.
-                    _statusTip.SetToolTip(tag, _mopUp
+                    _statusTip.SetToolTip(tag, mopUp
                         ? "已停用，但队列里还有 " + (queued < 0 ? "若干" : queued.ToString()) + " 个作业（含停用前开始的订单）："
                           + "这些会照常打完，之后不再接新订单。"
                         : "已停用，不再接收任何新订单。点下方按钮可切回「正常」。"
@@ -101,19 +101,19 @@ namespace Printer
             // 插队：有订单在这台机器上等着打完当前单后先出插队照片。
             if (_jumpBusy.Contains(pc.Name))
             {
-                tag.Text = _isBusyNow ? "打印中·有插队" : "插队等待";
+                tag.Text = busyNow ? "打印中·有插队" : "插队等待";
                 tag.BackColor = Color.FromArgb(233, 228, 251);
                 tag.ForeColor = SelPurple;
                 if (_statusTip != null)
                 {
-                    _statusTip.SetToolTip(tag, _isBusyNow
+                    _statusTip.SetToolTip(tag, busyNow
                         ? "本软件正在这台机器上打当前订单，用户又提交了插队补打：\r\n当前这一单收尾后立刻先出插队的照片，出完才继续打印队列里的其它订单。"
                         : "有订单在这台机器上插队补打：打完就轮到它，期间不接新的普通订单。");
                 }
                 return;
             }
             // 机器没在忙时：先看它是否被暂停订单或异常订单占着。
-            if (!_isBusyNow)
+            if (!busyNow)
             {
                 if (IsPrinterReserved(pc.Name))
                 {
@@ -129,17 +129,17 @@ namespace Printer
                     return;
                 }
                 // 异常订单绑定着这台机器：说明卡在哪里，以及怎么处理。
-                OrderInfo _pholder = ProblemHolder(pc.Name);
+                OrderInfo problemHolder = ProblemHolder(pc.Name);
                 // The tooltip names the failed order's Id and tells staff how to release the
                 // printer.
-                if (_pholder != null)
+                if (problemHolder != null)
                 {
                     tag.Text = "异常单占用";
                     tag.BackColor = Color.FromArgb(253, 234, 234);
                     tag.ForeColor = Red;
                     if (_statusTip != null)
                     {
-                        _statusTip.SetToolTip(tag, "订单 [" + _pholder.Id + "] 处于「异常处理」并绑定在这台机器上。"
+                        _statusTip.SetToolTip(tag, "订单 [" + problemHolder.Id + "] 处于「异常处理」并绑定在这台机器上。"
                             + "\r\n它需要人工确认后回到这台继续打印，处理完之前不会把机器分给其它订单。"
                             + (queued > 0 ? "\r\n中断前正在出的最后一张相纸还在队列里（剩 " + queued + " 个作业），会自然打完出纸。" : "")
                             + "\r\n点该订单卡片 ▶ 继续，或点「更换打印机」把它换到别的机器。");
@@ -149,17 +149,17 @@ namespace Printer
             }
             // 本软件正在打却没任何进展：打印线程无响应，
             // 提示可点标签强制复位（请求暂停、清残留作业、清标记；已打印张数不动，点 ▶ 可续打）。
-            string _stall = StalledPhase(pc.Name);
+            string stall = StalledPhase(pc.Name);
             // A stall phase matters only while busy; an idle printer with a leftover stall value
             // goes on to the later checks.
-            if (_isBusyNow && _stall != null)
+            if (busyNow && stall != null)
             {
                 tag.Text = "打印线程无响应";
                 tag.BackColor = Color.FromArgb(253, 234, 234);
                 tag.ForeColor = Red;
                 if (_statusTip != null)
                 {
-                    _statusTip.SetToolTip(tag, "本软件这单的打印线程已经很久没有进展，当前停在「" + _stall + "」。"
+                    _statusTip.SetToolTip(tag, "本软件这单的打印线程已经很久没有进展，当前停在「" + stall + "」。"
                         + "\r\n最常见原因：打印驱动 / Windows 打印服务（spooler）卡住了，卡的是【软件内部状态】，重启打印机 / 清队列都救不回来。"
                         + "\r\n点这个红色标签可【强制复位】：请求暂停本单、取消残留作业、清掉「正在打印」标记；已打印的张数不会丢，点订单卡片 ▶ 即可续打。"
                         + "\r\n复位前请确认队列已空、也不会再出纸。");
@@ -167,23 +167,23 @@ namespace Printer
                 return;
             }
             // 驱动报的耗材类告警：橙色提示，但不阻止继续打印。
-            string _warn = PrintEngine.TestMode ? null : LiveWarning(pc.Name);
-            if (!string.IsNullOrEmpty(_warn))
+            string warning = PrintEngine.TestMode ? null : LiveWarning(pc.Name);
+            if (!string.IsNullOrEmpty(warning))
             {
                 // Appends the warning to "打印中" when busy, so the printer still reads as working.
-                tag.Text = _isBusyNow ? "打印中·" + _warn : _warn;
+                tag.Text = busyNow ? "打印中·" + warning : warning;
                 tag.BackColor = Color.FromArgb(255, 243, 224);
                 tag.ForeColor = Orange;
                 if (_statusTip != null)
                 {
-                    _statusTip.SetToolTip(tag, "打印机报「" + _warn + "」：照常继续出片，照片保持「打印中」，请及时更换耗材。"
+                    _statusTip.SetToolTip(tag, "打印机报「" + warning + "」：照常继续出片，照片保持「打印中」，请及时更换耗材。"
                         + "\r\n（只是提醒，不会停止派单，也不会把照片标成打印失败。）");
                 }
                 return;
             }
             // The second condition catches a printer that is outputting paper without any job from
             // this program, for example the last page of a finished order.
-            if (_isBusyNow || (_ls != null && _ls.Printing))
+            if (busyNow || (live != null && live.Printing))
             {
                 // 本软件正在打印时，若 Windows 队列里还有多个作业，在提示里附上队列数。
                 tag.Text = PrintEngine.TestMode ? "测试·虚拟出片" : "正在打印";
@@ -192,15 +192,15 @@ namespace Printer
                 if (_statusTip != null)
                 {
                     // The queue count is shown only when it is greater than 1.
-                    _statusTip.SetToolTip(tag, _isBusyNow
+                    _statusTip.SetToolTip(tag, busyNow
                         ? ("本软件正在这台机器上打印"
                            + (queued > 1 ? "，Windows 队列里还有 " + queued + " 个作业。" : "。"))
                         : "打印机正在出纸（队列里已没有待打作业，可能是上一单的最后一页）。");
                 }
                 return;
             }
-            // Reached only when not busy and not printing; a positive queued also means _ls is
-            // non-null and test mode is off, so _ls.JobText below cannot be read from a null
+            // Reached only when not busy and not printing; a positive queued also means live is
+            // non-null and test mode is off, so live.JobText below cannot be read from a null
             // state.
             if (queued > 0)
             {
@@ -213,7 +213,7 @@ namespace Printer
                         + "（不是本软件当前订单，可能是其它程序/其它电脑派送的，也可能是已删除订单残留的）。"
                         + "等它们出完纸、队列归零后才会给这台机器派新单。"
                         + "\r\n【点这个标签】可以取消其中本软件提交的残留任务（外部任务不会动）。"
-                        + (string.IsNullOrEmpty(_ls.JobText) ? "" : "\r\n作业状态：" + _ls.JobText));
+                        + (string.IsNullOrEmpty(live.JobText) ? "" : "\r\n作业状态：" + live.JobText));
                 }
                 return;
             }
