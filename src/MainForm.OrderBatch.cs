@@ -272,7 +272,7 @@ namespace Printer
 
             Control dot = card.Controls["dot"];
             Control accent = card.Controls["accent"];
-            Control labelLbl = card.Controls["title"];
+            Control title = card.Controls["title"];
             if (batch)
             {
                 // 批量模式：小点变成勾选框（☑/☐），放大一点方便点；左侧条变蓝表示“选中”
@@ -286,7 +286,7 @@ namespace Printer
                 // In batch mode an unchecked card's accent strip uses Track whatever the order's
                 // status is.
                 if (accent != null) accent.BackColor = isChecked ? Blue : Track;
-                if (labelLbl != null) labelLbl.ForeColor = isChecked ? Blue : Dark;
+                if (title != null) title.ForeColor = isChecked ? Blue : Dark;
                 card.BackColor = isChecked ? PrintBg : Color.White;
             }
             else
@@ -301,20 +301,20 @@ namespace Printer
                     dot.Location = new Point(isSel ? 8 : 9, isSel ? 5 : 7);
                     dot.Text = "●";
                 }
-                if (labelLbl != null) labelLbl.ForeColor = Dark;
+                if (title != null) title.ForeColor = Dark;
                 card.BackColor = Color.White;
-                Color dot2;
+                Color dotColor;
                 Color accentColor;
                 // Dot and strip colours come from the status mapping in OrderCardStatusColors.
-                OrderCardStatusColors(o, out dot2, out accentColor);
-                if (dot != null) dot.ForeColor = dot2;
+                OrderCardStatusColors(o, out dotColor, out accentColor);
+                if (dot != null) dot.ForeColor = dotColor;
                 if (accent != null) accent.BackColor = accentColor;
                 // Selection styling is applied after the status colours, so it overrides the white
                 // background and dark title set above.
                 if (o == _selected)
                 {
                     card.BackColor = SelectedCardBg;
-                    if (labelLbl != null) labelLbl.ForeColor = Blue;
+                    if (title != null) title.ForeColor = Blue;
                 }
             }
         }
@@ -338,10 +338,10 @@ namespace Printer
             if (prev != null && !prev.IsDisposed)
             {
                 // 用卡片里存的 Tag 还原旧选中订单的状态色
-                OrderInfo oldO = prev.Tag as OrderInfo;
+                OrderInfo oldOrder = prev.Tag as OrderInfo;
                 // ApplyCardBatchVisual compares against the current _selected, so the old card now
                 // gets unselected styling.
-                if (oldO != null) ApplyCardBatchVisual(prev, oldO);
+                if (oldOrder != null) ApplyCardBatchVisual(prev, oldOrder);
                 prev.Invalidate();
             }
             _selCard = cur;

@@ -248,16 +248,16 @@ namespace Printer
             // The printed count is the shown total minus skipped sheets, never below 0: a total of
             // 10 with 3 skipped reports 7 printed.
             int doneCount = Math.Max(0, showTotal - skipTotal);
-            string st2 = DisplayStatusLive(o);
+            string statusText = DisplayStatusLive(o);
             // Optional segments appear only when they apply: the photo count when a sheet holds
             // more than one photo, failures and skips when non-zero, the problem text only in the
             // two exception states, and the printer once one is assigned.
-            lblOrderStatus.Text = $"状态：{st2}   |   尺寸：{o.Size}   |   共 {sheets} {unitName}" +
+            lblOrderStatus.Text = $"状态：{statusText}   |   尺寸：{o.Size}   |   共 {sheets} {unitName}" +
                 (per > 1 ? $"（{o.Pages.Count} 张照片）" : "") +
                 $"   |   已打印 {doneCount} {unitName}" +
                 (fails > 0 ? $"   |   失败 {fails} {unitName}" : "") +
                 (skipTotal > 0 ? $"   |   跳过 {skipTotal} {unitName}" : "") +
-                (((st2 == "异常处理" || st2 == "异常订单") && !string.IsNullOrEmpty(o.Problem)) ? "   |   异常：" + o.Problem : "") +
+                (((statusText == "异常处理" || statusText == "异常订单") && !string.IsNullOrEmpty(o.Problem)) ? "   |   异常：" + o.Problem : "") +
                 (string.IsNullOrEmpty(o.PrinterName) ? "" : "   |   打印机：" + o.PrinterName);
             if (_statusTip != null) _statusTip.SetToolTip(lblOrderStatus, lblOrderStatus.Text);
             UpdateOrderProgress(o);

@@ -126,23 +126,23 @@ namespace Printer
             foreach (Control c in flpPrinters.Controls)
             {
                 if (ReferenceEquals(c, card)) continue;      // 被拖的卡片不参与比较
-                bool isLast;
+                bool beforeCursor;
                 if (gridMode)
                 {
                     int midY = c.Top + c.Height / 2;
                     // Example: a card with Top 0, Height 100, Left 0, Width 200. A cursor at
                     // (150,40) is in its row and past X 100, so it counts. A cursor at (50,40)
                     // does not count. Any cursor below Y 50 counts whatever its X.
-                    isLast = mouse.Y > midY
+                    beforeCursor = mouse.Y > midY
                         || (mouse.Y >= c.Top && mouse.Y <= c.Bottom && mouse.X > c.Left + c.Width / 2);
                 }
                 else
                 {
                     // In single-row mode only the horizontal midline matters, so vertical position
                     // is ignored.
-                    isLast = mouse.X > c.Left + c.Width / 2;
+                    beforeCursor = mouse.X > c.Left + c.Width / 2;
                 }
-                if (isLast) targetPos++;
+                if (beforeCursor) targetPos++;
             }
 
             // The current child index; it is negative only if the card is not in the container.

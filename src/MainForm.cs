@@ -557,10 +557,10 @@ namespace Printer
             {
                 if (p == null)
                     continue;
-                string fixed36 = SizeProfiles.NormalizePrinterSize(p.SupportedSize);
-                if (!string.Equals(fixed36, p.SupportedSize ?? "", StringComparison.Ordinal))
+                string normalized = SizeProfiles.NormalizePrinterSize(p.SupportedSize);
+                if (!string.Equals(normalized, p.SupportedSize ?? "", StringComparison.Ordinal))
                 {
-                    p.SupportedSize = fixed36;
+                    p.SupportedSize = normalized;
                     dirty = true;
                 }
             }
