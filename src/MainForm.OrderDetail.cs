@@ -440,7 +440,7 @@ namespace Printer
         /// <summary>跳转目标页：有「打印中」的那一张单就返回它（页号）；
         /// 没有打印中却已经有打完的单：返回「下一张出纸单」（打印机空转时就是接下来要出
         /// 的那张）；完全没开始过：返回 -1。</summary>
-        static int FindPrintingCardIndex(List<MainForm.SheetUnit> units)
+        static int FindPrintingCardIndex(List<SheetUnit> units)
         {
             // Scans from the end, so the last printing unit wins. If none is printing, the result
             // is the unit after the last one with done photos, clamped to the last index. With 10
@@ -546,7 +546,7 @@ namespace Printer
 
         /// <summary>为一张「出纸单」创建卡片。单联订单一张卡对应一张照片；
         /// 多联订单一张卡对应一张相纸（一图一钮一日志）。</summary>
-        Panel CreatePhotoCard(MainForm.SheetUnit unit, OrderInfo o)
+        Panel CreatePhotoCard(SheetUnit unit, OrderInfo o)
         {
             PhotoPage first = unit.Photos.Count > 0 ? unit.Photos[0] : null;
             if (first == null) return null;
@@ -696,7 +696,7 @@ namespace Printer
 
         /// <summary>取本张出纸单上每张照片最近 2 条重打记录，
         /// 按「时间|打印机|结果」去重后按时间倒序排列。</summary>
-        List<ReprintLogRecord> ReprintLogsOf(OrderInfo o, MainForm.SheetUnit unit)
+        List<ReprintLogRecord> ReprintLogsOf(OrderInfo o, SheetUnit unit)
         {
             var result = new List<ReprintLogRecord>();
             if (o == null || unit == null || unit.Photos.Count == 0) return result;
@@ -713,7 +713,7 @@ namespace Printer
 
         /// <summary>卡片上显示的重打记录（最多 2 条，避免下方错位太长）：
         /// 每条只有「时间 机子缩写」两段。</summary>
-        string ReprintLogText(OrderInfo o, MainForm.SheetUnit unit)
+        string ReprintLogText(OrderInfo o, SheetUnit unit)
         {
             var recs = ReprintLogsOf(o, unit);
             // NoReprintText is returned as a marker: CreatePhotoCard compares the text with it to

@@ -200,10 +200,10 @@ namespace Printer
         {
             if (_cfg == null || flpPrinters == null) return;
             // A missing list is created so the append loop below always has something to iterate.
-            if (_cfg.Printers == null) _cfg.Printers = new System.Collections.Generic.List<PrinterConfig>();
+            if (_cfg.Printers == null) _cfg.Printers = new List<PrinterConfig>();
 
             // 按界面上的真实顺序重排（漏掉卡片对应的配置项保留在列表末尾，保证不静默丢数据）
-            var ordered = new System.Collections.Generic.List<PrinterConfig>();
+            var ordered = new List<PrinterConfig>();
             // Walks the container in visual order and finds each card's config by reference
             // through _printerCards; controls that are not printer cards add nothing.
             foreach (Control c in flpPrinters.Controls)

@@ -230,7 +230,7 @@ namespace Printer
                 // The mode prefix differs between test mode and real printing. Both forms are
                 // followed by the Windows user name and the listening folder.
                 return (PrintEngine.TestMode ? "TEST MODE（虚拟打印 · 不出纸） · " : "PRINTING · ")
-                    + System.Environment.UserName + " · " + _cfg.ListeningFolder;
+                    + Environment.UserName + " · " + _cfg.ListeningFolder;
             }
         }
 
@@ -404,8 +404,8 @@ namespace Printer
             if (o == null || !o.PendingLocked) { return false; }
             // DateTime.MinValue as the end time means locked with no expiry. Any other value keeps
             // the lock until local time passes it.
-            return o.PendingLockUntil == System.DateTime.MinValue
-                || System.DateTime.Now < o.PendingLockUntil;
+            return o.PendingLockUntil == DateTime.MinValue
+                || DateTime.Now < o.PendingLockUntil;
         }
 
         /// <summary>
