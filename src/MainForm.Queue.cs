@@ -94,8 +94,7 @@ namespace Printer
 
             // The worker receives this array and gen by value, so a later scan cannot change which
             // folders it walks or which generation it reports to.
-            string[] snapshot = dirs;
-            ThreadPool.QueueUserWorkItem(_ => ScanFoldersWorker(snapshot, gen));
+            ThreadPool.QueueUserWorkItem(_ => ScanFoldersWorker(dirs, gen));
         }
 
         /// <summary>后台线程扫描照片文件，分批 Post 回 UI 建卡。</summary>
