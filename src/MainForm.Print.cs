@@ -141,7 +141,7 @@ namespace Printer
             StartAutoPrint();
         }
 
-        // [优化 8] 按钮文字 + 颜色随状态切换
+        // 按钮文字 + 颜色随状态切换
         private void SetAutoPrintButton(bool running)
         {
             try
@@ -286,7 +286,7 @@ namespace Printer
             StartManualPrint();
         }
 
-        // [优化 8] 手动按钮的显示文字 + 颜色随状态切换（仅改「手动打印 / 停止手动」主按钮）
+        // 手动按钮的显示文字 + 颜色随状态切换（仅改「手动打印 / 停止手动」主按钮）
         private void SetManualButton(bool running)
         {
             try
