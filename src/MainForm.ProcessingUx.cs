@@ -239,10 +239,10 @@ namespace Printer
             try
             {
                 lblVersion.Left = 12;
-                lblVersion.Top = ReportProgressIntervalSec;
+                lblVersion.Top = 15;
                 lblStatus.Left = lblVersion.Right + 12;
-                lblStatus.Top = ReportProgressIntervalSec;
-                if (btnAccount != null) btnAccount.Top = PhotoBatchSize;
+                lblStatus.Top = 15;
+                if (btnAccount != null) btnAccount.Top = 10;
 
                 // Places the top-bar controls right to left in argument order, so btnAccount ends
                 // at the far right. lblStatus takes whatever width is left.
@@ -394,13 +394,13 @@ namespace Printer
                     {
                         if (b == null) continue;
                         right -= b.Width;
-                        b.Left = right; b.Top = PhotoBatchSize; right -= 6;
+                        b.Left = right; b.Top = 10; right -= 6;
                     }
                     // After the loop, right sits 6 pixels left of the leftmost button, so adding 6
                     // back gives that button's left edge. The title gets the space between the
-                    // 34-pixel inset and that edge, minus a further PhotoBatchSize.
+                    // 34-pixel inset and that edge, minus a further 10.
                     int firstBtnLeft = right + 6;
-                    int avail = firstBtnLeft - 34 - PhotoBatchSize;
+                    int avail = firstBtnLeft - 34 - 10;
                     LayoutOrderTitle(avail);
                     lblOrderStatus.Left = 16; lblOrderStatus.Top = 38;
                     lblOrderStatus.Width = Math.Max(120, firstBtnLeft - 16 - 8);
@@ -429,14 +429,14 @@ namespace Printer
                     }
                     // Status goes 36 pixels below the last button row and progress 74 below it.
                     // For example, with two button rows (row 74), status sits at 110, progress at
-                    // 148, and the height is 156 plus PhotoBatchSize.
+                    // 148, and the height is 156 plus 10.
                     int statusTop = row + 28;
                     lblOrderStatus.Left = 16; lblOrderStatus.Top = statusTop + 8;
                     lblOrderStatus.Width = Math.Max(120, w - 16 - 8);
                     lblOrderStatus.Visible = true;
                     int progressTop = statusTop + 46;
                     LayoutOrderProgress(progressTop);
-                    int wantH = progressTop + 8 + PhotoBatchSize;
+                    int wantH = progressTop + 8 + 10;
                     if (orderHeader.Height != wantH) orderHeader.Height = wantH;
                 }
             }
@@ -529,9 +529,9 @@ namespace Printer
                     // = 237 before clamping.
                     int each = Math.Max(1, avail / n);
                     cardW = Math.Max(MinPrinterCardWidth, Math.Min(MaxPrinterCardWidth, each - 13));
-                    // If the clamped width is below StallWarnSeconds, no card is resized. Because
+                    // If the clamped width is below 60, no card is resized. Because
                     // this return is inside try, the finally block still resumes layout.
-                    if (cardW < StallWarnSeconds) return;
+                    if (cardW < 60) return;
                     flpPrinters.GridMode = false;
                     flpPrinters.CardWidth = cardW;
                     flpPrinters.CardHeight = PrinterCardHeight;
@@ -583,7 +583,7 @@ namespace Printer
         /// </summary>
         private static int GridCardWidth(int avail, int count)
         {
-            if (avail < StallWarnSeconds) avail = StallWarnSeconds;
+            if (avail < 60) avail = 60;
             if (count < 1) count = 1;
             int cardH = PrinterCardHeight;
             int cap = Math.Max(avail - 8, cardH);
@@ -601,7 +601,7 @@ namespace Printer
 
         /// <summary>
         /// Resizes the card, and each child named in PrinterCardInnerKeys to cardW - 18 (at least
-        /// StallWarnSeconds). It then redraws the "bar" from _printerProgress, keyed by the card's
+        /// 60). It then redraws the "bar" from _printerProgress, keyed by the card's
         /// Tag string. An unknown name or an array shorter than 2 draws 0 of 1.
         /// </summary>
         private void ApplyPrinterCardWidth(Control card, int cardW)
@@ -611,7 +611,7 @@ namespace Printer
             try
             {
                 if (card.Width != cardW) card.Width = cardW;
-                int innerW = Math.Max(StallWarnSeconds, cardW - 18);
+                int innerW = Math.Max(60, cardW - 18);
                 foreach (string key in PrinterCardInnerKeys)
                 {
                     var c = card.Controls[key];
@@ -651,10 +651,10 @@ namespace Printer
             if (shrinkLabel != null)
             {
                 // The label stretches from its own Left to 12 pixels before that edge and is
-                // hidden below 80. Its width is still kept at least StallWarnSeconds.
+                // hidden below 80. Its width is still kept at least 60.
                 int slW = minLeft - shrinkLabel.Left - 12;
                 shrinkLabel.Visible = slW >= 80;
-                shrinkLabel.Width = Math.Max(StallWarnSeconds, slW);
+                shrinkLabel.Width = Math.Max(60, slW);
             }
         }
 

@@ -40,7 +40,7 @@ namespace Printer
 
             this.lblStatus = new Label();
             this.lblStatus.Text = "PRINTING";
-            this.lblStatus.Location = new Point(16, ReportProgressIntervalSec);
+            this.lblStatus.Location = new Point(16, 15);
             this.lblStatus.AutoSize = false;
             this.lblStatus.Size = new Size(360, 20);
             this.lblStatus.AutoEllipsis = true;
@@ -49,7 +49,7 @@ namespace Printer
 
             this.lblVersion = new Label();
             this.lblVersion.Text = "V1.0.0.0";
-            this.lblVersion.Location = new Point(12, ReportProgressIntervalSec);
+            this.lblVersion.Location = new Point(12, 15);
             this.lblVersion.AutoSize = true;
             this.lblVersion.ForeColor = grayText;
             this.lblVersion.Font = f9b;
@@ -105,7 +105,7 @@ namespace Printer
             this.btnAccount = new Button();
             this.btnAccount.Text = "登录 / 注册";
             this.btnAccount.Size = new Size(104, 30);
-            this.btnAccount.Location = new Point(0, PhotoBatchSize);
+            this.btnAccount.Location = new Point(0, 10);
             this.btnAccount.FlatStyle = FlatStyle.Flat;
             this.btnAccount.FlatAppearance.BorderSize = 0;
             this.btnAccount.Font = f9;
@@ -193,7 +193,7 @@ namespace Printer
             this.split.Orientation = Orientation.Vertical;
             this.split.FixedPanel = FixedPanel.Panel1;
             this.split.SplitterWidth = 6;
-            this.split.Panel1MinSize = MinRightWidth;
+            this.split.Panel1MinSize = 260;
             this.split.SplitterDistance = 232;
             this.split.BackColor = ColorTranslator.FromHtml("#dfe5ee");
             this.split.Panel1.BackColor = Color.White;
@@ -268,7 +268,7 @@ namespace Printer
 
             this.lblQueueTitle = new Label();
             this.lblQueueTitle.Text = "订单队列";
-            this.lblQueueTitle.Location = new Point(PhotoBatchSize, 8);
+            this.lblQueueTitle.Location = new Point(10, 8);
             this.lblQueueTitle.AutoSize = true;
             this.lblQueueTitle.ForeColor = darkText;
             this.lblQueueTitle.Font = f9b;
@@ -348,7 +348,7 @@ namespace Printer
 
             this.lblOrderDot = new Label();
             this.lblOrderDot.Text = "●";
-            this.lblOrderDot.Location = new Point(14, PhotoBatchSize);
+            this.lblOrderDot.Location = new Point(14, 10);
             this.lblOrderDot.AutoSize = true;
             this.lblOrderDot.ForeColor = ColorTranslator.FromHtml("#f5a623");
             this.lblOrderDot.Font = new Font("Microsoft YaHei", 11F);
@@ -469,7 +469,7 @@ namespace Printer
             this.flpPhotos.Dock = DockStyle.Fill;
             this.flpPhotos.AutoScroll = true;
             this.flpPhotos.BackColor = bg;
-            this.flpPhotos.Padding = new Padding(ReportProgressIntervalSec);
+            this.flpPhotos.Padding = new Padding(15);
 
             this.photoArea.Controls.AddRange(new Control[] { this.flpPhotos, this.lblPhotoHint });
 
@@ -501,7 +501,7 @@ namespace Printer
         {
             b.Text = text;
             b.Size = new Size(w, 30);
-            b.Location = new Point(0, PhotoBatchSize);
+            b.Location = new Point(0, 10);
             // Outline buttons get a white face, grey text and a 1px border. Filled buttons use the
             // given color and keep it on hover, so their look does not change.
             b.BackColor = outline ? Color.White : color;
@@ -547,13 +547,13 @@ namespace Printer
 
                     // 扫描非透明像素的边界框
                     int minX = 32, minY = 32, maxX = -1, maxY = -1;
-                    // Only pixels whose alpha exceeds PhotoBatchSize count toward the bounds, so
+                    // Only pixels whose alpha exceeds 10 count toward the bounds, so
                     // fainter anti-aliased fringe pixels are left out of the box.
                     for (int y = 0; y < 32; y++)
                     {
                         for (int x = 0; x < 32; x++)
                         {
-                            if (full.GetPixel(x, y).A > PhotoBatchSize)
+                            if (full.GetPixel(x, y).A > 10)
                             {
                                 if (x < minX) minX = x;
                                 if (x > maxX) maxX = x;
@@ -599,7 +599,7 @@ namespace Printer
         {
             b.Text = text;
             b.Size = new Size(84, 28);
-            b.Location = new Point(0, PhotoBatchSize);
+            b.Location = new Point(0, 10);
             b.BackColor = color;
             b.ForeColor = Color.White;
             b.FlatStyle = FlatStyle.Flat;
