@@ -1102,7 +1102,7 @@ namespace Printer
             // instead of announcing another retry.
             PrintEngine.LogLine("订单 [" + o.Id + "] 有 " + failed + " 个文件归档失败，已保留原目录与打印进度（" + (retry ? "补归档第 " : "第 ") + tries + " 次尝试" +
                 (sample != null && sample.Count > 0 ? "，例：" + string.Join("、", sample.ToArray()) : "") + "）" +
-                (tries >= 30 ? "：已达重试上限，请检查这些文件是否被其它程序长期占用。" : "，1 秒后自动重试。"));
+                (tries >= MaxArchiveRetry ? "：已达重试上限，请检查这些文件是否被其它程序长期占用。" : "，1 秒后自动重试。"));
         }
 
         /// <summary>
@@ -1166,7 +1166,7 @@ namespace Printer
                 // Each failed attempt adds one in ScheduleArchiveRetry. The first archive plus
                 // retries at tries 1 to 30 can run; once the count reaches 31 the order is
                 // dropped. That is 31 attempts in all.
-                if (tries > 30)
+                if (tries > MaxArchiveRetry)
                 {
                     _archivePending.Remove(o);
                     continue;

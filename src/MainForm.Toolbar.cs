@@ -163,7 +163,7 @@ namespace Printer
                         bool progressChanged = snap.Printed != printed || snap.Failed != failed;
                         if (!stateChanged && !progressChanged) continue;
                         // 状态没变只是进度变了 → 距上次上报不足 15 秒先放着；状态真变了 → 立刻报。
-                        if (!stateChanged && (now - snap.At).TotalSeconds < 15) continue;
+                        if (!stateChanged && (now - snap.At).TotalSeconds < ReportProgressIntervalSec) continue;
                     }
                     // The snapshot is written before the report call. If that call throws, the
                     // outer catch logs it and ends this pass, so later orders wait for the next
@@ -819,7 +819,7 @@ namespace Printer
             o.LastChangedAt = DateTime.MinValue;           // 清掉状态变化计时
             // The order is held as pending, with a deadline 30 seconds after the restore.
             o.PendingLocked = true;
-            o.PendingLockUntil = DateTime.Now.AddSeconds(30);
+            o.PendingLockUntil = DateTime.Now.AddSeconds(PendingSeconds);
             // The archived flag is cleared only when at least one file was moved back. If none
             // were, "已完成" reporting still applies.
             if (restored > 0) o.FolderRemovedByArchive = false;   // 文件夹又回到监听目录了
@@ -850,8 +850,8 @@ namespace Printer
             }
             ApplyStatusFilter();                            // 按当前筛选刷新订单列表
             lblStatus.Text = "订单 [" + o.Id + "] 已还原：打印机回到「待分配」，整单需要重新打印。先锁定「待处理」" +
-                30 + " 秒（期间不派单），到期自动转入「等待中」由自动 / 手动打印接手；想立刻打就点详情区「照片打印」" + (restored > 0 ? "（已从归档回迁 " + restored + " 个文件）" : "");
-            PrintEngine.LogLine("订单 [" + o.Id + "] 已还原：清除打印进度记录，打印机恢复为待分配，全部照片恢复为可打印；锁定「待处理」" + 30 + " 秒后自动转入等待中" + (restored > 0 ? "，回迁归档文件 " + restored + " 个" : ""));
+                PendingSeconds + " 秒（期间不派单），到期自动转入「等待中」由自动 / 手动打印接手；想立刻打就点详情区「照片打印」" + (restored > 0 ? "（已从归档回迁 " + restored + " 个文件）" : "");
+            PrintEngine.LogLine("订单 [" + o.Id + "] 已还原：清除打印进度记录，打印机恢复为待分配，全部照片恢复为可打印；锁定「待处理」" + PendingSeconds + " 秒后自动转入等待中" + (restored > 0 ? "，回迁归档文件 " + restored + " 个" : ""));
         }
 
         /// <summary>判断 <paramref name="filePath"/> 是否落在配置的归档根目录下（大小写不敏感）。</summary>

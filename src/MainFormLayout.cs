@@ -245,12 +245,12 @@ namespace Printer
                     bool high = worst >= 6000;
                     if (((_handleBeats % 5) == 0) || high)
                         PrintEngine.LogLine("运行状态：句柄 GDI " + gd + " / USER " + us +
-                            "（单进程上限各 " + 10000 + "）" + (high ? "  ← 偏高，建议这一单打完后重启程序释放句柄" : ""));
+                            "（单进程上限各 " + ProcessHandles.Limit + "）" + (high ? "  ← 偏高，建议这一单打完后重启程序释放句柄" : ""));
                     if (high && !_handleWarned)
                     {
                         _handleWarned = true;
                         // 提醒只在第一次写到状态行
-                        lblStatus.Text = "句柄占用偏高（USER " + us + " / GDI " + gd + "，上限 " + 10000 + "）：打完手上这一单请重启程序，否则后期会闪退。";
+                        lblStatus.Text = "句柄占用偏高（USER " + us + " / GDI " + gd + "，上限 " + ProcessHandles.Limit + "）：打完手上这一单请重启程序，否则后期会闪退。";
                     }
 
                     // 超过上限 85% 时主动回收一次，看看到底是真泄漏还是句柄堆积。
