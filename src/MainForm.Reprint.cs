@@ -55,15 +55,15 @@ namespace Printer
             }
 
             // The order's bound printer is preselected when it survived the filter. Example:
-            // choices [B, C, A] with A bound gives bi = 2. If it is absent or filtered out, bi
-            // falls back to 0, the first idle machine. bp is only used to tag the original printer
-            // in the list.
-            PrinterConfig bd = BoundPrinter(o);
-            string bp = BoundPrinterName(o);
-            int bi = bd != null ? choices.FindIndex(x => string.Equals(x.Name, bd.Name, StringComparison.OrdinalIgnoreCase)) : -1;
-            if (bi < 0)
+            // choices [B, C, A] with A bound gives boundIndex = 2. If it is absent or filtered out,
+            // boundIndex falls back to 0, the first idle machine. boundName is only used to tag the
+            // original printer in the list.
+            PrinterConfig bound = BoundPrinter(o);
+            string boundName = BoundPrinterName(o);
+            int boundIndex = bound != null ? choices.FindIndex(x => string.Equals(x.Name, bound.Name, StringComparison.OrdinalIgnoreCase)) : -1;
+            if (boundIndex < 0)
             {
-                bi = 0;
+                boundIndex = 0;
             }
 
             // The dialog is built in code and disposed by the using block; the combo is still read
@@ -115,10 +115,11 @@ namespace Printer
                     // The printer name is added in brackets only when MachineLabel differs from
                     // it, and the bound printer gets an extra "original printer" tag.
                     combo.Items.Add(label + (string.Equals(label, pc.Name, StringComparison.Ordinal) ? "" : "（" + pc.Name + "）") +
-                        (string.Equals(pc.Name, bp, StringComparison.OrdinalIgnoreCase) ? "  · 原打印机" : ""));
+                        (string.Equals(pc.Name, boundName, StringComparison.OrdinalIgnoreCase) ? "  · 原打印机" : ""));
                 }
-                // bi is always a valid index here, because choices holds at least one machine.
-                combo.SelectedIndex = bi;
+                // boundIndex is always a valid index here, because choices holds at least one
+                // machine.
+                combo.SelectedIndex = boundIndex;
 
                 Label state = new Label();
                 state.Location = new Point(18, 132);
