@@ -440,29 +440,29 @@ namespace Printer
                     if (_manualResumeQueue.Count > 0)
                     {
                         // 换机恢复的订单优先确认
-                        OrderInfo rs = _manualResumeQueue[0];
+                        OrderInfo resumed = _manualResumeQueue[0];
                         _manualResumeQueue.RemoveAt(0);
                         // The printer reservation is dropped before the readiness check. A
                         // not-ready printer therefore loses the order from the queue, and the user
                         // must press ▶ again.
-                        PrinterConfig prc = BoundPrinter(rs);
-                        string rsPName = prc != null ? prc.Name : BoundPrinterName(rs);
-                        if (!string.IsNullOrEmpty(rsPName)) _manualResumePrinters.Remove(rsPName);
-                        if (prc == null)
+                        PrinterConfig bound = BoundPrinter(resumed);
+                        string boundName = bound != null ? bound.Name : BoundPrinterName(resumed);
+                        if (!string.IsNullOrEmpty(boundName)) _manualResumePrinters.Remove(boundName);
+                        if (bound == null)
                         {
-                            ResumeOrder(rs);                                  // 绑定机子找不到了，交还自动重派
+                            ResumeOrder(resumed);                                  // 绑定机子找不到了，交还自动重派
                         }
-                        else if (!BoundPrinterReady(prc, rs))
+                        else if (!BoundPrinterReady(bound, resumed))
                         {
-                            lblStatus.Text = "订单 [" + rs.Id + "] 的原打印机 [" + prc.Name + "] 当前" + BoundBusyReason(prc, rs) + "，暂不派送；等它恢复后再点 ▶。";
+                            lblStatus.Text = "订单 [" + resumed.Id + "] 的原打印机 [" + bound.Name + "] 当前" + BoundBusyReason(bound, resumed) + "，暂不派送；等它恢复后再点 ▶。";
                         }
                         else
                         {
                             _manualDialogOpen = true;
-                            PrinterConfig dlgrc;
+                            PrinterConfig chosen;
                             try
                             {
-                                dlgrc = ShowManualConfirm(rs, prc, true);
+                                chosen = ShowManualConfirm(resumed, bound, true);
                             }
                             finally { _manualDialogOpen = false; }
                             // Manual mode may be stopped while the dialog is open; then nothing is
@@ -471,36 +471,36 @@ namespace Printer
                             // A collapsed dialog puts the order back at the head, reserves its
                             // printer again and leaves the loop. The queues stay as they are until
                             // the window is restored.
-                            if (dlgrc == null && _confirmDeferred)
+                            if (chosen == null && _confirmDeferred)
                             {
                                 // 确认框因窗口最小化被收起：挂起这单，等窗口还原后再弹
                                 _confirmDeferred = false;
-                                _manualResumeQueue.Insert(0, rs);
-                                _manualResumePrinters.Add(prc.Name);
+                                _manualResumeQueue.Insert(0, resumed);
+                                _manualResumePrinters.Add(bound.Name);
                                 break;
                             }
                             // Cancelling a resume affects only this order; the loop goes on to
                             // other entries.
-                            if (dlgrc == null)
+                            if (chosen == null)
                             {
                                 // 用户点「取消」：订单保持暂停/异常，其余单和打印机继续
-                                lblStatus.Text = "已取消：订单 [" + rs.Id + "] 保持「" + DisplayStatus(rs) + "」不派送，打印机 [" + prc.Name + "] 继续为它保留；需要时再点卡片 ▶。";
-                                PrintEngine.LogLine("手动打印：用户取消了订单 [" + rs.Id + "] 的恢复派送。");
+                                lblStatus.Text = "已取消：订单 [" + resumed.Id + "] 保持「" + DisplayStatus(resumed) + "」不派送，打印机 [" + bound.Name + "] 继续为它保留；需要时再点卡片 ▶。";
+                                PrintEngine.LogLine("手动打印：用户取消了订单 [" + resumed.Id + "] 的恢复派送。");
                             }
                             else
                             {
-                                RetargetPrinter(rs, dlgrc);
+                                RetargetPrinter(resumed, chosen);
                                 // Cancellation is cleared before claiming so the resumed job is
                                 // not stopped at once.
                                 PrintEngine.ResetCancel();
                                 // If the claim fails, nothing is launched and the order keeps its
                                 // current state.
-                                if (ClaimOrder(rs, dlgrc))
+                                if (ClaimOrder(resumed, chosen))
                                 {
-                                    rs.Problem = null;
-                                    UpdateOrderCard(rs);
-                                    lblStatus.Text = "订单 [" + rs.Id + "] 已确认，回到打印机 [" + dlgrc.Name + "] 继续打印剩余照片…";
-                                    LaunchManualJob(rs, dlgrc);
+                                    resumed.Problem = null;
+                                    UpdateOrderCard(resumed);
+                                    lblStatus.Text = "订单 [" + resumed.Id + "] 已确认，回到打印机 [" + chosen.Name + "] 继续打印剩余照片…";
+                                    LaunchManualJob(resumed, chosen);
                                 }
                             }
                         }
@@ -545,21 +545,21 @@ namespace Printer
                         }
                         // 用户在弹窗里选的是「started」这台机（可能改派了）；它得在，
                         // 且能接下手里那张单；不能了就换它试别的打印机
-                        OrderInfo ho = PrinterOfferable(started) && OrderFits(head, started) ? head : FindOrderFor(started);
-                        if (ho == null)
+                        OrderInfo order = PrinterOfferable(started) && OrderFits(head, started) ? head : FindOrderFor(started);
+                        if (order == null)
                         {
                             lblStatus.Text = "打印机 [" + started.Name + "] 在确认期间变成不可用（脱机 / 有作业 / 已停用 / 被别的订单占用），订单 [" + head.Id + "] 保持等待。";
                             continue;
                         }
-                        RetargetPrinter(ho, started);   // 用户在弹窗里改派了打印机：按当前选的机子开打
+                        RetargetPrinter(order, started);   // 用户在弹窗里改派了打印机：按当前选的机子开打
                         // A failed claim leaves the order waiting, and the printer is removed from
                         // _manualOffered by the finally block.
-                        if (!ClaimOrder(ho, started))
+                        if (!ClaimOrder(order, started))
                         {
-                            lblStatus.Text = "打印机 [" + started.Name + "] 已被别的订单绑定，订单 [" + ho.Id + "] 保持等待。";
+                            lblStatus.Text = "打印机 [" + started.Name + "] 已被别的订单绑定，订单 [" + order.Id + "] 保持等待。";
                             continue;
                         }
-                        LaunchManualJob(ho, started);
+                        LaunchManualJob(order, started);
                     }
                     finally { if (!_manualWaitQueue.Contains(pc)) _manualOffered.Remove(pc.Name); }
                 }
