@@ -378,23 +378,23 @@ namespace Printer
             // The work map is rebuilt before the loop because the pop-up decision inside it reads
             // _printWorkMap.
             _printWorkMap = BuildPrintWorkMap(now);
-            Dictionary<string, PrinterLiveState> livePrev;
+            Dictionary<string, PrinterLiveState> nextLive;
             foreach (KeyValuePair<string, PrinterLiveState> kv in now)
             {
                 // 脱机 / 报错 / 队列有作业 → 消失时记下；脱机 → 在线单独记下
-                bool wasOn1 = _live.TryGetValue(kv.Key, out PrinterLiveState oldInfo);
+                bool hadOld = _live.TryGetValue(kv.Key, out PrinterLiveState oldInfo);
                 // A printer counts as unavailable when it is offline, has an error, or holds
                 // queued jobs. Going from unavailable to available adds it to cleared, and going
                 // from offline to online adds it to errCleared. Either list being non-empty wakes
                 // the workers at the end.
-                bool wasOff = wasOn1 && (oldInfo.Offline
+                bool wasOff = hadOld && (oldInfo.Offline
                     || !string.IsNullOrEmpty(oldInfo.Error)
                     || oldInfo.JobCount > 0);
                 bool isOff = kv.Value.Offline
                     || !string.IsNullOrEmpty(kv.Value.Error)
                     || kv.Value.JobCount > 0;
                 if (wasOff && !isOff) cleared.Add(kv.Key);
-                if (wasOn1 && oldInfo.Offline && !kv.Value.Offline) errCleared.Add(kv.Key);
+                if (hadOld && oldInfo.Offline && !kv.Value.Offline) errCleared.Add(kv.Key);
 
                 // 故障自动上报（同一内容只上报一次，内容一变会重报一次）
                 string faultText = kv.Value.Offline
@@ -464,28 +464,28 @@ namespace Printer
             }
 
             // 把本轮结果整体换进 _live
-            livePrev = new Dictionary<string, PrinterLiveState>(StringComparer.OrdinalIgnoreCase);
+            nextLive = new Dictionary<string, PrinterLiveState>(StringComparer.OrdinalIgnoreCase);
             // A new case-insensitive dictionary is filled and then assigned in one step, instead
             // of editing _live in place. Readers such as LiveState therefore see one whole round,
             // and printers missing from this round drop out. Each job count is also published to
             // the engine.
             foreach (KeyValuePair<string, PrinterLiveState> kv in now)
             {
-                livePrev[kv.Key] = kv.Value;
+                nextLive[kv.Key] = kv.Value;
                 PrintEngine.PublishLiveJobCount(kv.Key, kv.Value.JobCount);
             }
-            _live = livePrev;
+            _live = nextLive;
 
             // Alert services and the ignore list are pruned to the printers in this round. An
             // ignored printer leaves the list once it is absent or its Error is empty, so its next
             // fault will alert again.
-            SpeechAlerts.KeepOnly(livePrev.Keys);     // 只保留本轮仍在的机器的语音记录 / 逐台窗口
-            FaultPopup.KeepOnly(livePrev.Keys);
+            SpeechAlerts.KeepOnly(nextLive.Keys);     // 只保留本轮仍在的机器的语音记录 / 逐台窗口
+            FaultPopup.KeepOnly(nextLive.Keys);
             if (_ignoreHwError.Count > 0)             // 机器故障消除 → 从忽略名单里去掉这台
             {
                 foreach (string igKey in _ignoreHwError.ToArray())
                 {
-                    if (!livePrev.TryGetValue(igKey, out PrinterLiveState igLive) || string.IsNullOrEmpty(igLive.Error))
+                    if (!nextLive.TryGetValue(igKey, out PrinterLiveState igLive) || string.IsNullOrEmpty(igLive.Error))
                         _ignoreHwError.Remove(igKey);
                 }
             }
@@ -554,7 +554,7 @@ namespace Printer
             return live == null ? -1 : live.JobCount;
         }
 
-        // _live 是整表整体换掉的字典（见 ApplyPrinterStatus 里 livePrev 重建那段）。
+        // _live 是整表整体换掉的字典（见 ApplyPrinterStatus 里 nextLive 重建那段）。
         private PrinterLiveState LiveState(string name)
         {
             if (string.IsNullOrEmpty(name)) return null;
