@@ -129,7 +129,6 @@ public partial class MainForm : Form
             return;
         }
         _resumeOrders.Remove(o);
-        OrderInfo target = o;
         if (IsDisposed) return;
         try
         {
@@ -139,9 +138,9 @@ public partial class MainForm : Form
             // throws and the order simply stays 就绪.
             BeginInvoke(new Action(() =>
             {
-                if (target.Status != "就绪" || _paused || _stoppedAll) return;
+                if (o.Status != "就绪" || _paused || _stoppedAll) return;
                 PrintEngine.ResetCancel();
-                PrintOrder(target, false);
+                PrintOrder(o, false);
             }));
         }
         catch { }

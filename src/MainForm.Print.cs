@@ -695,12 +695,9 @@ namespace Printer
                 foreach (PrinterConfig p in printers)
                 {
                     if (p == null || string.IsNullOrEmpty(p.Name) || _autoWorkers.ContainsKey(p.Name)) continue;
-                    // Each thread gets its own copy of the loop variable, so it runs for its own
-                    // printer.
-                    PrinterConfig target = p;
-                    Thread t = new Thread(() => AutoWorkerLoop(target)) { IsBackground = true, Name = "AutoPrint:" + target.Name };
+                    Thread t = new Thread(() => AutoWorkerLoop(p)) { IsBackground = true, Name = "AutoPrint:" + p.Name };
                     t.SetApartmentState(ApartmentState.STA);
-                    _autoWorkers[target.Name] = t;
+                    _autoWorkers[p.Name] = t;
                     t.Start();
                 }
             }

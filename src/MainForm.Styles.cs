@@ -368,11 +368,11 @@ namespace Printer
                 // Trace for a 200x300 box with PadTop and PadBottom 0.05 and PadGap 0.02:
                 // padTop=15, padBottom=285, gap=6, areaH=270, singleH=132. Cell 1 spans y 15–147
                 // and cell 2 spans y 153–285.
-                int padLeft = r.Left + (int)Math.Round((double)(r.Width * PadLeft));
-                int padRight = r.Right - (int)Math.Round((double)(r.Width * PadRight));
-                int padTop = r.Top + (int)Math.Round((double)(r.Height * PadTop));
-                int padBottom = r.Bottom - (int)Math.Round((double)(r.Height * PadBottom));
-                int gapPx = (int)Math.Round((double)(r.Height * PadGap));
+                int padLeft = r.Left + (int)Math.Round(r.Width * PadLeft);
+                int padRight = r.Right - (int)Math.Round(r.Width * PadRight);
+                int padTop = r.Top + (int)Math.Round(r.Height * PadTop);
+                int padBottom = r.Bottom - (int)Math.Round(r.Height * PadBottom);
+                int gapPx = (int)Math.Round(r.Height * PadGap);
                 int areaW = Math.Max(1, padRight - padLeft);
                 int areaH = Math.Max(1, padBottom - padTop);
                 // When areaH-gap is odd, the halving drops one pixel at the bottom of the
