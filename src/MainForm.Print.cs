@@ -251,10 +251,10 @@ namespace Printer
                         // The flags are read again because they may change between queuing this
                         // closure and running it.
                         if (!_manualRunning || _manualCancelled) return;
-                        foreach (PrinterConfig pcm in (_cfg.Printers ?? new List<PrinterConfig>()).ToArray())
+                        foreach (PrinterConfig pc in (_cfg.Printers ?? new List<PrinterConfig>()).ToArray())
                         {
-                            if (pcm != null && !string.IsNullOrEmpty(pcm.Name) && PrinterOfferable(pcm))
-                                OfferManualNext(pcm, false);
+                            if (pc != null && !string.IsNullOrEmpty(pc.Name) && PrinterOfferable(pc))
+                                OfferManualNext(pc, false);
                         }
                         ProcessManualQueue();
                     });
@@ -616,8 +616,8 @@ namespace Printer
                 ComboBox combo = new ComboBox { Location = new Point(74, 96), Size = new Size(300, 26), DropDownStyle = ComboBoxStyle.DropDownList, Font = new Font("Microsoft YaHei", 9f) };
                 foreach (PrinterConfig p in choices)
                 {
-                    string dis = string.IsNullOrWhiteSpace(p.Alias) ? p.Name : p.Alias;
-                    combo.Items.Add(dis + "（" + p.Name + "）" + (string.Equals(p.Name, boundName, StringComparison.OrdinalIgnoreCase) ? "  · 原打印机" : ""));
+                    string shown = string.IsNullOrWhiteSpace(p.Alias) ? p.Name : p.Alias;
+                    combo.Items.Add(shown + "（" + p.Name + "）" + (string.Equals(p.Name, boundName, StringComparison.OrdinalIgnoreCase) ? "  · 原打印机" : ""));
                 }
                 int idx = choices.FindIndex(x => string.Equals(x.Name, pc.Name, StringComparison.OrdinalIgnoreCase));
                 // Preselects the printer that raised the offer; index 0 is used only if it is
@@ -631,10 +631,10 @@ namespace Printer
                 Action refreshHead = () =>
                 {
                     PrinterConfig sel = combo.SelectedIndex >= 0 && combo.SelectedIndex < choices.Count ? choices[combo.SelectedIndex] : pc;
-                    string nm = string.IsNullOrWhiteSpace(sel.Alias) ? sel.Name : sel.Alias;
+                    string shown = string.IsNullOrWhiteSpace(sel.Alias) ? sel.Name : sel.Alias;
                     head.Text = resume
-                        ? "订单：" + o.Id + " 是否继续使用 " + nm + " 打印机打印剩余照片？"
-                        : "订单：" + o.Id + " 是否开始使用 " + nm + " 打印机开始打印？";
+                        ? "订单：" + o.Id + " 是否继续使用 " + shown + " 打印机打印剩余照片？"
+                        : "订单：" + o.Id + " 是否开始使用 " + shown + " 打印机开始打印？";
                     // 未绑定时报「可用」；有绑定时区分原打印机和改派目标
                     pcState.Text = string.IsNullOrEmpty(boundName)
                         ? "可用"
@@ -671,10 +671,10 @@ namespace Printer
                     return null;
                 }
                 if (r != DialogResult.OK) return null;
-                string rm = (txtRemark.Text ?? "").Trim();
+                string remark = (txtRemark.Text ?? "").Trim();
                 // The remark is saved only on OK. A blank or whitespace entry clears it to null
                 // before the order state is recorded.
-                o.Remark = rm.Length == 0 ? null : rm;
+                o.Remark = remark.Length == 0 ? null : remark;
                 OrderStateStore.Record(o, _cfg.ListeningFolder, IsPending(o));
                 return combo.SelectedIndex >= 0 && combo.SelectedIndex < choices.Count ? choices[combo.SelectedIndex] : pc;
             }

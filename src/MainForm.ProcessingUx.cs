@@ -122,10 +122,10 @@ namespace Printer
             bool bad = false;
             while (_pendingAlerts.Count > 0)
             {
-                var tmp = _pendingAlerts.Dequeue();
+                var alert = _pendingAlerts.Dequeue();
                 // Any entry whose icon is not Information turns the combined box into a warning.
-                if (tmp.Length > 2 && tmp[2] != MessageBoxIcon.Information.ToString()) bad = true;
-                titles.Add(tmp[1]); bodies.Add(tmp[0]);
+                if (alert.Length > 2 && alert[2] != MessageBoxIcon.Information.ToString()) bad = true;
+                titles.Add(alert[1]); bodies.Add(alert[0]);
             }
             // A single alert keeps its own caption and body. Several alerts get a count title, and
             // their bodies are joined in queue order with a dashed separator.

@@ -61,8 +61,8 @@ namespace Printer
             SpeechAlerts.Start();
             // A missing `Alerts` section falls back to a default `AlertSettings`, and only for
             // this log line. `_cfg.Alerts` itself is left null.
-            var w = _cfg.Alerts ?? new AlertSettings();
-            PrintEngine.LogLine("故障提醒：语音播报 " + (w.VoiceEnabled ? "开" : "关") + "，弹窗提示 " + (w.PopupEnabled ? "开" : "关") + "（只在这台机器有打印任务时触发；缺纸 / 卡纸 / 门未关 / 脱机）。");
+            var alerts = _cfg.Alerts ?? new AlertSettings();
+            PrintEngine.LogLine("故障提醒：语音播报 " + (alerts.VoiceEnabled ? "开" : "关") + "，弹窗提示 " + (alerts.PopupEnabled ? "开" : "关") + "（只在这台机器有打印任务时触发；缺纸 / 卡纸 / 门未关 / 脱机）。");
         }
 
         /// <summary>根据最新状态快照（printer name → state）算出「本机是否在这台打印机上打印」地图。只在 UI 线程调用。</summary>
@@ -715,13 +715,13 @@ namespace Printer
             if (printer == null)
             {
                 // 一台打印机都空不出来：锁定 / 待处理的就绪订单转入「等待中」排队，其它只提示。
-                bool abn = o.Status == "就绪" && (IsRestoreLocked(o) || IsPendingOrder(o));
-                if (abn) UnlockRestore(o, "点「照片打印」时没有空闲打印机，已转入「等待中」排队");
+                bool requeued = o.Status == "就绪" && (IsRestoreLocked(o) || IsPendingOrder(o));
+                if (requeued) UnlockRestore(o, "点「照片打印」时没有空闲打印机，已转入「等待中」排队");
                 else UpdateOrderCard(o);
-                ShowAlert(NoPrinterReason(o) + (abn ? "\r\n\r\n该订单已转入「等待中」：正在运行的自动 / 手动打印会在机器空出来后自动派送它。" : ""), abn ? "已转入待分配" : "无法打印", MessageBoxIcon.Warning);
+                ShowAlert(NoPrinterReason(o) + (requeued ? "\r\n\r\n该订单已转入「等待中」：正在运行的自动 / 手动打印会在机器空出来后自动派送它。" : ""), requeued ? "已转入待分配" : "无法打印", MessageBoxIcon.Warning);
                 // Waking the workers lets a running batch pick up the newly queued order once a
                 // printer frees up.
-                if (abn) WakeWorkers();                        // 唤醒在等订单的自动 / 手动打印
+                if (requeued) WakeWorkers();                        // 唤醒在等订单的自动 / 手动打印
                 return;
             }
 
