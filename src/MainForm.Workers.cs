@@ -156,7 +156,7 @@ namespace Printer
                 {
                     var outcome = PrintEngine.PrintLabelAuto(o, printer, label, _cfg.LabelPrinterName,
                         _cfg.LabelWidthMm, _cfg.LabelHeightMm, 90000, 15000);
-                    // Only Ok, Aborted and a required label Failed change the flow. A failed label
+                    // Only Printed, Aborted and a required label Failed change the flow. A failed label
                     // that is not required, or a busy label printer, still lets the photos print.
                     if (outcome == PrintEngine.LabelOutcome.Printed)
                         o.LabelPrinted = true; // 归档时会写进打印记录
