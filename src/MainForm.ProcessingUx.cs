@@ -833,9 +833,9 @@ namespace Printer
             {
                 if (!existing.Contains(file))
                 {
-                    var np = new PhotoPage { FilePath = file, Index = o.Pages.Count + 1, Status = "就绪" };
-                    o.Pages.Add(np);
-                    added.Add(np);
+                    var page = new PhotoPage { FilePath = file, Index = o.Pages.Count + 1, Status = "就绪" };
+                    o.Pages.Add(page);
+                    added.Add(page);
                     existing.Add(file);
                 }
             }

@@ -80,19 +80,19 @@ namespace Printer
                 dlg.BackColor = Color.White;
                 dlg.Font = CardFont9;
 
-                Label l1 = new Label();
+                Label head = new Label();
                 // An empty verb falls back to the default reprint wording, here and in the title.
-                l1.Text = "订单 " + o.Id + " 的" + (string.IsNullOrEmpty(verb) ? "重打" : verb) + "（" + count + " 张）要插队到哪台打印机？";
-                l1.Location = new Point(18, 16);
-                l1.Size = new Size(530, 26);
-                l1.Font = CardFont10B;
-                l1.ForeColor = Color.FromArgb(40, 44, 52);
+                head.Text = "订单 " + o.Id + " 的" + (string.IsNullOrEmpty(verb) ? "重打" : verb) + "（" + count + " 张）要插队到哪台打印机？";
+                head.Location = new Point(18, 16);
+                head.Size = new Size(530, 26);
+                head.Font = CardFont10B;
+                head.ForeColor = Color.FromArgb(40, 44, 52);
 
-                Label l2 = new Label();
-                l2.Text = "当前没有空闲打印机。选中的机器如果在打别的订单，会在当前这张相纸出完后立刻先出这批照片，随后自动继续原订单。";
-                l2.Location = new Point(18, 46);
-                l2.Size = new Size(530, 40);
-                l2.ForeColor = Color.FromArgb(110, 116, 130);
+                Label hint = new Label();
+                hint.Text = "当前没有空闲打印机。选中的机器如果在打别的订单，会在当前这张相纸出完后立刻先出这批照片，随后自动继续原订单。";
+                hint.Location = new Point(18, 46);
+                hint.Size = new Size(530, 40);
+                hint.ForeColor = Color.FromArgb(110, 116, 130);
 
                 Label lblP = new Label();
                 lblP.Text = "打印机";
@@ -157,7 +157,7 @@ namespace Printer
                 cancel.FlatStyle = FlatStyle.Flat;
                 cancel.FlatAppearance.BorderSize = 0;
 
-                dlg.Controls.AddRange(new Control[] { l1, l2, lblP, combo, state, ok, cancel });
+                dlg.Controls.AddRange(new Control[] { head, hint, lblP, combo, state, ok, cancel });
                 dlg.AcceptButton = ok;
                 dlg.CancelButton = cancel;
                 // Any result other than OK, including closing the window, abandons the jump.
