@@ -291,10 +291,10 @@ namespace Printer
         {
             try
             {
-                if (IsDisposed || btnStop == null || btnStop.IsDisposed) return;
-                btnStop.Text = running ? "停止手动" : "手动打印";
-                btnStop.BackColor = running ? Gray : ManualBlue;
-                btnStop.ForeColor = Color.White;
+                if (IsDisposed || btnManualPrint == null || btnManualPrint.IsDisposed) return;
+                btnManualPrint.Text = running ? "停止手动" : "手动打印";
+                btnManualPrint.BackColor = running ? Gray : ManualBlue;
+                btnManualPrint.ForeColor = Color.White;
             }
             catch (ObjectDisposedException) { }
         }

@@ -438,7 +438,7 @@ namespace Printer
                 _monitor.Dispose();
                 _monitor = null;
             }
-            btnStop.Enabled = false;
+            btnManualPrint.Enabled = false;
             lblStatus.Text = "已停止所有任务";
         }
 
@@ -466,7 +466,7 @@ namespace Printer
             // arrived while watching was off.
             StartMonitoring();
             ScanExisting();
-            btnStop.Enabled = true;
+            btnManualPrint.Enabled = true;
             SetManualButton(false);
             // The global cancel is cleared after the order statuses are reset, then workers are
             // woken. The order matches the plain-resume path.

@@ -223,16 +223,16 @@ namespace Printer
             this.btnSelectDir.FlatStyle = FlatStyle.Flat;
             this.btnSelectDir.Click += new EventHandler(this.btnSelectDir_Click);
 
-            this.btnStop = new Button();
-            this.btnStop.Text = "手动打印";
-            this.btnStop.Size = new Size(100, 28);
-            this.btnStop.Location = new Point(12, 62);
-            this.btnStop.BackColor = blue;
-            this.btnStop.ForeColor = Color.White;
-            this.btnStop.FlatStyle = FlatStyle.Flat;
-            this.btnStop.FlatAppearance.BorderSize = 0;
-            this.btnStop.Font = f9;
-            this.btnStop.Click += new EventHandler(this.btnManualPrint_Click);
+            this.btnManualPrint = new Button();
+            this.btnManualPrint.Text = "手动打印";
+            this.btnManualPrint.Size = new Size(100, 28);
+            this.btnManualPrint.Location = new Point(12, 62);
+            this.btnManualPrint.BackColor = blue;
+            this.btnManualPrint.ForeColor = Color.White;
+            this.btnManualPrint.FlatStyle = FlatStyle.Flat;
+            this.btnManualPrint.FlatAppearance.BorderSize = 0;
+            this.btnManualPrint.Font = f9;
+            this.btnManualPrint.Click += new EventHandler(this.btnManualPrint_Click);
 
             this.btnPrintAll = new Button();
             this.btnPrintAll.Text = "自动打印";
@@ -253,7 +253,7 @@ namespace Printer
             this.lblDirInfo.Font = new Font("Microsoft YaHei", 8F, FontStyle.Bold);
 
             this.grpDir.Controls.AddRange(new Control[] {
-                this.lblDirTitle, this.txtDir, this.btnSelectDir, this.btnStop, this.btnPrintAll, this.lblDirInfo });
+                this.lblDirTitle, this.txtDir, this.btnSelectDir, this.btnManualPrint, this.btnPrintAll, this.lblDirInfo });
 
             // --- 订单队列 ---
             this.grpQueue = new Panel();

@@ -264,7 +264,7 @@ namespace Printer
         private Label lblDirTitle;
         private TextBox txtDir;
         private Button btnSelectDir;
-        private Button btnStop;
+        private Button btnManualPrint;
         private Button btnPrintAll;
         private Label lblDirInfo;
         private Panel grpQueue;
