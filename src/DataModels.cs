@@ -191,10 +191,10 @@ namespace Printer
         public int Hour = 22;                  // 拾取时刻（新口径）
         public int Min = 0;
         public int Sec = 1;
-        public bool CompleteMode = true;       // 修正：完整打印模式
+        public bool CompleteMode = true;       // 完整打印模式
     }
 
-    // 报告上报（方案 F · 中心服务器化）
+    // 报告上报（中心服务器化）
     public class ReportSettings
     {
         public bool Enabled = false;            // 客户端：启用上报

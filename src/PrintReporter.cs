@@ -6,7 +6,7 @@ using System.Threading;
 
 namespace Printer
 {
-    // 客户端：把出打印报告的事异步推给中心服务器（方案 F）。
+    // 客户端：把出打印报告的事异步推给中心服务器。
     // 走 POST 表单：http://主机:8080/api/report
     // 完全异步、单线程顺序发送（同一台客户端先后打出的报告在服务端不会乱序），不阻塞主界面拾取流水线。
     public static class PrintReporter
