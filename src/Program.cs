@@ -835,8 +835,7 @@ namespace Printer
                 var days = KnownDaysLocked();
                 if (from.HasValue)
                 {
-                    DateTime lo = from.Value;
-                    lo = lo.Date;
+                    DateTime lo = from.Value.Date;
                     // Example: a from value at 10:00 on some day gives lo at that day's midnight
                     // and loEx on the previous day. A job started at 23:50 that previous evening
                     // and still printing is therefore returned, while finished jobs that began

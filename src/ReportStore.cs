@@ -652,8 +652,7 @@ namespace Printer
                 if (!string.IsNullOrWhiteSpace(r.MachineName)) ms.Add(r.MachineName.Trim());
                 string s = string.IsNullOrWhiteSpace(r.Status) ? r.Event : r.Status;
                 if (s == null) s = "";
-            string sv = s;
-            sv = sv.Trim();
+                string sv = s.Trim();
                 // A status longer than 12 characters is replaced by the Event; a 20-character
                 // status with a 4-character event adds the event, while anything still empty or
                 // over 12 is left out.
