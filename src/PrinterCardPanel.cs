@@ -194,11 +194,11 @@ namespace Printer
             try
             {
                 int cw = CardWidth;
-                int chh = CardHeight;
+                int ch = CardHeight;
                 int cols;
                 int rows;
                 int contentH;
-                Measure(avail, count, cw, chh, GridMode, out cols, out rows, out contentH);
+                Measure(avail, count, cw, ch, GridMode, out cols, out rows, out contentH);
 
                 // If a vertical scrollbar will actually appear (content taller than the
                 // available area), rewrap using the REDUCED width up front. Doing this here
@@ -211,7 +211,7 @@ namespace Printer
                 {
                     // The 80-pixel condition above keeps this narrower re-measure for panels with
                     // room left beside the scrollbar.
-                    Measure(avail - SystemInformation.VerticalScrollBarWidth, count, cw, chh,
+                    Measure(avail - SystemInformation.VerticalScrollBarWidth, count, cw, ch,
                         true, out cols, out rows, out contentH);
                 }
 
@@ -244,10 +244,10 @@ namespace Printer
                     if (c == null || !c.Visible) continue;
                     // Cards go row by row in Controls order: with 3 columns the fifth card (i = 4)
                     // lands in column 1, row 1.
-                    int cc = i % cols;
-                    int rr = i / cols;
-                    int x = x0 + cc * (cw + GapX);
-                    int y = y0 + rr * (chh + GapY);
+                    int col = i % cols;
+                    int row = i / cols;
+                    int x = x0 + col * (cw + GapX);
+                    int y = y0 + row * (ch + GapY);
                     // Location is set only when it differs, which avoids needless move events and
                     // repaints.
                     if (c.Left != x || c.Top != y)
