@@ -778,10 +778,10 @@ namespace Printer
                 for (int back = 0; back < 2; back++) buckets.Add(GetBucketLocked(DateTime.Today.AddDays(-back), true));
                 foreach (var liveDay in _days.Values.ToList())
                     if (!buckets.Contains(liveDay)) buckets.Add(liveDay);
-                foreach (var bi in buckets)
+                foreach (var bucket in buckets)
                 {
                     bool any = false;
-                    foreach (var r in bi.Records)
+                    foreach (var r in bucket.Records)
                     {
                         if (r == null || r.Status != "打印中") continue;
                         // Only open records whose FolderKey equals the path, ignoring case, are
@@ -796,7 +796,7 @@ namespace Printer
                         if (string.IsNullOrWhiteSpace(r.Problem)) r.Problem = string.IsNullOrWhiteSpace(reason) ? "打印未正常结束" : reason;
                         any = true;
                     }
-                    if (any) { bi.Dirty = true; SaveDayLocked(bi, true); }
+                    if (any) { bucket.Dirty = true; SaveDayLocked(bucket, true); }
                 }
             }
         }
