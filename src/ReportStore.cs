@@ -42,7 +42,7 @@ namespace Printer
         /// <summary>
         /// Created on the first MarkDirty and then fires every 800 ms for the life of the process.
         /// </summary>
-        private static System.Threading.Timer _flushTimer;
+        private static Timer _flushTimer;
         /// <summary>
         /// MinValue means the facet lists must be rebuilt; Configure resets it when the folder
         /// changes.
@@ -354,7 +354,7 @@ namespace Printer
 	            _dirty.Add(key);
 	            if (_flushTimer == null)
             {
-                _flushTimer = new System.Threading.Timer(_ => FlushDirty(), null, 800, 800);
+                _flushTimer = new Timer(_ => FlushDirty(), null, 800, 800);
             }
         }
 
