@@ -258,8 +258,8 @@ namespace Printer
                         _statusTip.SetToolTip(tag, PrintEngine.TestMode
                             ? ("测试模式：这台机器只做虚拟出片，不会真的打印。\r\n已虚拟打印 "
                                + PrintEngine.TestPrintCount(pc.Name) + " 张"
-                               + "（每 10 张失败 1 张，"
-                               + "每 15 张异常 1 次）。")
+                               + "（每 " + PrintEngine.TestFailEvery + " 张失败 1 张，"
+                               + "每 " + PrintEngine.TestDriverErrorEvery + " 张异常 1 次）。")
                             : ("队列为空、机器正常，可以接新订单。"
                                + (queued < 0 ? "（WMI 未返回队列信息，显示为未知）" : "")));
                     }
@@ -294,8 +294,8 @@ namespace Printer
                 if (UiMsg.Show(this,
                         "开启「测试模式」后：\r\n\r\n"
                       + "· 不会向打印机提交任何真实作业，不出纸、不消耗相纸与色带；\r\n"
-                      + "· 每 10 张相纸模拟 1 次「出片失败」（照片标红）；\r\n"
-                      + "· 每 15 张相纸模拟 1 次「驱动异常」（订单进「异常处理」）；\r\n"
+                      + "· 每 " + PrintEngine.TestFailEvery + " 张相纸模拟 1 次「出片失败」（照片标红）；\r\n"
+                      + "· 每 " + PrintEngine.TestDriverErrorEvery + " 张相纸模拟 1 次「驱动异常」（订单进「异常处理」）；\r\n"
                       + "· 进度条、异常处理、重打 / 补打 / 插队、归档、打印历史全部照常。\r\n\r\n"
                       + "确定进入测试环境吗？",
                         "开启测试模式", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning)
@@ -311,14 +311,14 @@ namespace Printer
             // reads PrintEngine.TestMode to choose its labels.
             PrintEngine.TestMode = on;
             PrintEngine.LogLine(on
-                ? "=== 已开启测试模式：虚拟打印（不出纸、不耗材），每 10 张模拟失败 1 次，"
-                  + "每 15 张模拟异常 1 次 ==="
+                ? "=== 已开启测试模式：虚拟打印（不出纸、不耗材），每 " + PrintEngine.TestFailEvery + " 张模拟失败 1 次，"
+                  + "每 " + PrintEngine.TestDriverErrorEvery + " 张模拟异常 1 次 ==="
                 : "=== 已关闭测试模式：恢复正常打印 ===");
             ApplyTestModeLook();
             RefreshPrinterCards();
             lblStatus.Text = on
                 ? "测试模式已开启：全部为虚拟出片（不耗纸）。"
-                    + "每 10 张模拟失败 1 张、每 15 张模拟异常 1 次，用于演练流程。"
+                    + "每 " + PrintEngine.TestFailEvery + " 张模拟失败 1 张、每 " + PrintEngine.TestDriverErrorEvery + " 张模拟异常 1 次，用于演练流程。"
                 : BaseStatusText;
             // Wakes the workers only when dispatch is not paused or fully stopped, so they pick up
             // waiting orders under the new mode.

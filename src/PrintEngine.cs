@@ -88,8 +88,8 @@ namespace Printer
 
         // ==================== 测试模式（虚拟出片） ====================
         // 与 MainForm 的提示一致：每 10 张相纸模拟 1 次出片失败，每 15 张模拟 1 次驱动异常。
-        const int TestFailEvery = 10;
-        const int TestDriverErrorEvery = 15;
+        internal const int TestFailEvery = 10;
+        internal const int TestDriverErrorEvery = 15;
         static volatile bool _testMode;
         static readonly Dictionary<string, int> _testCounts = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
 
